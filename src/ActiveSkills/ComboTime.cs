@@ -1,0 +1,8 @@
+using UnityEngine;
+
+namespace ActiveSkills {
+	public class ComboTime : ASkillObj {
+		public ComboTime () {
+		}
+	}
+}

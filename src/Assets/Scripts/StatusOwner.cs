@@ -1,0 +1,6 @@
+using UnityEngine;
+
+public class StatusOwner : MonoBehaviour {
+
+	public Status status;
+}
