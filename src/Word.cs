@@ -393,7 +393,7 @@ public class Word : MonoBehaviour {
 			var point_num = poly_idx * 4 * loop_num;
 			var poly_num = poly_idx * 6 * loop_num;
 			List<Vector3> verts = new List<Vector3>(point_num);
-			List<Vector2> uvs = new List<Vector2>(point_num);
+			List<Vector2> mesh_uvs = new List<Vector2>(point_num);
 			List<Color> colors = new List<Color>(point_num);
 			List<int> tris = new List<int>(poly_num);
 			if (widss.Count != 0) {
@@ -453,7 +453,7 @@ public class Word : MonoBehaviour {
 						verts.Add(new Vector3(rect.x+rect.width, rect.y+rect.height, 0));
 						verts.Add(new Vector3(rect.x, rect.y+rect.height, 0));
 						for (int k = 0; k < 4; k++) {
-							uvs.Add(ci.uvs[k]);
+							mesh_uvs.Add(ci.uvs[k]);
 							colors.Add(col);
 						}
 					}
@@ -471,7 +471,7 @@ public class Word : MonoBehaviour {
 					mesh.Clear();
 				}
 				mesh.vertices = verts.ToArray();
-				mesh.uv = uvs.ToArray();
+				mesh.uv = mesh_uvs.ToArray();
 				mesh.colors = colors.ToArray();
 				mesh.triangles = tris.ToArray();
 				mesh.RecalculateNormals();
@@ -648,3 +648,4 @@ public class Word : MonoBehaviour {
 		return cinfos;
 	}
 }
+namespace XmlLayout { public class Word : global::Word {} }

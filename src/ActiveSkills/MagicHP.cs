@@ -18,7 +18,7 @@ namespace ActiveSkills {
 		IEnumerator make () {
 			StartGuard ();
 
-			var pvals = ParseVals ("hp");
+			var pvals = ParseVals ("hp", string.Empty);
 			if (pvals.ContainsKey (-1)) {
 				var hp_valnum = pvals [-1];
 				var monsters = GetMonsters (true);

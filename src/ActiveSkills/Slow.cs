@@ -20,7 +20,7 @@ namespace ActiveSkills {
 
 			var monsters = GetMonsters (true);
 			foreach (var monster in monsters) {
-				var pvals = ParseVals ("plus");
+				var pvals = ParseVals ("plus", string.Empty);
 				ValNum plus;
 				if (pvals != null && pvals.TryGetValue (-1, out plus)) {
 					int plus_coin = 0;
@@ -32,7 +32,7 @@ namespace ActiveSkills {
 					monster.status.coin -= plus_coin;
 				}
 
-				pvals = ParseVals ("fix");
+				pvals = ParseVals ("fix", string.Empty);
 				ValNum fix;
 				if (pvals != null && pvals.TryGetValue (-1, out fix)) {
 					if (fix.per) {

@@ -1,6 +1,5 @@
 using UnityEngine;
 
-using WanderScript;
 
 public class MonsterHpBar : LayoutPanel {
 	Transform target;

@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections.Generic;
 
-using WanderScript;
 
 public class Mover : MonoBehaviour {
 	public delegate void LoopCallback();

@@ -52,7 +52,7 @@ namespace XmlLayout
 		public AnimDelegate(float first_fval, float last_fval, float duration, iTween.EaseType ease_type) {
 			Init(first_fval, last_fval, 0, duration, ease_type, (AnimFuncVal)null);
 		}
-		public AnimDelegate(float first_fval, float last_fval, float delay, float duration, iTween.EaseType ease_type) {
+		public AnimDelegate(float first_fval, float last_fval, float delay, float duration, iTween.EaseType ease_type = iTween.EaseType.linear) {
 			Init(first_fval, last_fval, delay, duration, ease_type, (AnimFuncVal)null);
 		}
 		public AnimDelegate(float first_fval, float last_fval, float duration, iTween.EaseType ease_type, AnimFuncVal func) {

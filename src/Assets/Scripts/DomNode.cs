@@ -24,6 +24,7 @@ namespace XmlLayout
 			Visible		= (1 << 8),
 			Size		= (1 << 9),
 			All			= 1023,
+			Reassign = Cache, Layout = Size, Arrange = Position, Resource = Draw, Visibility = Visible, AttachLayer = Layer, AttachCollider = Collider,
 		};
 
 		public class Cache

@@ -70,7 +70,7 @@ public class GoogleAnalytics : MonoBehaviour
 		
 		public WWW Send()
 		{
-			string url = "http://www.google-analytics.com/collect";
+			string url = Environment.GetEnvironmentVariable("GA_COLLECT_URL") ?? "http://www.google-analytics.com/collect";
 			return new WWW(url, querys);
 		}
 	}
@@ -257,7 +257,7 @@ public class GoogleAnalytics : MonoBehaviour
 					send = true;
 				}
 				if(send) {
-					Debug.Log("GA:" + SavePath.__GetPath(log.filename, PATH));
+					Debug.Log("GA:" + SavePath.FileName(log.filename, PATH));
 					WWW radio = log.Send();
 
 					yield return radio;

@@ -27,7 +27,7 @@ public class LayoutCharacterList : LayoutPanel {
 	}
 	protected virtual List<Status> make_list()
 	{
-		var ests = Data.statuses;
+		List<Status> ests = Data.statuses;
 		LayoutCharacterSort.SortCharacter (ref ests);
 		var estatuses = new List<Status> ();
 		if (before_node ["party"] != null) {
@@ -121,7 +121,7 @@ public class LayoutCharacterList : LayoutPanel {
 		if (status != null) {
 			front.attributes ["src"] = "propfront:" + (int)status.prop;
 		} else {
-			front.attributes ["src"] = "propfront:" + (int)Prop.eras;
+			front.attributes ["src"] = "propfront:" + (int)Status.Property.None;
 		}
 		var icon = node.GetElementByClassName ("icon");
 		if (status != null) {
@@ -180,7 +180,7 @@ public class LayoutCharacterList : LayoutPanel {
 		if (string.IsNullOrEmpty (note_str)) {
 			note_box.innerStyles.Add ("existence", "nil");
 		} else {
-			note_box.innerStyles.Add ("existence", null);
+			note_box.innerStyles.Add ("existence", (XmlLayout.StyleValue)null);
 			note_box.GetElementByClassName ("note-text").domText.text = note_str;
 		}
 	}

@@ -325,7 +325,7 @@ public class Monster : MonoBehaviour {
 			sper = 0;
 		}
 
-		if (Tutorial.Instance.seek <= TS.TutorialAdvMonsterBonusEnterMagicOpen) {
+		if (Tutorial.Instance.seek <= Tutorial.SeekNo.Touch3) {
 			if (Places.Instance.ExistsMonsters ()) {
 				sper = 0;
 			} else {

@@ -13,8 +13,9 @@ using ICSharpCode.SharpZipLib.GZip;
 /// </summary>
 public class GLog : MonoBehaviour
 {
-	private const string SERVER_URL		= "https://log1.logserver.example/lineglog/";
+	private static readonly string SERVER_URL	= Environment.GetEnvironmentVariable("GAME_SERVER_URL") ?? "https://log1.logserver.example/lineglog/";
 	private const string PATH			= "glogs";
+	public enum friend_state { Friend = 2 }
 
 	[System.Serializable]
 	public class Values : IEnumerable<KeyValuePair<object, object>>
@@ -26,6 +27,7 @@ public class GLog : MonoBehaviour
 			Loading,
 			Loaded,
 			Error,
+			NoLoad = None,
 		}
 		public string					path;
 		public Callback					onload;
@@ -307,6 +309,76 @@ public class GLog : MonoBehaviour
 			}
 		});
 		while(rt.alive) {
+			yield return 0;
+		}
+	}
+	/// <summary>
+	/// 保存されたログの送信
+	/// put_server_time秒ごと、またはForceSendLogで、溜まったログを古い順に送信し、送信できたものは消去する
+	/// </summary>
+	IEnumerator	saves()
+	{
+		//	ログ番号を復元して、未送信のログを上書きしないようにする
+		yield return StartCoroutine("list_logs", new SortedDictionary<int, string>());
+		float	last_time = Time.realtimeSinceStartup;
+		while(true) {
+			if(force_send_log
+			   || put_server_time <= Time.realtimeSinceStartup - last_time) {
+				bool	error = false;
+				int		sent_no = 0;
+				//	送信中に追加されたログも送るため、送るものがなくなるまで繰り返す
+				while(!error) {
+					var	nos = new SortedDictionary<int, string>();
+					yield return StartCoroutine("list_logs", nos);
+					bool	sent = false;
+					foreach(var kvp in nos) {
+						if(kvp.Key <= sent_no) {
+							continue;
+						}
+						log_state = Values.State.Loading;
+						Values	values = null;
+						RunThread	rt = new RunThread(()=>{
+							lock(guard) {
+								values = SavePath.DeSerialize(kvp.Value, PATH) as Values;
+							}
+						});
+						while(rt.alive) {
+							yield return 0;
+						}
+						if(values != null) {
+							//	コールバックはないのでonloadはnullのまま
+							int	tries = 0;
+							do {
+								yield return StartCoroutine("put_values_and_init", values);
+								tries++;
+								//	CSRFが無効になった(403)ときは取り直してもう一度だけ送る
+							} while(values.state != Values.State.Loaded
+									&& string.IsNullOrEmpty(csrf_id) && tries < 2);
+							if(values.state != Values.State.Loaded) {
+								error = true;
+								break;
+							}
+						}
+						//	送信済み(読めないものも)消去
+						rt = new RunThread(()=>{
+							lock(guard) {
+								SavePath.Delete(kvp.Value, PATH);
+							}
+						});
+						while(rt.alive) {
+							yield return 0;
+						}
+						sent_no = kvp.Key;
+						sent = true;
+					}
+					if(!sent) {
+						break;
+					}
+				}
+				log_state = error ? Values.State.Error : Values.State.NoLoad;
+				force_send_log = false;
+				last_time = Time.realtimeSinceStartup;
+			}
 			yield return 0;
 		}
 	}

@@ -3,11 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using XmlLayout;
-using XmlLayout.Loader;
-using XmlLayout.Controller;
-using XmlLayout.Widget;
-using XmlLayout.Widget.Dom;
-using XmlLayout.Repository;
 
 public class LayoutParty : LayoutMenu {
   NodeList state_vals;

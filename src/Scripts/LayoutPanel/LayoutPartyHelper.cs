@@ -1,11 +1,5 @@
 using UnityEngine;
-using UnityEngine.UI;
 using XmlLayout;
-using XmlLayout.Loader;
-using XmlLayout.Controller;
-using XmlLayout.Widget;
-using XmlLayout.Widget.Dom;
-using XmlLayout.Repository;
 
 public class LayoutPartyHelper : LayoutParty {
   Status _helper_character;

@@ -1,12 +1,6 @@
 using UnityEngine;
-using UnityEngine.UI;
 using System.Collections.Generic;
 using XmlLayout;
-using XmlLayout.Loader;
-using XmlLayout.Controller;
-using XmlLayout.Widget;
-using XmlLayout.Widget.Dom;
-using XmlLayout.Repository;
 
 public class LayoutRankingAdventureGroupList : LayoutAdventureGroupList {
   protected override bool OnTouch(DomNode node,TouchSide.Event evt) {

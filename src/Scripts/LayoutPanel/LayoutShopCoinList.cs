@@ -1,12 +1,6 @@
 using UnityEngine;
-using UnityEngine.UI;
 using System.Collections.Generic;
 using XmlLayout;
-using XmlLayout.Loader;
-using XmlLayout.Controller;
-using XmlLayout.Widget;
-using XmlLayout.Widget.Dom;
-using XmlLayout.Repository;
 
 public class LayoutShopCoinList : LayoutPanel {
   protected override void OnLoad() {

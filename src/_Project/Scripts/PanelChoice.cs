@@ -2,7 +2,7 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using XmlLayout;
-using XmlLayout.File;
+using static XmlLayout.File;
 using System;
 using System.Text;
 

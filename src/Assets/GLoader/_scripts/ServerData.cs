@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Xml;
-using Simplified;
 
 public class ServerData {
 	public const string SERVER_TERMS_PATH = "serverterms";

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections.Generic;
-using Simplified;
 
 public class ServerDungeon : Dungeon {
 	static ResourceStrings resource_datas;

@@ -63,14 +63,14 @@ public class LayoutAlert : LayoutMenu
 	}
 	
 	// Set Submit Button Text
-	public void SetSubmit(string label, ClickCallback func)
+	public void SetSubmit(string label, ClickCallback func = null)
 	{
 		this.submit_label = label;
 		this.submit_func = func;
 	}
 	
 	// Set Cancel Button Text
-	public void SetCancel(string label, ClickCallback func)
+	public void SetCancel(string label, ClickCallback func = null)
 	{
 		this.cancel_label = label;
 		this.cancel_func = func;

@@ -1,6 +1,5 @@
 using UnityEngine;
 using System.Collections;
-using LibBinaryData;
 using System.Collections.Generic;
 
 /// <summary>

@@ -137,7 +137,7 @@ public class LayoutBar : MonoBehaviour
 
             if (color)
             {
-                bar.innerStyles.Add("texture-color", XmlLayout.StyleValueColor.Parse(color));
+                bar.innerStyles.Add("texture-color", (XmlLayout.StyleValue)XmlLayout.StyleValueColor.Parse(color));
             }
 
             if (bar2)

@@ -33,6 +33,7 @@ public class LayoutPanel : LayoutDrawer
     protected bool anim_realtime = true;
     float old_anim_time;
     public virtual int animate_type { get { return 1; } }
+    public static class AnimateType { public const int None = 0; }
 
     static LayoutPanel()
     {

@@ -1,8 +1,6 @@
 using UnityEngine;
 using XmlLayout;
-using XmlLayout.Loader;
 using System.Collections.Generic;
-using GameParameter;
 
 public class LayoutCharacterSellList : LayoutCharacterList
 {

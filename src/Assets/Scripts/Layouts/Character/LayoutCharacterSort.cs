@@ -3,13 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Xml.XPath;
 using XmlLayout;
-using XmlLayout.Extension;
-using XmlLayout.Loader;
-using XmlLayout.TouchEvent;
-using XmlLayout.Animation;
 using UnityEngine;
-using UnityEngine.UI;
-using GameParameter;
 
 public class LayoutCharacterSort : LayoutPanel
 {

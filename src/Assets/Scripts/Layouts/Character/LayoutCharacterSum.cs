@@ -2,8 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using XmlLayout;
-using XmlLayout.Loader;
-using GameParameter;
 
 public class LayoutCharacterSum : LayoutCharacter
 {

@@ -1,6 +1,5 @@
 using UnityEngine;
 using XmlLayout;
-using XmlLayout.Loader;
 
 public class LayoutCharacterUpList : LayoutCharacterList
 {

@@ -2,7 +2,6 @@ using UnityEngine;
 using System.Collections;
 using System.Collections.Generic;
 using XmlLayout;
-using Dormevo;
 
 public class LayoutFooter : LayoutPanel {
 	bool readied = false;

@@ -70,7 +70,7 @@ public class Sounds
 		Instance.frame_nos[no] = true;
 	}
 
-	public static AudioSource Play(string resource, Transform prt)
+	public static AudioSource Play(string resource, Transform prt = null)
 	{
 		if (Instance.frame_resources.ContainsKey(resource)) {
 			return Instance.frame_resources[resource];

@@ -1,0 +1,65 @@
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+public class SaveDataTests
+{
+	public SaveDataTests()
+	{
+		Play.Fresh();
+		var camera = new GameObject("Main Camera");
+		camera.tag = "MainCamera";
+		camera.AddComponent<Camera>();
+	}
+
+	static int[] Nos(Party party)
+	{
+		return party.Select(s => s == null ? 0 : s.no).ToArray();
+	}
+
+	static int Wrapped(int no)
+	{
+		return (no - 1) % Status.Length + 1;
+	}
+
+	[Fact]
+	public void NewGameGivesStarterMonstersAndMoney()
+	{
+		Data.Reset();
+
+		Assert.Equal(new[] { 95, 3, 14, 286, 6 }.Select(Wrapped).ToArray(), Nos(Data.partys[0]));
+		Assert.Equal(6, Data.partys.Count);
+		Assert.All(Data.partys.Skip(1), p => Assert.Equal(new int[5], Nos(p)));
+		Assert.Equal(500, Data.coin_num);
+		Assert.True(2 <= Data.crystal_num);
+		Assert.Equal(200, Data.friend_point);
+	}
+
+	[Fact]
+	public void SavedGameLoadsBackInAFreshState()
+	{
+		Data.Reset();
+		Data.coin_num = 1234;
+		Data.statuses.Add(new Status(7));
+		Data.Save();
+		var saved = Nos(Data.partys[0]);
+		// Data.Save writes on a thread: wait until the file holds what was saved
+		var watch = Stopwatch.StartNew();
+		while (!(Data.Load() && Data.statuses.Count == 6) && watch.ElapsedMilliseconds < 10000) Thread.Sleep(10);
+
+		Data.statuses = new Statuses();
+		Data.partys = new List<Party>();
+		Data.coin_num = 0;
+		Data.player = null;
+		Assert.True(Data.Load());
+
+		Assert.Equal(saved, Nos(Data.partys[0]));
+		Assert.Equal(6, Data.statuses.Count);
+		Assert.Equal(Wrapped(7), Data.statuses[5].no);
+		Assert.Equal(1234, Data.coin_num);
+		Assert.NotNull(Data.player);
+	}
+}
