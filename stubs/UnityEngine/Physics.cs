@@ -255,7 +255,7 @@ namespace UnityEngine
 		}
 	}
 
-	public sealed class Rigidbody2D : Component
+	public sealed partial class Rigidbody2D : Component
 	{
 		[SerializeField] float m_Mass = 1f;
 		[SerializeField] float m_GravityScale = 1f;
@@ -278,19 +278,13 @@ namespace UnityEngine
 		internal override void OnDetach() { Runtime.RemoveRef(Physics2D.s_Bodies, this); }
 	}
 
-	public static class Physics2D
+	public static partial class Physics2D
 	{
 		public const int DefaultRaycastLayers = ~(1 << 2);
 		internal static readonly List<Collider2D> s_Colliders = new List<Collider2D>();
 		internal static readonly List<Rigidbody2D> s_Bodies = new List<Rigidbody2D>();
 
-		// Called once per fixed step, after every FixedUpdate. The 2D body simulation (gravity, velocity
-		// integration, overlap resolution) goes here; bodies are in s_Bodies, colliders in s_Colliders.
-		// Until then nothing moves: accumulated forces are dropped.
-		internal static void Simulate(float dt)
-		{
-			foreach (var b in s_Bodies) b.m_Force = Vector2.zero;
-		}
+		// Simulate(dt), the 2D body simulation run after each FixedUpdate pass, is in Physics2D.cs.
 
 		static List<Collider2D> Candidates(int layerMask)
 		{

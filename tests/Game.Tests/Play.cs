@@ -1,13 +1,32 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
 using UnityEngine;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Starts every test on a clean engine and an empty data folder, as a newly installed game.
+// Each test plays a newly installed game from its start (host/) against the game server stand-in,
+// which runs in this process on a free loopback port for the whole run.
 public static class Play
 {
 	static readonly string data_path = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+	public static readonly GameServer.Server server;
+
+	static Play()
+	{
+		var listener = new TcpListener(IPAddress.Loopback, 0);
+		listener.Start();
+		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		listener.Stop();
+		Environment.SetEnvironmentVariable("GAME_SERVER_URL", "http://127.0.0.1:" + port + "/lineglog/");
+		Environment.SetEnvironmentVariable("GA_COLLECT_URL", "http://127.0.0.1:" + port + "/collect");
+		server = new GameServer.Server(GameServer.Options.Parse(new[] { "--port", port.ToString(), "--log-dir", data_path + ".server" }));
+		server.Start();
+		new Thread(server.Run) { IsBackground = true }.Start();
+	}
 
 	public static void Fresh()
 	{
@@ -16,5 +35,36 @@ public static class Play
 		Engine.DataPath = data_path;
 		Directory.CreateDirectory(data_path);
 		File.Delete(data_path + ".PlayerPrefs.txt");
+		// the game's statics start over as in a new process
+		foreach (var name in new[] { "inited", "crystal_loaded" }) {
+			typeof(Data).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+		}
+	}
+
+	// a new player starts the game at this scene
+	public static void Start(string scene)
+	{
+		Fresh();
+		Host.Start(scene, data_path);
+	}
+
+	public static void Do(params string[] commands)
+	{
+		foreach (var command in commands) Host.Command(command);
+	}
+
+	public static string Screen()
+	{
+		return Host.ScreenText();
+	}
+
+	// runs frames until the condition holds (at most the given seconds of game time)
+	public static bool Until(Func<bool> condition, float seconds = 30f)
+	{
+		for (float t = 0; t < seconds; t += 0.1f) {
+			if (condition()) return true;
+			Engine.RunSeconds(0.1f);
+		}
+		return condition();
 	}
 }

@@ -125,6 +125,7 @@ public class LayoutTitle : LayoutPanel
 			return true;
 		case "init":
 			Data.Reset();
+			ServerData.LoadTerm();
 			LayoutLoading.Instance.Show("periphery");
 			return true;
 		}
