@@ -5,7 +5,7 @@ using System;
 /// シーンとプレハブ: Unityのシーンファイル(title, periphery, stage)とプレハブが持つオブジェクトと
 /// インスペクタの値を作る。エンジンのシーンローダーから呼ばれる
 /// </summary>
-public class Scenes
+public partial class Scenes
 {
 	public const int UI_LAYER = 5;
 	const float PANEL_WIDTH = 5.12f;
@@ -16,6 +16,12 @@ public class Scenes
 		switch(level) {
 		case "title":
 			Title();
+			break;
+		case "periphery":
+			Periphery();
+			break;
+		case "stage":
+			Stage();
 			break;
 		}
 	}

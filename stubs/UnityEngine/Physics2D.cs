@@ -39,7 +39,7 @@ namespace UnityEngine
 		public static Vector2 gravity { get { return s_Gravity; } set { s_Gravity = value; } }
 
 		// Unity 4's Physics2D settings and default PhysicsMaterial2D (friction 0.4, bounciness 0).
-		const int VelocityIterations = 8, PositionIterations = 3;
+		const int VelocityIterations = 10, PositionIterations = 4;
 		const float Friction = 0.4f, Bounciness = 0f, BounceThreshold = 1f;
 		const float MaxTurn = 0.5f * (float)Math.PI; // radians per step, as Box2D's maxRotation
 		const float Slop = 0.005f, Baumgarte = 0.3f, MaxCorrection = 0.2f, SpeculativeMargin = 0.02f;
@@ -65,6 +65,7 @@ namespace UnityEngine
 			public float ia, ib, iia, iib, mEff, mEffN, mEffT;
 			public Vector2 n, ra, rb;
 			public float s, bounce, accN, accT, order;
+			public bool impact;               // closing faster than BounceThreshold when found
 			public long key;
 		}
 
@@ -102,7 +103,8 @@ namespace UnityEngine
 				b.m_Angle = 0; b.m_Cos = 1; b.m_Sin = 0;
 			}
 			var t = s_Warm; s_Warm = s_WarmNext; s_WarmNext = t; s_WarmNext.Clear();
-			foreach (var c in s_Contacts) if (c.accN > 0 || c.accT != 0) s_Warm[c.key] = new Vector2(c.accN, c.accT);
+			// only resting contacts carry their impulses over: an impact's impulse would push the bodies apart next step
+			foreach (var c in s_Contacts) if (!c.impact && (c.accN > 0 || c.accT != 0)) s_Warm[c.key] = new Vector2(c.accN, c.accT);
 			s_ContactPool.AddRange(s_Contacts); s_Contacts.Clear();
 			s_ShapePool.AddRange(s_Shapes); s_Shapes.Clear();
 			s_Live.Clear();
@@ -270,7 +272,8 @@ namespace UnityEngine
 					c.mEff = 1f / (c.ia + c.ib);
 					c.mEffN = 1f / (c.ia + c.ib + c.iia * an * an + c.iib * bn * bn);
 					c.mEffT = 1f / (c.ia + c.ib + c.iia * at * at + c.iib * bt * bt);
-					c.bounce = Bounciness > 0 && vn < -BounceThreshold ? -Bounciness * vn : 0f;
+					c.impact = vn < -BounceThreshold;
+					c.bounce = c.impact ? -Bounciness * vn : 0f;
 					c.key = ((long)a.col.m_InstanceID << 32) ^ (uint)b.col.m_InstanceID;
 					c.order = Math.Min((object)a.body != null ? a.body.m_Pos.y : float.NegativeInfinity, (object)b.body != null ? b.body.m_Pos.y : float.NegativeInfinity);
 					Vector2 w;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -38,17 +39,30 @@ public class SaveDataTests
 		Assert.Equal(200, Data.friend_point);
 	}
 
+	// Data.Save writes each save to a new file on a thread: wait until the given number are written
+	static void WaitSaved(int count)
+	{
+		long last = -1;
+		var watch = Stopwatch.StartNew();
+		while (watch.ElapsedMilliseconds < 10000) {
+			var files = SavePath.Files("data", null);
+			long size = files.Sum(f => new FileInfo(f).Length);
+			if (files.Count == count && size == last && 0 < size) return;
+			last = size;
+			Thread.Sleep(100);
+		}
+	}
+
 	[Fact]
 	public void SavedGameLoadsBackInAFreshState()
 	{
 		Data.Reset();
+		WaitSaved(1);
 		Data.coin_num = 1234;
 		Data.statuses.Add(new Status(7));
 		Data.Save();
+		WaitSaved(2);
 		var saved = Nos(Data.partys[0]);
-		// Data.Save writes on a thread: wait until the file holds what was saved
-		var watch = Stopwatch.StartNew();
-		while (!(Data.Load() && Data.statuses.Count == 6) && watch.ElapsedMilliseconds < 10000) Thread.Sleep(10);
 
 		Data.statuses = new Statuses();
 		Data.partys = new List<Party>();
