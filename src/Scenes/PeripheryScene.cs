@@ -2,10 +2,13 @@ using UnityEngine;
 
 public partial class Scenes
 {
-	// メニューのシーン
+	// メニューのシーン: 上にヘッダー、下にフッター、その間に画面
 	static void Periphery()
 	{
 		var cmr = UICamera();
-		Common(cmr);
+		var choice = Common(cmr);
+		choice.first_xml = "info-list";
+		Panel(choice, "footer", typeof(LayoutFooter));
+		Panel(choice, "header", typeof(LayoutHeader));
 	}
 }

@@ -38,7 +38,8 @@ namespace UnityEngine
 		static Vector2 s_Gravity = new Vector2(0f, -9.81f);
 		public static Vector2 gravity { get { return s_Gravity; } set { s_Gravity = value; } }
 
-		// Unity 4's Physics2D settings and default PhysicsMaterial2D (friction 0.4, bounciness 0).
+		// Unity's default PhysicsMaterial2D (friction 0.4, bounciness 0); a few more iterations than
+		// Unity's 8 and 3, so that a board of ~50 blocks settles within a few seconds.
 		const int VelocityIterations = 10, PositionIterations = 4;
 		const float Friction = 0.4f, Bounciness = 0f, BounceThreshold = 1f;
 		const float MaxTurn = 0.5f * (float)Math.PI; // radians per step, as Box2D's maxRotation
@@ -105,6 +106,8 @@ namespace UnityEngine
 			var t = s_Warm; s_Warm = s_WarmNext; s_WarmNext = t; s_WarmNext.Clear();
 			// only resting contacts carry their impulses over: an impact's impulse would push the bodies apart next step
 			foreach (var c in s_Contacts) if (!c.impact && (c.accN > 0 || c.accT != 0)) s_Warm[c.key] = new Vector2(c.accN, c.accT);
+			foreach (var c in s_Contacts) { c.a = c.b = null; c.ba = c.bb = null; }
+			foreach (var sh in s_Shapes) { sh.col = null; sh.body = null; }
 			s_ContactPool.AddRange(s_Contacts); s_Contacts.Clear();
 			s_ShapePool.AddRange(s_Shapes); s_Shapes.Clear();
 			s_Live.Clear();
