@@ -14,6 +14,7 @@ public static class Play
 {
 	static readonly string data_path = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
 	public static readonly GameServer.Server server;
+	static readonly string server_url;
 
 	static Play()
 	{
@@ -21,11 +22,21 @@ public static class Play
 		listener.Start();
 		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
 		listener.Stop();
-		Environment.SetEnvironmentVariable("GAME_SERVER_URL", "http://127.0.0.1:" + port + "/lineglog/");
+		server_url = "http://127.0.0.1:" + port;
+		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server_url + "/lineglog/");
 		Environment.SetEnvironmentVariable("GA_COLLECT_URL", "http://127.0.0.1:" + port + "/collect");
 		server = new GameServer.Server(GameServer.Options.Parse(new[] { "--port", port.ToString(), "--log-dir", data_path + ".server" }));
 		server.Start();
 		new Thread(server.Run) { IsBackground = true }.Start();
+	}
+
+	// what the game server stand-in has received and keeps (its debug pages /_hits and /_state)
+	public static string ServerGet(string path)
+	{
+		using (var client = new WebClient()) {
+			client.Encoding = System.Text.Encoding.UTF8;
+			return client.DownloadString(server_url + path);
+		}
 	}
 
 	public static void Fresh()

@@ -5,6 +5,20 @@ using Xunit;
 public class TitleTests
 {
 	[Fact]
+	public void StartTakesANewPlayerToTheTutorialStageAndAReturningOneToThePeriphery()
+	{
+		Play.Start("title");
+		Play.Do("tap #start", "tap #agree");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "stage"));
+		Assert.Equal("1_1_1", Data.adventure.adventure_key);
+
+		new Adventure(new AdventureCategory(new AdventureGroup(1), 1), 1).SetClear(1);
+		Host.Start("title", Engine.DataPath);
+		Play.Do("tap #start");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+	}
+
+	[Fact]
 	public void AgreeingIsStoredAndAChangedTextAsksAgain()
 	{
 		Play.Start("title");

@@ -1,0 +1,34 @@
+using System.Linq;
+using UnityEngine;
+using Xunit;
+
+public class ServerTests
+{
+	[Fact]
+	public void ANewGameRegistersAUserOnTheServer()
+	{
+		Play.Start("title");
+		Play.Do("tap #init");
+		Assert.True(Play.Until(() => !string.IsNullOrEmpty(Data.uid) && !string.IsNullOrEmpty(Data.ukey)));
+		Assert.Contains("\"" + Data.uid + "\"", Play.ServerGet("/_state"));
+	}
+
+	[Fact]
+	public void TermFilesBringEventsMessagesAndInfos()
+	{
+		Play.Start("title");
+		Assert.True(Play.Until(() => ServerData.GetInformations().Count == 1));
+		Assert.Equal("150", new AdventureGroup(1).term_hash["exp"]);
+		Assert.Contains("経験値", ServerData.TermText(new AdventureGroup(1).term_hash));
+		Assert.Single(new Messages());
+	}
+
+	[Fact]
+	public void ScreenViewsReachTheAnalyticsCollectUrl()
+	{
+		Play.Start("title");
+		Play.Do("tap #init");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.ServerGet("/_hits").Contains("screenview"), 60));
+	}
+}
