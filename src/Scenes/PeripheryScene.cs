@@ -10,5 +10,6 @@ public partial class Scenes
 		choice.first_xml = "info-list";
 		Panel(choice, "footer", typeof(LayoutFooter));
 		Panel(choice, "header", typeof(LayoutHeader));
+		CharacterPrefabs();
 	}
 }

@@ -211,7 +211,7 @@ public class LayoutCupsuleMenu : LayoutPanel {
 				alert.SetSubmit("OK");
 				return false;
 			}
-		} else {
+		} else if (daily_flag <= 0) {
 			if (Data.crystal_num < crystal_num) {
 				var alert = PanelChoice.Instance.CreateAlert();
 				alert.SetText("クリスタルが足りません。ショップでクリスタルを購入しましょう。");

@@ -148,7 +148,7 @@ namespace UnityEngine
 				}
 				return m_Mesh;
 			}
-			set { m_Mesh = value; if ((object)value != null) value.m_Owner = this; }
+			set { m_Mesh = value; } // as Unity: the mesh stays shared until the getter makes this filter its own copy
 		}
 	}
 

@@ -659,7 +659,8 @@ namespace UnityEngine
 
 			RunPhase(Collect(), ti => ti.Update, true);
 			ResumeCoroutines();
-			RunPhase(Collect(), ti => ti.LateUpdate, false);
+			// what Update or a coroutine created this frame gets Start before its first LateUpdate, as in Unity
+			RunPhase(Collect(), ti => ti.LateUpdate, true);
 			GUI.BeginFrame();
 			RunPhase(Collect(), ti => ti.OnGUI, false);
 			ProcessDestroys();

@@ -8,23 +8,31 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// Each test plays a newly installed game from its start (host/) against the game server stand-in,
-// which runs in this process on a free loopback port for the whole run.
+// Each test plays a newly installed game from its start (host/) against a new game server stand-in,
+// which runs in this process on a free loopback port (NewServer).
 public static class Play
 {
 	static readonly string data_path = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
-	public static readonly GameServer.Server server;
+	static GameServer.Server server;
 	static readonly string server_url;
+	static readonly int port;
 
 	static Play()
 	{
 		var listener = new TcpListener(IPAddress.Loopback, 0);
 		listener.Start();
-		int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+		port = ((IPEndPoint)listener.LocalEndpoint).Port;
 		listener.Stop();
 		server_url = "http://127.0.0.1:" + port;
 		Environment.SetEnvironmentVariable("GAME_SERVER_URL", server_url + "/lineglog/");
 		Environment.SetEnvironmentVariable("GA_COLLECT_URL", "http://127.0.0.1:" + port + "/collect");
+	}
+
+	// a new, empty game server: each test class's constructor starts one for each of its tests
+	public static void NewServer()
+	{
+		if (server != null) server.Stop();
+		if (Directory.Exists(data_path + ".server")) Directory.Delete(data_path + ".server", true);
 		server = new GameServer.Server(GameServer.Options.Parse(new[] { "--port", port.ToString(), "--log-dir", data_path + ".server" }));
 		server.Start();
 		new Thread(server.Run) { IsBackground = true }.Start();
@@ -47,9 +55,11 @@ public static class Play
 		Directory.CreateDirectory(data_path);
 		File.Delete(data_path + ".PlayerPrefs.txt");
 		// the game's statics start over as in a new process
+		var statics = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
 		foreach (var name in new[] { "inited", "crystal_loaded" }) {
-			typeof(Data).GetField(name, System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, false);
+			typeof(Data).GetField(name, statics).SetValue(null, false);
 		}
+		typeof(Data).GetField("_crystal_num", statics).SetValue(null, 0);
 	}
 
 	// a new player starts the game at this scene

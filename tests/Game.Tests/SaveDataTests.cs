@@ -10,6 +10,7 @@ public class SaveDataTests
 {
 	public SaveDataTests()
 	{
+		Play.NewServer();
 		Play.Fresh();
 		var camera = new GameObject("Main Camera");
 		camera.tag = "MainCamera";

@@ -4,6 +4,11 @@ using Xunit;
 
 public class ServerTests
 {
+	public ServerTests()
+	{
+		Play.NewServer();
+	}
+
 	[Fact]
 	public void ANewGameRegistersAUserOnTheServer()
 	{

@@ -4,6 +4,11 @@ using Xunit;
 
 public class TitleTests
 {
+	public TitleTests()
+	{
+		Play.NewServer();
+	}
+
 	[Fact]
 	public void StartTakesANewPlayerToTheTutorialStageAndAReturningOneToThePeriphery()
 	{

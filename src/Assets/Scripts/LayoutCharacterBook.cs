@@ -28,7 +28,7 @@ public class LayoutCharacterBook : LayoutCharacterList {
 		}
 		base.OnLoad ();
 		var note = (DomText)doc.GetElementById ("title-note-text");
-		note.text = "P." + (this.page_idx + 1) + " /<height=80%>" + (Status.Length / 25) + "</height>";
+		note.text = "P." + (this.page_idx + 1) + " /<height=80%>" + ((Status.Length + 24) / 25) + "</height>";
 
 		this.doc.GetElementById("page-back")["page_idx"] = this.page_idx - 1;
 		this.doc.GetElementById("page-next")["page_idx"] = this.page_idx + 1;

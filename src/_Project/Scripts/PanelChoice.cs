@@ -101,7 +101,7 @@ public class PanelChoice : MonoBehaviour {
 		if (0 < panels.Count) {
 			// 同じならそのまま
 			if (panel.path == panels[panels.Count-1].path) {
-				Destroy (panel);
+				Destroy (panel.gameObject);
 				return;
 			}
 		}

@@ -171,6 +171,7 @@ public class PlayerStatus : IDeserializationCallback
     public void StartAdventure()
     {
         vexp = 0;
+        SubmitReserveStamina();
     }
     public void FinishAdventure( bool clear_flag )
     {

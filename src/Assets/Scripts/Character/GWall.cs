@@ -74,6 +74,13 @@ public class GWall : MonoBehaviour {
 			Places.Instance.MakeMonsters(monsters.ToArray());		
 			walking = false;
 		}
+		// マップのアイテムはリーダーが拾う
+		foreach(int item_no in items) {
+			Item item = new GameObject("Item").AddComponent<Item>();
+			item.gameObject.AddComponent<Rigidbody>();
+			item.SetItemType((Item.ItemType)item_no);
+			Characters.Instance.characters[0].GetComponent<CharacterChucker>().AddItem(item);
+		}
 
 		animating = false;
 	}

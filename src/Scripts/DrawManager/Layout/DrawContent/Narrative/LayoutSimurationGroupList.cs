@@ -10,6 +10,7 @@ public class LayoutSimurationGroupList : LayoutPanel {
       List<AdventureGroup> list = new List<AdventureGroup>();
       for(int n = 1 ; n < 7 ; ++n) {
         AdventureGroup group = new AdventureGroup(n);
+        if(group.hash == null) break;
         list.Add(group);
       }
       List<AdventureGroup> new_list = new List<AdventureGroup>();

@@ -1,0 +1,247 @@
+using System;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Net;
+using System.Text.RegularExpressions;
+using UnityEngine;
+using Xunit;
+
+// The periphery scene: footer and header, choosing a quest, helper and departure, parties, player name (P1-P4, P22)
+public class PeripheryTests
+{
+	public PeripheryTests()
+	{
+		Play.NewServer();
+	}
+
+	// a new game, taken to the menus (once the title has talked to the server)
+	static void NewGame()
+	{
+		Play.Start("title");
+		Assert.True(Play.Until(() => !string.IsNullOrEmpty(Data.uid) && ServerData.term_values.state == GLog.Values.State.Loaded));
+		Play.Do("tap #init");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Play.Do("wait 2");
+	}
+
+	// a player past the tutorial (cleared quest 1-1-2), as the title would treat a returning player
+	static void ReturningPlayer()
+	{
+		NewGame();
+		Tutorial.Instance.Finish();
+	}
+
+	// taps the n-th (0-based, in reading order) tappable node of that class, or the line that shows the text
+	static void Tap(string what, int n = 0)
+	{
+		var lines = Play.Screen().Split('\n').Where(l => l.StartsWith("button " + what + " ") || l.Contains(" \"" + what + "\" ")).ToList();
+		Assert.True(n < lines.Count, "nothing on screen is " + what + "\n" + Play.Screen());
+		var at = Regex.Match(lines[n], @"\((-?\d+),(-?\d+)\)");
+		Play.Do("tap " + at.Groups[1].Value + " " + at.Groups[2].Value);
+	}
+
+	// spends stamina as a started quest does
+	static void SpendStamina(int stamina)
+	{
+		Data.player.reserve_stamina = stamina;
+		Data.player.SubmitReserveStamina();
+	}
+
+	// another player of the same server with monsters (the form fields GLog posts)
+	static string RegisterOtherPlayer(string name)
+	{
+		var session = Session(null);
+		var uid = Regex.Match(Post("user.xml", session, null, "usr_name", name), "uid=\"(\\w+)\"").Groups[1].Value;
+		session = Session(uid);
+		Post("log.xml", session, uid, "logs[0][type]", "character", "logs[0][vec]", "1", "logs[0][vals][code]", "1", "logs[0][vals][no]", "7", "logs[0][vals][lv]", "1");
+		return uid;
+	}
+	static string[] Session(string uid)
+	{
+		var csrf = Post("csrf.xml", null, null, "uid", uid ?? string.Empty);
+		return new[] { Regex.Match(csrf, "csr_id=\"(\\w+)\"").Groups[1].Value, Regex.Match(csrf, "csr_key=\"(\\w+)\"").Groups[1].Value };
+	}
+	static string Post(string path, string[] session, string uid, params string[] fields)
+	{
+		var form = new NameValueCollection();
+		if (session != null) form["csr_id"] = session[0];
+		if (uid != null) form["uid"] = uid;
+		for (int i = 0; i + 1 < fields.Length; i += 2) form[fields[i]] = fields[i + 1];
+		using (var client = new WebClient()) {
+			if (session != null) client.Headers["csr_key"] = session[1];
+			return System.Text.Encoding.UTF8.GetString(client.UploadValues(Environment.GetEnvironmentVariable("GAME_SERVER_URL") + path, form));
+		}
+	}
+
+	[Fact]
+	public void FooterAndHeaderShowThePlayerAndStaminaComesBack()
+	{
+		NewGame();
+		var screen = Play.Screen();
+		Assert.Contains("#lv \"Rank 1\"", screen);
+		Assert.Contains("#stamina \"20/20\"", screen);
+		Assert.Contains("#crystal_num \"2\"", screen);
+		Assert.Contains("#coin_num \"500\"", screen);
+
+		// a new monster puts a badge on the monster tab
+		Data.statuses.Add(new Status(1));
+		Assert.True(Play.Until(() => LayoutFooter.Instance.character_num == 1, 5));
+		Play.Do("wait 0.5");
+		Assert.Matches("text text \"1\" \\(2[0-9][0-9],65\\)", Play.Screen());
+
+		// a quest spends 5; 7 minutes later 2 have come back
+		SpendStamina(5);
+		Play.Do("wait 0.5");
+		Assert.Contains("#stamina \"15/20\"", Play.Screen());
+		var last = typeof(PlayerStatus).GetField("last_add_stamina_time", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+		last.SetValue(Data.player, DateTime.Now.AddMinutes(-7));
+		Play.Do("wait 0.5");
+		Assert.Contains("#stamina \"17/20\"", Play.Screen());
+
+		// the quest tab leads to the quest groups
+		Play.Do("tap #adventure-group-list");
+		Assert.Contains(".name \"ぷにぷに平原\"", Play.Screen());
+	}
+
+	[Fact]
+	public void AQuestWithTooLittleStaminaOffersACrystalCure()
+	{
+		ReturningPlayer();
+		SpendStamina(20);
+		Play.Do("tap #adventure-group-list", "tap .line", "tap .line");
+		Assert.Contains(".name \"はじめての冒険\"", Play.Screen());
+
+		Play.Do("tap .line");
+		Assert.Contains("スタミナが足りません", Play.Screen());
+		Assert.Null(Data.adventure);
+
+		Play.Do("tap #submit", "wait 1");
+		Assert.Equal(1, Data.crystal_num);
+		Assert.Equal(20, Data.player.stamina);
+		Assert.Equal("1_1_1", Data.adventure.adventure_key);
+		Assert.Contains("#title-text \"助っ人をえらぶ\"", Play.Screen());
+	}
+
+	[Fact]
+	public void EventGroupsComeFromTheServerTerms()
+	{
+		ReturningPlayer();
+		// what term.xml would have downloaded for an event
+		SavePath.Serialize("event_groups.txt", "no\tname\n-1\t夏祭り\n", "serverterms");
+		SavePath.Serialize("categorys-1.txt", "name\n夏祭りの広場\n", "serverterms");
+		SavePath.Serialize("adventures-1_1.txt", "name\tnote\tstamina\tmonster_lv\n金魚すくい\tお祭り\t5\t5\n", "serverterms");
+		SavePath.Serialize("dungeons-1_1_1.txt", "name\ttile\tlv\tmnum\tmons\tmpowers\titems\ttvec\n広場\t0\t0\t1\t0_1:100\t\t\t1\n", "serverterms");
+		SavePath.Serialize("term_adventures.txt", "group\tcategory\tadventure\tcalc\tvals\n-1\t0\t0\tnow>=time(2014,1,1) && now<time(2030,1,1)\tvisible:show,stamina:-2\n", "serverterms");
+		ServerData.LoadTerm();
+		Assert.True(Play.Until(() => ServerData.term_values.state == GLog.Values.State.Loaded));
+
+		Play.Do("tap #adventure-group-list");
+		Assert.DoesNotContain("夏祭り", Play.Screen());
+		Play.Do("tap #go-event", "tap .line", "tap .line");
+		var screen = Play.Screen();
+		Assert.Contains(".name \"金魚すくい\"", screen);
+		Assert.Contains(".stamina \"スタミナ 3\"", screen);
+
+		Play.Do("tap .line", "wait 1");
+		Assert.IsType<ServerAdventure>(Data.adventure);
+		Assert.Equal("-1_1_1", Data.adventure.adventure_key);
+	}
+
+	[Fact]
+	public void DepartingWithAHelperReservesStaminaAndLoadsTheStage()
+	{
+		ReturningPlayer();
+		var helper_uid = RegisterOtherPlayer("すけっとマン");
+		// back at the menus, as after a quest: the footer loads the helpers
+		Host.Start("periphery", Engine.DataPath);
+		Play.Do("tap #adventure-group-list", "tap .line", "tap .line", "tap .line");
+		Assert.True(Play.Until(() => Play.Screen().Contains("すけっとマン"), 10));
+
+		Tap("すけっとマン");
+		Assert.Contains("#title-text \"出発の準備\"", Play.Screen());
+		Assert.Equal(helper_uid, Data.party.helper.uid);
+		Assert.NotNull(Data.party[Party.CHARACTER_NUM]);
+
+		Play.Do("tap #go-adventure");
+		Assert.Equal(19, Data.player.stamina);
+		Assert.Contains("#loading-str", Play.Screen());
+		Assert.True(Play.Until(() => Application.loadedLevelName == "stage"));
+		Assert.Equal("1_1_1", Data.adventure.adventure_key);
+		Assert.Equal(helper_uid, Data.party.helper.uid);
+	}
+
+	[Fact]
+	public void DepartureRefusesAnEmptyPartyAndOneOverTheCost()
+	{
+		RegisterOtherPlayer("すけっと");
+		ReturningPlayer();
+		Play.Do("tap #adventure-group-list", "tap .line", "tap .line", "tap .line");
+		Assert.True(Play.Until(() => Play.Screen().Contains("#go-stage"), 10));
+		Play.Do("tap #go-stage", "tap #party-next", "wait 1");
+		Assert.Contains("サブパーティー1", Play.Screen());
+
+		Play.Do("tap #go-adventure");
+		Assert.Contains("モンスターが参加していません", Play.Screen());
+		Play.Do("tap #submit");
+		Assert.Contains("#title-text \"パーティー編成\"", Play.Screen());
+		Play.Do("tap #back-button");
+
+		// three kings of cost 15 are over the rank 1 maximum of 40
+		for (int i = 0; i < 3; i++) {
+			Data.statuses.Add(new Status(11));
+			Data.partys[1][i] = Data.statuses[Data.statuses.Count - 1];
+		}
+		Play.Do("tap #party-back", "wait 1", "tap #party-next", "wait 1");
+		Play.Do("tap #go-adventure");
+		Assert.Contains("コストが\\nオーバー", Play.Screen());
+		Assert.Equal(20, Data.player.stamina);
+		Assert.Equal("periphery", Application.loadedLevelName);
+	}
+
+	[Fact]
+	public void APartySlotIsFilledFromTheListAndEmptiedAgain()
+	{
+		NewGame();
+		Play.Do("tap #character-menu", "tap #party", "wait 1", "tap #party-next", "wait 1");
+		Assert.Contains("サブパーティー1", Play.Screen());
+
+		Tap(".monster", 1);
+		Play.Do("wait 1");
+		Assert.Contains("\"<color=red>はずす</color>\"", Play.Screen());
+		Tap(".line", 1);
+		Assert.Contains("サブパーティー1", Play.Screen());
+		var chosen = Data.partys[1][1];
+		Assert.NotNull(chosen);
+		Assert.Contains(".state \"Lv.1\"", Play.Screen());
+
+		Tap(".monster", 1);
+		Play.Do("wait 1");
+		Tap(".line", 0);
+		Assert.Null(Data.partys[1][1]);
+		Assert.DoesNotContain(".state \"Lv.1\"", Play.Screen());
+
+		Play.Do("tap #party-back", "wait 1");
+		Assert.Contains("メインパーティー", Play.Screen());
+		Assert.Equal(0, Data.party_idx);
+	}
+
+	[Fact]
+	public void ThePlayerNameNeedsOneToTenCharactersAndReachesTheServer()
+	{
+		NewGame();
+		Play.Do("tap #etc-menu", "tap #user-name");
+		Play.Do("tap #submit");
+		Assert.Contains("#title-text \"名前の登録\"", Play.Screen());
+		Assert.True(string.IsNullOrEmpty(Data.uname));
+
+		Play.Do("type ぷにマスター", "tap #submit");
+		Assert.Equal("ぷにマスター", Data.uname);
+		Assert.True(GLog.uname_changed);
+		Assert.Contains(".name \"ぷにぷに平原\"", Play.Screen());
+
+		// sent with the next call to the server, at the next start
+		Host.Start("title", Engine.DataPath);
+		Assert.True(Play.Until(() => !GLog.uname_changed, 10));
+		Assert.Contains("ぷにマスター", Play.ServerGet("/_state"));
+	}
+}
