@@ -591,11 +591,14 @@ namespace GameServer
 				return;
 			}
 			int orders = 0, accepted = 0;
-			foreach(var r in state.relations.Where(r => r.state == 1 && r.to == me.uid).ToList()) {
+			foreach(var r in state.relations.Where(r => r.state == 1 && r.to == me.uid && r.notify.Contains(me.uid)).ToList()) {
 				var other = state.Find(r.from);
 				if(other == null) continue;
 				WriteUser(w, other, me);
 				orders++;
+				// a request is handed over once: the game keeps it until it is accepted or declined
+				r.notify.Remove(me.uid);
+				reply.changed = true;
 			}
 			foreach(var r in state.relations.Where(r => r.state == 2 && r.notify.Contains(me.uid)).ToList()) {
 				var other = state.Find(r.from == me.uid ? r.to : r.from);

@@ -80,7 +80,7 @@ namespace GameServer
 		public string to;			// who was asked
 		public int state;			// 1 = requested, 2 = friends
 		public DateTime time;
-		public List<string> notify = new List<string>();	// users still to be told (frd_state 2) that it was accepted
+		public List<string> notify = new List<string>();	// users still to be told of the request (frd_state 1, once) or that it was accepted (frd_state 2)
 	}
 
 	public class Score
@@ -259,6 +259,7 @@ namespace GameServer
 			r.to = to;
 			r.state = 1;
 			r.time = time;
+			r.notify.Add(to);
 			relations.Add(r);
 			return 1;
 		}

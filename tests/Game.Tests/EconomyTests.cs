@@ -21,15 +21,6 @@ public class EconomyTests
 		if (tutorial_done) Tutorial.Instance.Finish();
 	}
 
-	// taps the first text on screen that holds these words (a list line is tapped through its texts)
-	static void TapText(string words)
-	{
-		var line = Play.Screen().Split('\n').FirstOrDefault(l => l.StartsWith("text ") && l.Contains(words));
-		Assert.True(line != null, "nothing on screen says " + words + "\n" + Play.Screen());
-		var m = Regex.Match(line, @"\((-?\d+),(-?\d+)\)$");
-		Play.Do("tap " + m.Groups[1].Value + " " + m.Groups[2].Value);
-	}
-
 	static bool Showing<T>() where T : LayoutPanel
 	{
 		var current = PanelChoice.Instance.current;
@@ -39,7 +30,7 @@ public class EconomyTests
 	static void Draw(string capsule_name)
 	{
 		Play.Do("tap #cupsule-menu", "wait 1");
-		TapText(capsule_name);
+		Play.TapText(capsule_name);
 		Assert.True(Play.Until(() => Showing<LayoutCupsuleResult>()), Play.Screen());
 	}
 
@@ -85,7 +76,7 @@ public class EconomyTests
 		NewGame();
 		while (Data.statuses.Count < Data.player.max_monster_box_num) Data.statuses.Add(new Status(1));
 		Play.Do("tap #cupsule-menu", "wait 1");
-		TapText("フレンドガチャ");
+		Play.TapText("フレンドガチャ");
 		Assert.Contains("モンスターボックスがいっぱいです", Play.Screen());
 
 		Play.Do("tap #submit");
@@ -106,7 +97,7 @@ public class EconomyTests
 		}
 		Assert.Contains("¥600", screen);
 
-		TapText("クリスタル 6個");
+		Play.TapText("クリスタル 6個");
 		Assert.Equal(2, Data.crystal_num);
 		Assert.True(Showing<LayoutShopList>());
 	}
@@ -116,7 +107,7 @@ public class EconomyTests
 	{
 		NewGame(false);
 		Play.Do("tap #shop-menu", "tap #shop-coin-list", "wait 1");
-		TapText("コイン1,000枚");
+		Play.TapText("コイン1,000枚");
 		Assert.Contains("クリスタル1個を、コイン1,000枚と交換しますか？", Play.Screen());
 
 		Play.Do("tap #submit");
@@ -130,7 +121,7 @@ public class EconomyTests
 	{
 		NewGame(false);
 		Play.Do("tap #shop-menu", "tap #shop-coin-list", "wait 1");
-		TapText("コイン6,000枚");
+		Play.TapText("コイン6,000枚");
 		Play.Do("tap #submit", "wait 1");
 		Assert.Contains("クリスタルが足りません", Play.Screen());
 		Assert.Equal(2, Data.crystal_num);
@@ -139,7 +130,7 @@ public class EconomyTests
 		Play.Do("tap #submit", "wait 1");
 		Assert.True(Showing<LayoutShopList>());
 		Assert.Contains("いちおう\\nこれでも", Play.Screen());   // the 6 crystals item covers the 5 needed
-		TapText("クリスタル 6個");
+		Play.TapText("クリスタル 6個");
 		Assert.Equal(2, Data.crystal_num);
 		Assert.Equal(500, Data.coin_num);
 	}
@@ -149,11 +140,11 @@ public class EconomyTests
 	{
 		NewGame(false);
 		Play.Do("tap #shop-menu", "tap #shop-coin-list", "wait 1");
-		TapText("コイン6,000枚");
+		Play.TapText("コイン6,000枚");
 		Play.Do("tap #submit", "wait 1", "tap #submit", "wait 1");
 
 		Unibiller.NextPurchaseSucceedsForTest("receipt-econ-1");
-		TapText("クリスタル 6個");
+		Play.TapText("クリスタル 6個");
 		// 2 + 6 bought - 5 exchanged
 		Assert.Equal(3, Data.crystal_num);
 		Assert.Equal(6500, Data.coin_num);

@@ -47,32 +47,6 @@ public class PeripheryTests
 		Data.player.SubmitReserveStamina();
 	}
 
-	// another player of the same server with monsters (the form fields GLog posts)
-	static string RegisterOtherPlayer(string name)
-	{
-		var session = Session(null);
-		var uid = Regex.Match(Post("user.xml", session, null, "usr_name", name), "uid=\"(\\w+)\"").Groups[1].Value;
-		session = Session(uid);
-		Post("log.xml", session, uid, "logs[0][type]", "character", "logs[0][vec]", "1", "logs[0][vals][code]", "1", "logs[0][vals][no]", "7", "logs[0][vals][lv]", "1");
-		return uid;
-	}
-	static string[] Session(string uid)
-	{
-		var csrf = Post("csrf.xml", null, null, "uid", uid ?? string.Empty);
-		return new[] { Regex.Match(csrf, "csr_id=\"(\\w+)\"").Groups[1].Value, Regex.Match(csrf, "csr_key=\"(\\w+)\"").Groups[1].Value };
-	}
-	static string Post(string path, string[] session, string uid, params string[] fields)
-	{
-		var form = new NameValueCollection();
-		if (session != null) form["csr_id"] = session[0];
-		if (uid != null) form["uid"] = uid;
-		for (int i = 0; i + 1 < fields.Length; i += 2) form[fields[i]] = fields[i + 1];
-		using (var client = new WebClient()) {
-			if (session != null) client.Headers["csr_key"] = session[1];
-			return System.Text.Encoding.UTF8.GetString(client.UploadValues(Environment.GetEnvironmentVariable("GAME_SERVER_URL") + path, form));
-		}
-	}
-
 	[Fact]
 	public void FooterAndHeaderShowThePlayerAndStaminaComesBack()
 	{
@@ -151,7 +125,7 @@ public class PeripheryTests
 	public void DepartingWithAHelperReservesStaminaAndLoadsTheStage()
 	{
 		ReturningPlayer();
-		var helper_uid = RegisterOtherPlayer("すけっとマン");
+		var helper_uid = new OtherPlayer("すけっとマン", null, 7).uid;
 		// back at the menus, as after a quest: the footer loads the helpers
 		Host.Start("periphery", Engine.DataPath);
 		Play.Do("tap #adventure-group-list", "tap .line", "tap .line", "tap .line");
@@ -173,7 +147,7 @@ public class PeripheryTests
 	[Fact]
 	public void DepartureRefusesAnEmptyPartyAndOneOverTheCost()
 	{
-		RegisterOtherPlayer("すけっと");
+		new OtherPlayer("すけっと", null, 7);
 		ReturningPlayer();
 		Play.Do("tap #adventure-group-list", "tap .line", "tap .line", "tap .line");
 		Assert.True(Play.Until(() => Play.Screen().Contains("#go-stage"), 10));

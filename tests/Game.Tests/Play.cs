@@ -1,4 +1,8 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.Linq;
+using System.Text.RegularExpressions;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -74,6 +78,15 @@ public static class Play
 		foreach (var command in commands) Host.Command(command);
 	}
 
+	// taps the first text on screen that holds these words (a list line is tapped through its texts)
+	public static void TapText(string words)
+	{
+		var line = Screen().Split('\n').FirstOrDefault(l => l.StartsWith("text ") && l.Contains(words));
+		Assert.True(line != null, "nothing on screen says " + words + "\n" + Screen());
+		var m = Regex.Match(line, @"\((-?\d+),(-?\d+)\)$");
+		Do("tap " + m.Groups[1].Value + " " + m.Groups[2].Value, "wait 1");
+	}
+
 	public static string Screen()
 	{
 		return Host.ScreenText();
@@ -87,5 +100,58 @@ public static class Play
 			Engine.RunSeconds(0.1f);
 		}
 		return condition();
+	}
+}
+
+// another player of the same server, posting the form fields GLog sends
+public class OtherPlayer
+{
+	public readonly string uid;
+	string csr_id, csr_key;
+
+	public OtherPlayer(string name, string invitation = null, params int[] monsters)
+	{
+		Session(null);
+		var user = Post("user.xml", "usr_name", name, "invitation", invitation ?? string.Empty);
+		uid = Regex.Match(user, "uid=\"(\\w+)\"").Groups[1].Value;
+		Session(uid);
+		// its monsters (two with a leader skill unless given), as character logs
+		if (monsters.Length == 0) monsters = new[] { 4, 6 };
+		var fields = new List<string>();
+		for (int i = 0; i < monsters.Length; i++) {
+			fields.AddRange(new[] { "logs[" + i + "][type]", "character", "logs[" + i + "][vec]", "1", "logs[" + i + "][vals][code]", (i + 1).ToString(), "logs[" + i + "][vals][no]", monsters[i].ToString(), "logs[" + i + "][vals][lv]", "1" });
+		}
+		Post("log.xml", fields.ToArray());
+	}
+
+	// the game's own player, for what only a quest would send
+	public OtherPlayer(string existing_uid, bool existing)
+	{
+		uid = existing_uid;
+		Session(uid);
+	}
+
+	void Session(string as_uid)
+	{
+		var csrf = Post("csrf.xml", "uid", as_uid ?? string.Empty);
+		csr_id = Regex.Match(csrf, "csr_id=\"(\\w+)\"").Groups[1].Value;
+		csr_key = Regex.Match(csrf, "csr_key=\"(\\w+)\"").Groups[1].Value;
+	}
+
+	public string Post(string path, params string[] fields)
+	{
+		var form = new NameValueCollection();
+		if (csr_id != null) form["csr_id"] = csr_id;
+		if (uid != null) form["uid"] = uid;
+		for (int i = 0; i + 1 < fields.Length; i += 2) form[fields[i]] = fields[i + 1];
+		using (var client = new WebClient()) {
+			if (csr_key != null) client.Headers["csr_key"] = csr_key;
+			return System.Text.Encoding.UTF8.GetString(client.UploadValues(Environment.GetEnvironmentVariable("GAME_SERVER_URL") + path, form));
+		}
+	}
+
+	public void Score(int score)
+	{
+		Post("log.xml", "logs[0][type]", "action", "logs[0][vals][agroup]", "1", "logs[0][vals][acat]", "1", "logs[0][vals][adv]", "1", "logs[0][vals][score]", score.ToString());
 	}
 }

@@ -29,6 +29,20 @@ public class ServerTests
 	}
 
 	[Fact]
+	public void QueuedEconomyAndCharacterLogsAreSentToTheServer()
+	{
+		Play.Start("title");
+		Play.Do("tap #init");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		// the footer asks for the queue to be sent; each log is removed once sent
+		Assert.True(Play.Until(() => GLog.Instance.log_state == GLog.Values.State.NoLoad && SavePath.List("glogs").Count == 0));
+		var hits = Play.ServerGet("/_hits");
+		Assert.Contains("\"type\": \"economy\"", hits);
+		Assert.Contains("\"reason\": \"init\"", hits);
+		Assert.Contains("\"type\": \"character\"", hits);
+	}
+
+	[Fact]
 	public void ScreenViewsReachTheAnalyticsCollectUrl()
 	{
 		Play.Start("title");

@@ -14,55 +14,6 @@ public class SocialTests
 		Play.NewServer();
 	}
 
-	// another player of the same server, posting the form fields GLog sends
-	class OtherPlayer
-	{
-		public readonly string uid;
-		string csr_id, csr_key;
-
-		public OtherPlayer(string name, string invitation = null)
-		{
-			Session(null);
-			var user = Post("user.xml", "usr_name", name, "invitation", invitation ?? string.Empty);
-			uid = Regex.Match(user, "uid=\"(\\w+)\"").Groups[1].Value;
-			Session(uid);
-			// two monsters with a leader skill, as character logs
-			Post("log.xml", "logs[0][type]", "character", "logs[0][vec]", "1", "logs[0][vals][code]", "1", "logs[0][vals][no]", "4", "logs[0][vals][lv]", "1",
-				"logs[1][type]", "character", "logs[1][vec]", "1", "logs[1][vals][code]", "2", "logs[1][vals][no]", "6", "logs[1][vals][lv]", "1");
-		}
-
-		// the game's own player, for what only a quest would send
-		public OtherPlayer(string existing_uid, bool existing)
-		{
-			uid = existing_uid;
-			Session(uid);
-		}
-
-		void Session(string as_uid)
-		{
-			var csrf = Post("csrf.xml", "uid", as_uid ?? string.Empty);
-			csr_id = Regex.Match(csrf, "csr_id=\"(\\w+)\"").Groups[1].Value;
-			csr_key = Regex.Match(csrf, "csr_key=\"(\\w+)\"").Groups[1].Value;
-		}
-
-		public string Post(string path, params string[] fields)
-		{
-			var form = new NameValueCollection();
-			if (csr_id != null) form["csr_id"] = csr_id;
-			if (uid != null) form["uid"] = uid;
-			for (int i = 0; i + 1 < fields.Length; i += 2) form[fields[i]] = fields[i + 1];
-			using (var client = new WebClient()) {
-				if (csr_key != null) client.Headers["csr_key"] = csr_key;
-				return System.Text.Encoding.UTF8.GetString(client.UploadValues(Environment.GetEnvironmentVariable("GAME_SERVER_URL") + path, form));
-			}
-		}
-
-		public void Score(int score)
-		{
-			Post("log.xml", "logs[0][type]", "action", "logs[0][vals][agroup]", "1", "logs[0][vals][acat]", "1", "logs[0][vals][adv]", "1", "logs[0][vals][score]", score.ToString());
-		}
-	}
-
 	// a new player on the title, registered on the server, past the tutorial
 	static void NewPlayer()
 	{
@@ -79,14 +30,6 @@ public class SocialTests
 		if (!LayoutAgreement.CheckAgreeHash()) Play.Do("tap #agree");
 		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery" && ServerData.friendorder_state == GLog.Values.State.Loaded));
 		Play.Do("wait 1");
-	}
-
-	// taps the line that shows this text
-	static void TapText(string text)
-	{
-		var m = Regex.Match(Play.Screen(), "\"" + Regex.Escape(text) + "\" \\((\\d+),(\\d+)\\)");
-		Assert.True(m.Success, text + " is not on the screen");
-		Play.Do("tap " + m.Groups[1].Value + " " + m.Groups[2].Value, "wait 1");
 	}
 
 	static string EtcBadge()
@@ -106,10 +49,10 @@ public class SocialTests
 		ToPeriphery();
 
 		Play.Do("tap #etc-menu", "tap #ranking-adventure-group-list");
-		TapText("ぷにぷに平原");
-		TapText("はじまりの丘");
+		Play.TapText("ぷにぷに平原");
+		Play.TapText("はじまりの丘");
 		Assert.Contains("No.3   1,500 ダメージ", Play.Screen());
-		TapText("はじめての冒険");
+		Play.TapText("はじめての冒険");
 		Play.Do("wait 2");
 		var around = Play.Screen();
 		Assert.Contains("自分の周辺", around);
@@ -136,9 +79,9 @@ public class SocialTests
 		Assert.True(Play.Until(() => EtcBadge() == "4"));
 
 		Play.Do("tap #etc-menu", "tap #friend-approval-list");
-		TapText("ボブ");
+		Play.TapText("ボブ");
 		Play.Do("tap #submit");
-		TapText("キャロル");
+		Play.TapText("キャロル");
 		Play.Do("tap #cancel");
 		Assert.Contains("#friend-approval-list", Play.Screen());
 		Assert.Equal(new[] { bob.uid }, Data.player.friends.ToArray());
@@ -154,7 +97,7 @@ public class SocialTests
 		ToPeriphery();
 		Assert.True(Play.Until(() => bob.Post("friend.xml", "uids[0]", Data.uid).Contains("frd_state=\"2\"")));
 		Play.Do("tap #etc-menu", "tap #friend-list");
-		TapText("ボブ");
+		Play.TapText("ボブ");
 		Play.Do("tap #submit");
 		Assert.Empty(Data.player.friends);
 		Assert.Contains("#friend-list", Play.Screen());
@@ -242,13 +185,13 @@ public class SocialTests
 
 		Play.Do("tap #etc-menu", "tap #mail-list");
 		Assert.Contains("\"NEW\"", Play.Screen());
-		TapText(message.title);
+		Play.TapText(message.title);
 		Assert.Equal(crystal + message.crystal, Data.crystal_num);
 		Assert.Equal(coin + message.coin, Data.coin_num);
 
 		Play.Do("tap #back-button");
 		Assert.DoesNotContain("\"NEW\"", Play.Screen());
-		TapText(message.title);
+		Play.TapText(message.title);
 		Assert.Contains("すでに受け取り済みです", Play.Screen());
 		Assert.Equal(crystal + message.crystal, Data.crystal_num);
 	}
@@ -259,9 +202,9 @@ public class SocialTests
 		NewPlayer();
 		ToPeriphery();
 		Play.Do("tap #etc-menu", "tap #help-category-list");
-		TapText("モンスター");
+		Play.TapText("モンスター");
 		Assert.Contains("#title-text \"モンスター\"", Play.Screen());
-		TapText("パワーアップ");
+		Play.TapText("パワーアップ");
 		Assert.Contains("モンスターを合成すると", Play.Screen());
 		Play.Do("tap #submit");
 		Assert.Contains("\"パワーアップ\"", Play.Screen());
@@ -296,7 +239,7 @@ public class SocialTests
 		NewPlayer();
 		ToPeriphery();
 		Play.Do("tap #etc-menu", "tap #simuration-group-list");
-		TapText("ぷにぷに平原");
+		Play.TapText("ぷにぷに平原");
 		Assert.True(Play.Until(() => Application.loadedLevelName == "title"));
 
 		Assert.True(new AdventureGroup(1).Cleard);

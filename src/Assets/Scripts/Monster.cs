@@ -320,7 +320,7 @@ public class Monster : MonoBehaviour {
 		yield return new WaitForSeconds(0.5f);
 
 		// 溶けた卵になる
-		float sper = Data.CalcTermAdventure ("sper", status.sper) / 100;
+		float sper = Data.CalcTermAdventure ("sper", status.sper) / 100f;
 		if (Data.CurrentDungeon ().is_boss && !Places.Instance.ExistsMonsters ()) {
 			sper = 0;
 		}
