@@ -64,6 +64,7 @@ public static class Play
 			typeof(Data).GetField(name, statics).SetValue(null, false);
 		}
 		typeof(Data).GetField("_crystal_num", statics).SetValue(null, 0);
+		LayoutRankingList.last_adventure_key = null;
 	}
 
 	// a new player starts the game at this scene
