@@ -193,7 +193,9 @@ public static class Host
 					lines.Add(new KeyValuePair<Vector2, string>(p, "button " + Name(node) + " " + At(p) + (string.IsNullOrEmpty(href) ? "" : " href=" + href)));
 				}
 			} else if (go.renderer && go.renderer.enabled && !InLayout(go)) {
-				lines.Add(new KeyValuePair<Vector2, string>(p, "object " + go.name + " " + At(p)));
+				// a block shows its colour (or kind) to the player
+				var block = go.GetComponent<BlockCircle>();
+				lines.Add(new KeyValuePair<Vector2, string>(p, (block ? "block " + block.prop : "object " + go.name) + " " + At(p)));
 			}
 		}
 		foreach (var line in lines.OrderByDescending(l => Mathf.RoundToInt(l.Key.y)).ThenBy(l => l.Key.x)) sb.AppendLine(line.Value);

@@ -43,6 +43,20 @@ public class ServerTests
 	}
 
 	[Fact]
+	public void AnEventQuestsBackgroundIsDownloadedBeforeTheStage()
+	{
+		Play.Start("title");
+		Play.Do("tap #init");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery" && SavePath.DeSerialize("event_groups.txt", "serverterms") != null));
+		// as the party screen's departure does, for the server's event quest
+		Data.SetPlayParty(0);
+		Data.SetAdventure(new ServerAdventure(new ServerAdventureCategory(new ServerAdventureGroup(-1), 1), 1));
+		LayoutLoading.Instance.Show("stage");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "stage"));
+		Assert.NotNull(ServerData.IndividualFiles.Get("bks/9.png"));
+	}
+
+	[Fact]
 	public void ScreenViewsReachTheAnalyticsCollectUrl()
 	{
 		Play.Start("title");

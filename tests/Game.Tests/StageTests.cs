@@ -209,6 +209,9 @@ public class StageTests
 		while (Places.Instance.beat_monsters.Count > 0) Play.Do("tap #cancel");
 		Play.Do("tap #panel");
 		Assert.True(Play.Until(() => Play.Screen().Contains("ランキング"), 15));
+		// the score went to the server with the result log and came back as the player's rank
+		Assert.Equal(Data.party.iscore, ServerData.rankings[Data.adventure.adventure_key].val);
+		Assert.Equal(1, ServerData.rankings[Data.adventure.adventure_key].rank);
 		Play.Do("tap #submit");
 		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery", 30));
 	}
