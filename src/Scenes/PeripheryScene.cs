@@ -11,5 +11,7 @@ public partial class Scenes
 		Panel(choice, "footer", typeof(LayoutFooter));
 		Panel(choice, "header", typeof(LayoutHeader));
 		CharacterPrefabs();
+		// パーティ画面のリーダースキル(ASkillObj)が読むもの
+		StagePrefabs();
 	}
 }

@@ -13,6 +13,7 @@ public partial class Scenes
 	public static void Load(string level)
 	{
 		MakePrefabs();
+		TutorialPrefabs();
 		switch(level) {
 		case "title":
 			Title();
@@ -88,18 +89,8 @@ public partial class Scenes
 			return;
 		}
 		using(Engine.Prefabs()) {
-			// PanelChoice.vpanel: 画面幅に合わせるXMLレイアウトのパネル
-			var panel = new GameObject("Panel");
-			panel.layer = UI_LAYER;
-			panel.transform.localPosition = new Vector3(0, 0, 10);
-			var col = panel.AddComponent<BoxCollider>();
-			col.isTrigger = true;
-			col.size = new Vector3(PANEL_WIDTH, PANEL_WIDTH * 1136f / 640f, 0);
-			var pa = panel.AddComponent<PanelAssistant>();
-			pa.fit = PanelAssistant.Fit.WIDTH;
-			pa.vertical = PanelAssistant.Vertical.UP;
-			pa.horizontal = PanelAssistant.Horizontal.LEFT;
-			Engine.RegisterPrefab("UIs/Panel", panel);
+			// PanelChoice.vpanel
+			Engine.RegisterPrefab("UIs/Panel", NewPanel("Panel"));
 
 			// 読み込み中のくるくる
 			var circle = Quad("LoadingCircle", "UIs/imgs/loading");
@@ -107,6 +98,22 @@ public partial class Scenes
 			circle.AddComponent<LoadingAnim>();
 			Engine.RegisterPrefab("PanelEffects/LoadingCircle", circle);
 		}
+	}
+
+	// 画面幅に合わせるXMLレイアウトのパネル
+	static GameObject NewPanel(string name)
+	{
+		var panel = new GameObject(name);
+		panel.layer = UI_LAYER;
+		panel.transform.localPosition = new Vector3(0, 0, 10);
+		var col = panel.AddComponent<BoxCollider>();
+		col.isTrigger = true;
+		col.size = new Vector3(PANEL_WIDTH, PANEL_WIDTH * 1136f / 640f, 0);
+		var pa = panel.AddComponent<PanelAssistant>();
+		pa.fit = PanelAssistant.Fit.WIDTH;
+		pa.vertical = PanelAssistant.Vertical.UP;
+		pa.horizontal = PanelAssistant.Horizontal.LEFT;
+		return panel;
 	}
 
 	// テクスチャを貼った板

@@ -212,16 +212,7 @@ public partial class Scenes
 	static GameObject PanelPrefab(string name, string href, Type type)
 	{
 		return InPrefab(() => {
-			var go = new GameObject(name);
-			go.layer = UI_LAYER;
-			go.transform.localPosition = new Vector3(0, 0, 10);
-			var col = go.AddComponent<BoxCollider>();
-			col.isTrigger = true;
-			col.size = new Vector3(PANEL_WIDTH, PANEL_WIDTH * 1136f / 640f, 0);
-			var pa = go.AddComponent<PanelAssistant>();
-			pa.fit = PanelAssistant.Fit.WIDTH;
-			pa.vertical = PanelAssistant.Vertical.UP;
-			pa.horizontal = PanelAssistant.Horizontal.LEFT;
+			var go = NewPanel(name);
 			var panel = (LayoutPanel)go.AddComponent(type);
 			panel.path = "resources:/UIs/" + href + ".xml";
 			panel.width_in_xml = 512f;
@@ -278,6 +269,8 @@ public partial class Scenes
 			panel.AddComponent<MeshHelper>();
 			var cp = panel.AddComponent<CharacterPanel>();
 			cp.vactiveskillpanel = PanelPrefab("ActiveSkillPanel", "active-skill", typeof(ActiveSkillPanel)).transform;
+			// カットインは幅 3 で画面いっぱい(ActiveSkillPanel.Start が 3x3 に決め打ちする)
+			cp.vactiveskillpanel.GetComponent<BoxCollider>().size = new Vector3(3, 3 * 1136f / 640f, 0);
 			var back = new GameObject("Back");
 			back.AddComponent<ParticleSystem>();
 			back.AddComponent<MeshRenderer>();
@@ -377,9 +370,6 @@ public partial class Scenes
 				go.AddComponent<ParticleSystem>();
 				Engine.RegisterPrefab(path, go);
 			}
-			var finger = Quad("TutorialFinger", "UIs/imgs/white");
-			finger.transform.localScale = Vector3.one * 0.5f;
-			Engine.RegisterPrefab("PanelEffects/TutorialFinger", finger);
 			var timer = new GameObject("TimerPanel");
 			WordObject("Counter", 0.4f, TextAnchor.MiddleCenter).transform.parent = timer.transform;
 			timer.AddComponent<TimerPanel>();

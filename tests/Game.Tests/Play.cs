@@ -64,6 +64,10 @@ public static class Play
 			typeof(Data).GetField(name, statics).SetValue(null, false);
 		}
 		typeof(Data).GetField("_crystal_num", statics).SetValue(null, 0);
+		// a new process has no session with the game server yet
+		foreach (var name in new[] { "csrf_id", "csrf_key" }) {
+			typeof(GLog).GetField(name, statics).SetValue(null, string.Empty);
+		}
 		LayoutRankingList.last_adventure_key = null;
 	}
 
@@ -101,6 +105,64 @@ public static class Play
 			Engine.RunSeconds(0.1f);
 		}
 		return condition();
+	}
+
+	// ---- the stage (puzzle battle), shared by the stage tests ----
+
+	// as LayoutPartyHelper leaves it before LayoutLoading opens the stage (no quest: Puzzle.Start's default)
+	public static void Enter(Adventure adventure)
+	{
+		Play.Start("title");
+		Tutorial.Instance.Finish();
+		Data.SetPlayParty(0);
+		if (adventure != null) Data.SetAdventure(adventure); else Data.UnsetAdventure();
+		Host.Start("stage", Engine.DataPath);
+		Assert.True(Play.Until(() => Play.Screen().Contains("button #submit"), 20));
+		Play.Do("tap #submit");
+		Assert.True(Play.Until(() => Places.Instance.dungeon_state == Places.DungeonState.Play && Puzzle.Instance.blocks.Count == 45, 20));
+		Play.Do("wait 2");
+	}
+
+	public static Adventure Quest(int group, int category, int no)
+	{
+		return new Adventure(new AdventureCategory(new AdventureGroup(group), category), no);
+	}
+
+	public static string At(Vector3 world)
+	{
+		var p = Camera.main.WorldToScreenPoint(world);
+		return Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y);
+	}
+
+	// three touching blocks of one colour, as a drag over their screen positions
+	public static string Chain()
+	{
+		foreach (var b in Puzzle.Instance.blocks) {
+			if (b.die || !b.is_prop) continue;
+			foreach (var n1 in b.neighbors.Keys.Where(n => n.prop == b.prop)) {
+				foreach (var n2 in n1.neighbors.Keys.Where(n => n != b && n.prop == b.prop)) {
+					return "drag " + At(b.transform.position) + " " + At(n1.transform.position) + " " + At(n2.transform.position);
+				}
+			}
+		}
+		return "tap #shake";
+	}
+
+	public static void EndTurn()
+	{
+		Play.Do(Chain());
+		Assert.True(Play.Until(() => Places.Instance.dungeon_state != Places.DungeonState.Play, 15));
+		Assert.True(Play.Until(() => Places.Instance.dungeon_state == Places.DungeonState.Play || Places.Instance.finish, 20));
+	}
+
+	// (the test's shortcut) the monsters of this dungeon fall to the next attack
+	public static void ClearDungeon()
+	{
+		foreach (var m in Places.Instance.monsters) m.status.hp = 1;
+		var seek = MapTiles.Instance.now;
+		for (int i = 0; i < 6 && Places.Instance.ExistsMonsters(); i++) EndTurn();
+		Assert.False(Places.Instance.ExistsMonsters());
+		Assert.True(Play.Until(() => MapTiles.Instance.now != seek || Places.Instance.finish, 20));
 	}
 }
 

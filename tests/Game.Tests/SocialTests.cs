@@ -20,6 +20,7 @@ public class SocialTests
 		Play.Start("title");
 		Assert.True(Play.Until(() => !string.IsNullOrEmpty(Data.uid)));
 		new Adventure(new AdventureCategory(new AdventureGroup(1), 1), 1).SetClear(1);
+		Tutorial.Instance.Finish();
 	}
 
 	// from the title (again) to the periphery, with the server's news and friend orders loaded
@@ -228,8 +229,8 @@ public class SocialTests
 		Assert.Equal(7, Data.coin_num);
 		Play.Do("tap #renew", "tap #submit");
 		Assert.Equal(500, Data.coin_num);
-		Assert.False(Tutorial.Instance.is_firstcleared);
 		Assert.True(Play.Until(() => Application.loadedLevelName == "title" && !string.IsNullOrEmpty(Data.uid)));
+		Assert.False(Tutorial.Instance.is_firstcleared);
 		Assert.NotEqual(uid, Data.uid);
 	}
 

@@ -181,6 +181,22 @@ public class LayoutParty : LayoutMenu {
     if(skill_lines.Count == 0) {
       return;
     }
+    // 並び順に、各キャラのアクティブスキル(名前と説明)を書く
+    for(int i = 0; i < skill_lines.Count; i++) {
+      DomNode title_node = skill_lines[i].GetElementByClassName("skill-title");
+      DomNode note_node = skill_lines[i].GetElementByClassName("skill-note");
+      if(!title_node || !note_node) {
+        continue;
+      }
+      Status status = statuses[i];
+      if(status != null && status.active_skill != null) {
+        title_node.domText.text = status.active_skill.name;
+        note_node.domText.text = status.active_skill.note;
+      } else {
+        title_node.domText.text = string.Empty;
+        note_node.domText.text = string.Empty;
+      }
+    }
   }
   protected override bool OnTouch(DomNode node,TouchSide.Event evt) {
     if(node.id == "party-back") {

@@ -394,6 +394,7 @@ public class Characters : MonoBehaviour {
 
 	public void DragMove(Vector2 drag, int first_cidx, int cidx) {	
 		if(!drag_panel) {
+			if(!characters[first_cidx]) return; // 空きスロットはつかめない
 			old_cidx = first_cidx;
 			
 			drag_panel = (Transform)Instantiate(vdrag);
@@ -404,7 +405,7 @@ public class Characters : MonoBehaviour {
 			panel.localPosition = new Vector3(0, PANEL_MARGIN, -0.5f);
 			
 			foreach(StatusOwner so in characters) {
-				so.GetComponentInChildren<CharacterPanel>().RemoveState(CharacterPanel.State.Drag);
+				if(so) so.GetComponentInChildren<CharacterPanel>().RemoveState(CharacterPanel.State.Drag);
 			}
 			characters[first_cidx].GetComponentInChildren<CharacterPanel>().AddState(CharacterPanel.State.Drag);
 		}
@@ -416,20 +417,25 @@ public class Characters : MonoBehaviour {
 		
 		if(old_cidx != last_cidx) {
 			CharacterChucker ccfrom = characters[old_cidx].GetComponent<CharacterChucker>();
-			CharacterChucker ccto = characters[last_cidx].GetComponent<CharacterChucker>();
+			// 空きスロットとは入れかえるだけ
+			CharacterChucker ccto = characters[last_cidx] ? characters[last_cidx].GetComponent<CharacterChucker>() : null;
 
 			ccfrom.idx = last_cidx;
-			ccto.idx = old_cidx;
+			if(ccto) ccto.idx = old_cidx;
 			
-			characters[old_cidx] = ccto.GetComponent<StatusOwner>();
+			characters[old_cidx] = ccto ? ccto.GetComponent<StatusOwner>() : null;
 			characters[last_cidx] = ccfrom.GetComponent<StatusOwner>();
+			
+			// 入れかえた先が、それぞれの居場所になる
+			ccfrom.init_pos = new Vector3(ChuckerX(last_cidx), 0, 0);
+			if(ccto) ccto.init_pos = new Vector3(ChuckerX(old_cidx), 0, 0);
 			
 			Status tmp = Data.party[old_cidx];
 			Data.party[old_cidx] = Data.party[last_cidx];
 			Data.party[last_cidx] = tmp;
 			
 			iTween.Stop(ccfrom.gameObject, "drag");
-			iTween.Stop(ccto.gameObject, "drag");
+			if(ccto) iTween.Stop(ccto.gameObject, "drag");
 
 			iTween.MoveTo(ccfrom.gameObject, iTween.Hash(
 				"name", "drag",
@@ -438,7 +444,7 @@ public class Characters : MonoBehaviour {
 				"time", PANEL_MARGIN,
 				"ignoretimescale", true
 			));
-			iTween.MoveTo(ccto.gameObject, iTween.Hash(
+			if(ccto) iTween.MoveTo(ccto.gameObject, iTween.Hash(
 				"name", "drag",
 				"islocal", true,
 				"position", new Vector3(ChuckerX(old_cidx), 0, 0),
@@ -456,6 +462,7 @@ public class Characters : MonoBehaviour {
 	
 	public void DragUp() {
 		SkillPanel.Instance.Show(false);
+		if(!drag_panel) return; // 空きスロットから始めたドラッグ
 		StartCoroutine("drag_up");
 		drag_panel = null;
 	}

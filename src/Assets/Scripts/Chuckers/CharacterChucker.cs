@@ -282,7 +282,7 @@ public class CharacterChucker : MonoBehaviour
 		}
 	}
 
-	Vector3 init_pos = Vector3.zero;
+	public Vector3 init_pos = Vector3.zero;
 	Component[] sp_max_rends;
 	float sp_max_timer = 0f;
 	void Update()

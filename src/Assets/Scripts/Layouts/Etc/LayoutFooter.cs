@@ -28,6 +28,7 @@ public class LayoutFooter : LayoutPanel {
 		}
 		
 		StartCoroutine("calc_message_num");
+		if(Tutorial.Instance.is_firstcleared && Tutorial.Instance.is_tutorial) Tutorial.Instance.StartPeriphery();
 		
 		readied = true;
 	}
