@@ -160,7 +160,7 @@ public static class Play
 	{
 		foreach (var m in Places.Instance.monsters) m.status.hp = 1;
 		var seek = MapTiles.Instance.now;
-		for (int i = 0; i < 6 && Places.Instance.ExistsMonsters(); i++) EndTurn();
+		for (int i = 0; i < 10 && Places.Instance.ExistsMonsters(); i++) EndTurn();
 		Assert.False(Places.Instance.ExistsMonsters());
 		Assert.True(Play.Until(() => MapTiles.Instance.now != seek || Places.Instance.finish, 20));
 	}

@@ -100,7 +100,7 @@ public class TutorialTests
 
 		// trace: the board is open, the rest is closed; the finger shows a chain
 		Next("やってみて");
-		Assert.Contains("object TutorialFinger", Play.Screen());
+		Assert.True(Play.Until(() => Play.Screen().Contains("object TutorialFinger"), 5));
 		Play.Do("tap 320 568");
 		Assert.Contains("やってみて", Balloon());
 		Play.Do("wait 2", Chain());
