@@ -44,6 +44,7 @@ namespace UnityEngine
 					return;
 				}
 				var req = (HttpWebRequest)WebRequest.Create(uri);
+				req.KeepAlive = false;	// a connection per request, as a phone's player would after a restart of the server
 				req.AutomaticDecompression = DecompressionMethods.None;
 				req.ServicePoint.Expect100Continue = false;
 				if (uri.IsLoopback) req.Proxy = null;

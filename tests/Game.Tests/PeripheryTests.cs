@@ -100,20 +100,14 @@ public class PeripheryTests
 	public void EventGroupsComeFromTheServerTerms()
 	{
 		ReturningPlayer();
-		// what term.xml would have downloaded for an event
-		SavePath.Serialize("event_groups.txt", "no\tname\n-1\t夏祭り\n", "serverterms");
-		SavePath.Serialize("categorys-1.txt", "name\n夏祭りの広場\n", "serverterms");
-		SavePath.Serialize("adventures-1_1.txt", "name\tnote\tstamina\tmonster_lv\n金魚すくい\tお祭り\t5\t5\n", "serverterms");
-		SavePath.Serialize("dungeons-1_1_1.txt", "name\ttile\tlv\tmnum\tmons\tmpowers\titems\ttvec\n広場\t0\t0\t1\t0_1:100\t\t\t1\n", "serverterms");
-		SavePath.Serialize("term_adventures.txt", "group\tcategory\tadventure\tcalc\tvals\n-1\t0\t0\tnow>=time(2014,1,1) && now<time(2030,1,1)\tvisible:show,stamina:-2\n", "serverterms");
-		ServerData.LoadTerm();
-		Assert.True(Play.Until(() => ServerData.term_values.state == GLog.Values.State.Loaded));
+		// the server's term files hold an event group (stubs/GameServer/terms)
+		Assert.True(Play.Until(() => ServerData.term_values.state == GLog.Values.State.Loaded && SavePath.DeSerialize("event_groups.txt", "serverterms") != null));
 
 		Play.Do("tap #adventure-group-list");
 		Assert.DoesNotContain("夏祭り", Play.Screen());
 		Play.Do("tap #go-event", "tap .line", "tap .line");
 		var screen = Play.Screen();
-		Assert.Contains(".name \"金魚すくい\"", screen);
+		Assert.Contains(".name \"金魚すくい大会\"", screen);
 		Assert.Contains(".stamina \"スタミナ 3\"", screen);
 
 		Play.Do("tap .line", "wait 1");
