@@ -16,7 +16,9 @@ using Xunit;
 // which runs in this process on a free loopback port (NewServer).
 public static class Play
 {
-	static readonly string data_path = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+	static readonly string root = Path.Combine(Path.GetTempPath(), "game-tests-" + System.Diagnostics.Process.GetCurrentProcess().Id);
+	static string data_path;
+	static int installs;
 	static GameServer.Server server;
 	static readonly string server_url;
 	static readonly int port;
@@ -36,8 +38,8 @@ public static class Play
 	public static void NewServer()
 	{
 		if (server != null) server.Stop();
-		if (Directory.Exists(data_path + ".server")) Directory.Delete(data_path + ".server", true);
-		server = new GameServer.Server(GameServer.Options.Parse(new[] { "--port", port.ToString(), "--log-dir", data_path + ".server" }));
+		if (Directory.Exists(root + ".server")) Directory.Delete(root + ".server", true);
+		server = new GameServer.Server(GameServer.Options.Parse(new[] { "--port", port.ToString(), "--log-dir", root + ".server" }));
 		server.Start();
 		new Thread(server.Run) { IsBackground = true }.Start();
 	}
@@ -54,12 +56,13 @@ public static class Play
 	public static void Fresh()
 	{
 		Engine.Reset();
-		if (Directory.Exists(data_path)) Directory.Delete(data_path, true);
-		Engine.DataPath = data_path;
+		// a data folder of its own: what the last game's threads still write goes to the old one
+		data_path = Path.Combine(root, (++installs).ToString());
 		Directory.CreateDirectory(data_path);
-		File.Delete(data_path + ".PlayerPrefs.txt");
+		Engine.DataPath = data_path;
 		// the game's statics start over as in a new process
 		var statics = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+		typeof(SavePath).GetField("_dataPath", statics).SetValue(null, null);
 		foreach (var name in new[] { "inited", "crystal_loaded" }) {
 			typeof(Data).GetField(name, statics).SetValue(null, false);
 		}

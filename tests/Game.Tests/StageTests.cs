@@ -135,6 +135,13 @@ public class StageTests
 	public void ClearingTheQuestRewardsThePlayerAndReturnsToTheMenus()
 	{
 		Enter(Quest(1, 1, 1));
+		// a helper who is not a friend came along, as chosen on the helper list
+		ServerData.LoadHelpers();
+		Assert.True(Play.Until(() => !string.IsNullOrEmpty(Data.uid) && ServerData.helper_state == GLog.Values.State.Loaded));
+		var helper = new OtherPlayer("すけっと");
+		ServerData.LoadHelpers();
+		Assert.True(Play.Until(() => ServerData.helper_state == GLog.Values.State.Loaded && ServerData.get_helpers().Exists(u => u.uid == helper.uid)));
+		Data.party.helper = ServerData.get_helpers().Find(u => u.uid == helper.uid);
 		int coins = Data.coin_num, exp = Data.player.exp;
 		for (int i = 0; i < 4 && !Places.Instance.finish; i++) {
 			Assert.True(Play.Until(() => Places.Instance.dungeon_state == Places.DungeonState.Play || Places.Instance.finish, 20));
@@ -153,11 +160,15 @@ public class StageTests
 
 		while (Places.Instance.beat_monsters.Count > 0) Play.Do("tap #cancel");
 		Play.Do("tap #panel");
+		// the helper is offered as a friend: the request goes to the server
+		Assert.True(Play.Until(() => Play.Screen().Contains("すけっと"), 10));
+		Play.Do("tap #submit");
 		Assert.True(Play.Until(() => Play.Screen().Contains("ランキング"), 15));
 		// the score went to the server with the result log and came back as the player's rank
 		Assert.Equal(Data.party.iscore, ServerData.rankings[Data.adventure.adventure_key].val);
 		Assert.Equal(1, ServerData.rankings[Data.adventure.adventure_key].rank);
 		Play.Do("tap #submit");
 		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery", 30));
+		Assert.True(Play.Until(() => Play.ServerGet("/_state").Contains("\"to\": \"" + helper.uid + "\"")));
 	}
 }
