@@ -67,10 +67,7 @@ public class AdventureCategory {
 	AdventureState state{
 		get {
 			if (_state == null) {
-				_state = AdventureState.Load(adventure_key);
-				if (_state == null) {
-					_state = new AdventureState(adventure_key);
-				}
+				_state = AdventureState.LoadOrNew(adventure_key);
 			}
 			return _state;
 		}

@@ -23,6 +23,12 @@ public class AdventureState {
 		return SavePath.DeSerialize(adventure_key, PATH) as AdventureState;
 	}
 
+	// 保存がなければ新しく作る
+	public static AdventureState LoadOrNew(string adventure_key)
+	{
+		return Load(adventure_key) ?? new AdventureState(adventure_key);
+	}
+
 	public bool cleard {
 		get {
 			return _cleard;
