@@ -319,6 +319,7 @@ public class LayoutAdventureFinishPlayer : LayoutPanel {
 			Data.friend_point += add_friendpoint;
 			add_friendpoint = 0;
 			exp_up_finish = true;
+			Data.Save();
 
 			////////////ログ
 			string time_utc = GLog.Values.utc;

@@ -67,6 +67,7 @@ public class Places : MonoBehaviour
 	void Start () {
 		Data.player.StartAdventure();
 		Data.party.StartAdventure();
+		Data.Save();
 		
 		dungeon_state = DungeonState.Init;
 		Make ();

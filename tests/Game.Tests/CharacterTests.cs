@@ -102,6 +102,13 @@ public class CharacterTests
 		Assert.Equal("sp-asc", PlayerPrefs.GetString("character-sort"));
 		Play.Do("tap #character-menu", "tap #character-list");
 		Assert.True(Shows("#title-note-text \"SP\""));
+
+		// a new game lists them in acquisition order again
+		Host.Start("title", dir);
+		Play.Do("tap #init");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Play.Do("tap #character-menu", "tap #character-list");
+		Assert.True(Shows("#title-note-text \"入手\""));
 	}
 
 	[Fact]
@@ -116,6 +123,7 @@ public class CharacterTests
 		Play.Do("tap #multi-select");
 		Tap(light);
 		Tap(fire);
+		Assert.True(Shows(".note-text \"2\""));
 		Play.Do("tap #sell-submit");
 		// ぷにキング is light: ライトぷに gives 5 x 1.5, ファイアぷに 5; 100 coins a feeder at level 1
 		Assert.True(Shows("\"獲得経験値 12\"") && Shows("\"必要コイン 200\""));
@@ -172,7 +180,7 @@ public class CharacterTests
 
 		Tap(one);
 		Tap(two);
-		Assert.True(Shows("\"売却額 500コイン\"") && Shows("\"選択数 2体\""));
+		Assert.True(Shows("\"売却額 500コイン\"") && Shows("\"選択数 2体\"") && Shows(".note-text \"2\""));
 		Play.Do("tap #sell-submit");
 		Assert.True(Shows("#alert-text \"売ってよいですか？\""));
 		Play.Do("tap #submit");

@@ -136,6 +136,10 @@ public class PeripheryTests
 		Assert.True(Play.Until(() => Application.loadedLevelName == "stage"));
 		Assert.Equal("1_1_1", Data.adventure.adventure_key);
 		Assert.Equal(helper_uid, Data.party.helper.uid);
+
+		// the stamina stays spent at the next start
+		Play.Restart("periphery");
+		Assert.Equal(19, Data.player.stamina);
 	}
 
 	[Fact]
@@ -184,6 +188,7 @@ public class PeripheryTests
 
 		Tap(".monster", 1);
 		Play.Do("wait 1");
+		Assert.Contains(".note-text \"2\"", Play.Screen());
 		Tap(".line", 0);
 		Assert.Null(Data.partys[1][1]);
 		Assert.DoesNotContain(".state \"Lv.1\"", Play.Screen());

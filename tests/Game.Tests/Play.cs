@@ -60,6 +60,21 @@ public static class Play
 		data_path = Path.Combine(root, (++installs).ToString());
 		Directory.CreateDirectory(data_path);
 		Engine.DataPath = data_path;
+		NewProcess();
+	}
+
+	// the game started again on the same data (once the last save is written)
+	public static void Restart(string scene)
+	{
+		Thread.Sleep(500);
+		lock (typeof(Data).GetField("save_guard", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).GetValue(null)) { }
+		Engine.Reset();
+		NewProcess();
+		Host.Start(scene, data_path);
+	}
+
+	static void NewProcess()
+	{
 		// the game's statics start over as in a new process
 		var statics = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
 		typeof(SavePath).GetField("_dataPath", statics).SetValue(null, null);

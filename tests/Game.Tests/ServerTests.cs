@@ -54,6 +54,8 @@ public class ServerTests
 		LayoutLoading.Instance.Show("stage");
 		Assert.True(Play.Until(() => Application.loadedLevelName == "stage"));
 		Assert.NotNull(ServerData.IndividualFiles.Get("bks/9.png"));
+		// its story shows the event's actor, an image of the server's terms
+		Assert.True(Play.Until(() => Engine.AllGameObjects.Any(go => go.GetComponent<XmlLayout.DomNode>() && go.GetComponent<XmlLayout.DomNode>().id == "act" && go.renderer), 20));
 	}
 
 	[Fact]

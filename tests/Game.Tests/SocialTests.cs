@@ -93,15 +93,19 @@ public class SocialTests
 		Play.Do("tap #back-button");
 		Assert.True(Play.Until(() => EtcBadge() == "1"));
 
-		// the acceptance reaches the server with the queued logs, sent when the menus open again
-		Play.Do("tap #load-title");
+		// the acceptance reaches the server with the queued logs, sent when the menus open again after a restart
+		Play.Restart("title");
 		ToPeriphery();
+		Assert.Equal(new[] { bob.uid }, Data.player.friends.ToArray());
+		Assert.Equal("1", EtcBadge());
 		Assert.True(Play.Until(() => bob.Post("friend.xml", "uids[0]", Data.uid).Contains("frd_state=\"2\"")));
 		Play.Do("tap #etc-menu", "tap #friend-list");
 		Play.TapText("ボブ");
 		Play.Do("tap #submit");
 		Assert.Empty(Data.player.friends);
 		Assert.Contains("#friend-list", Play.Screen());
+		Play.Restart("periphery");
+		Assert.Empty(Data.player.friends);
 	}
 
 	[Fact]

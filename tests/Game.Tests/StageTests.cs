@@ -158,6 +158,7 @@ public class StageTests
 		Assert.True(Data.coin_num > coins);
 		Assert.True(Data.player.exp > exp);
 		Assert.Contains("\"" + Data.party.iscore.ToString("#,0") + "\"", Play.Screen());
+		int won = Data.coin_num, rank_exp = Data.player.exp;
 
 		while (Places.Instance.beat_monsters.Count > 0) Play.Do("tap #cancel");
 		Play.Do("tap #panel");
@@ -171,5 +172,10 @@ public class StageTests
 		Play.Do("tap #submit");
 		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery", 30));
 		Assert.True(Play.Until(() => Play.ServerGet("/_state").Contains("\"to\": \"" + helper.uid + "\"")));
+
+		// the rewards are kept at the next start
+		Play.Restart("periphery");
+		Assert.Equal(won, Data.coin_num);
+		Assert.Equal(rank_exp, Data.player.exp);
 	}
 }

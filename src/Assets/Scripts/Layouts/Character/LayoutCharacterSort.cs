@@ -33,6 +33,7 @@ public class LayoutCharacterSort : LayoutPanel
 	public static void Reset()
 	{
 		sort = "createdatetime-desc";
+		sort_name = "入手";
 	}
 
 	public static void SortCharacter(ref List<Status> statuses)

@@ -89,6 +89,7 @@ public class LayoutFriend : LayoutParty {
 			if(node.id == "submit") {
 				Data.player.friends.Remove(friend.uid);
 				ServerData.RemoveFriend(friend);
+				Data.Save();
 			}
 			if(ServerData.get_friends(ServerData.FriendOrder.Friend).Count == 0) {
 				PanelChoice.Instance.Back();

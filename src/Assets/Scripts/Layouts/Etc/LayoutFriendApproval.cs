@@ -26,6 +26,7 @@ public class LayoutFriendApproval : LayoutFriend {
 				ServerData.AddFriend(friend);
 			}
 			ServerData.RemoveFriendOrder(friend);
+			Data.Save();
 			if(ServerData.get_friends(ServerData.FriendOrder.Order).Count == 0) {
 				PanelChoice.Instance.Back();
 			}
