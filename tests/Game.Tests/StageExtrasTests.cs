@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using UnityEngine;
 using Xunit;
 using static Play;
@@ -53,6 +54,18 @@ public class StageExtrasTests
 	static string Tap(Component c)
 	{
 		return "tap " + At(c.transform.position);
+	}
+
+	// the blocks set moving (faster than 1 a second) in the half second of a tap on this button (where they land is random)
+	static int Pushed(string button)
+	{
+		var moved = new HashSet<PuzzleBlock>();
+		var at = Regex.Match(Play.Screen(), "button " + button + @" \((\d+),(\d+)\)");
+		var p = new Vector2(int.Parse(at.Groups[1].Value), int.Parse(at.Groups[2].Value));
+		Engine.SetMouse(p, true);
+		Engine.SetMouse(p, false);
+		Play.Until(() => { moved.UnionWith(Puzzle.Instance.blocks.Where(b => b.rigidbody2D.velocity.magnitude > 1)); return false; }, 0.5f);
+		return moved.Count;
 	}
 
 	static int Count(PuzzleBlock.Property prop)
@@ -186,17 +199,13 @@ public class StageExtrasTests
 		Assert.Equal(hint.Count, Puzzle.Instance.CalcChain(hint.Take(1).ToList(), true).Count);
 
 		Assert.True(Puzzle.Instance.game_timer_first);
-		var before = Puzzle.Instance.blocks.ToDictionary(b => b, b => b.transform.position);
-		Play.Do("tap #shake");
+		Assert.True(Pushed("#shake") > 30);
 		Assert.DoesNotContain(Puzzle.Instance.blocks, b => b.hint);
-		Assert.True(Puzzle.Instance.blocks.Count(b => (b.transform.position - before[b]).magnitude > 0.3f) > 20);
 		// shuffling starts the turn's timer
 		Assert.False(Puzzle.Instance.game_timer_first);
 		Assert.True(Puzzle.Instance.combo_timer < Puzzle.Instance.max_combo_timer);
 
-		before = Puzzle.Instance.blocks.ToDictionary(b => b, b => b.transform.position);
-		Play.Do("tap #puzzle");
-		Assert.True(Puzzle.Instance.blocks.Count(b => (b.transform.position - before[b]).magnitude > 0.3f) > 20);
+		Assert.True(Pushed("#puzzle") > 30);
 		Play.Do("wait 2");
 		Assert.True(Play.Until(() => Puzzle.Instance.blocks.Count(b => b.hint) >= 3, 3));
 	}

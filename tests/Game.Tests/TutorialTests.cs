@@ -40,13 +40,19 @@ public class TutorialTests
 		return new Vector2(int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value));
 	}
 
+	// the finger, shown or not: it hangs under the hinted balls, off screen when they lie in the bottom row
+	static GameObject Finger()
+	{
+		return Engine.AllGameObjects.FirstOrDefault(go => go.activeInHierarchy && go.name.StartsWith("TutorialFinger"));
+	}
+
 	// taps what the finger points at (the finger hangs just under it)
 	static void TapPointed()
 	{
 		var screen = Play.Screen().Split('\n');
 		var finger = screen.FirstOrDefault(l => l.StartsWith("object TutorialFinger"));
-		Assert.True(finger != null, "no finger\n" + string.Join("\n", screen));
-		var f = Pos(finger);
+		Assert.True(finger != null || Finger() != null, "no finger\n" + string.Join("\n", screen));
+		var f = finger != null ? Pos(finger) : (Vector2)Camera.main.WorldToScreenPoint(Finger().transform.position);
 		var target = screen.Where(l => (l.StartsWith("button ") && !l.StartsWith("button body") && !l.StartsWith("button #list") && !l.StartsWith("button .scroll-panel") && !l.StartsWith("button .line-box"))
 		                                || l.StartsWith("object CharacterFront") || l.StartsWith("block Egg"))
 			.Select(l => Pos(l)).Where(p => Mathf.Abs(p.x - f.x) <= 45 && 0 < p.y - f.y && p.y - f.y <= 130)
@@ -80,11 +86,12 @@ public class TutorialTests
 		return "drag " + string.Join(" ", best.Select(i => blocks[i].Value.x + " " + blocks[i].Value.y));
 	}
 
-	// traces chains until a balloon says these words
-	static void TraceUntil(string words, float seconds)
+	// traces chains until a balloon says these words (or the lesson is skipped)
+	static void TraceUntil(string words, float seconds, Func<bool> skipped = null)
 	{
-		for (float t = 0; t < seconds && !Balloon().Contains(words); t += 1) Play.Do(Chain(), "wait 0.5");
-		Expect(words);
+		skipped = skipped ?? (() => false);
+		for (float t = 0; t < seconds && !Balloon().Contains(words) && !skipped(); t += 1) Play.Do(Chain(), "wait 0.5");
+		if (!skipped()) Expect(words);
 	}
 
 	[Fact]
@@ -100,7 +107,7 @@ public class TutorialTests
 
 		// trace: the board is open, the rest is closed; the finger shows a chain
 		Next("やってみて");
-		Assert.True(Play.Until(() => Play.Screen().Contains("object TutorialFinger"), 5));
+		Assert.True(Play.Until(() => Finger() != null, 5));
 		Play.Do("tap 320 568");
 		Assert.Contains("やってみて", Balloon());
 		Play.Do("wait 2", Chain());
@@ -135,17 +142,22 @@ public class TutorialTests
 		// the boss, then the special skill of the first full card
 		Expect("冒険クリアだ", 20);
 		Play.Do("tap 320 568", "wait 1");
-		TraceUntil("必殺技</color></height><height=150%>で", 150);
-		Next("必殺技ゲージ");
-		Next("エネルギー");
-		Next("光っているモンスター");
-		Play.Do("tap 320 950");
-		Assert.Contains("光っているモンスター", Balloon());
-		TapPointed();
-		Assert.True(Play.Until(() => Characters.Instance.GetComponentsInChildren<ActiveSkills.ASkillObj>().Any(s => !s.is_passive), 10));
-		Expect("どんどんタッチ", 10);
-		Play.Do("tap 320 568", "wait 1");
-		Assert.Equal("", Balloon());
+		TraceUntil("必殺技</color></height><height=150%>で", 150, () => Tutorial.Instance.seek == Tutorial.SeekNo.Touch5);
+		if (Tutorial.Instance.seek == Tutorial.SeekNo.Touch5) {
+			// the boss fell before any card's gauge was full: the game skips the skill lesson and the stage clears
+			Assert.True(Play.Until(() => Places.Instance.finish, 30));
+		} else {
+			Next("必殺技ゲージ");
+			Next("エネルギー");
+			Next("光っているモンスター");
+			Play.Do("tap 320 950");
+			Assert.Contains("光っているモンスター", Balloon());
+			TapPointed();
+			Assert.True(Play.Until(() => Characters.Instance.GetComponentsInChildren<ActiveSkills.ASkillObj>().Any(s => !s.is_passive), 10));
+			Expect("どんどんタッチ", 10);
+			Play.Do("tap 320 568", "wait 1");
+			Assert.Equal("", Balloon());
+		}
 		Assert.Equal(Tutorial.SeekNo.Touch5, (Tutorial.SeekNo)(int)SavePath.DeSerialize("Tutorial"));
 	}
 
