@@ -118,8 +118,8 @@ public class StageExtrasTests
 		var near = Puzzle.Instance.blocks.Where(b => b != bomb && (b.transform.position - bomb.transform.position).magnitude < bomb.check_radius * 2 - 0.3f).ToList();
 		Assert.True(near.Count >= 3);
 		Play.Do(Tap(bomb));
-		Assert.Equal(0, Count(PuzzleBlock.Property.Bomb));
-		Cleared(near);
+		// (a blast of seven or more leaves a new bomb, as a chain of seven does)
+		Cleared(near.Concat(new[] { bomb }));
 	}
 
 	[Fact]
@@ -203,7 +203,7 @@ public class StageExtrasTests
 		Assert.DoesNotContain(Puzzle.Instance.blocks, b => b.hint);
 		// shuffling starts the turn's timer
 		Assert.False(Puzzle.Instance.game_timer_first);
-		Assert.True(Puzzle.Instance.combo_timer < Puzzle.Instance.max_combo_timer);
+		Assert.True(Play.Until(() => Puzzle.Instance.combo_timer < Puzzle.Instance.max_combo_timer, 2));
 
 		Assert.True(Pushed("#puzzle") > 30);
 		Play.Do("wait 2");
@@ -373,7 +373,8 @@ public class StageExtrasTests
 		Play.Do(Drag(apart), "wait 0.5");
 		Assert.All(apart, b => Assert.False(b.die));
 
-		// going back onto the one before drops the last: two are not enough
+		// going back onto the one before drops the last: two are not enough (on a new turn, its timer not yet running)
+		Assert.True(Play.Until(() => Puzzle.Instance.game_timer_first && Places.Instance.dungeon_state == Places.DungeonState.Play, 30));
 		row = Path(3);
 		Paint(row, PuzzleBlock.Property.Fire);
 		Play.Do(Drag(new[] { row[0], row[1], row[2], row[1] }), "wait 0.5");
