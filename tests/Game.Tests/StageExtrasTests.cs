@@ -107,7 +107,7 @@ public class StageExtrasTests
 		float max = Puzzle.Instance.max_combo_timer;
 		Play.Do(Tap(time));
 		Assert.True(Puzzle.Instance.combo_timer > max + Data.adventure.timer_plus - 1);
-		Assert.Equal(0, Count(PuzzleBlock.Property.Time));
+		Cleared(new[] { time });
 
 		Data.party.hp = Data.party.max_hp / 2;
 		int hp = Data.party.hp;
