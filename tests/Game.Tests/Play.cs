@@ -155,6 +155,8 @@ public static class Play
 	// three touching blocks of one colour, as a drag over their screen positions
 	public static string Chain()
 	{
+		// (blocks still falling would slip from under the drag)
+		Until(() => Puzzle.Instance.blocks.All(b => b.die || b.rigidbody2D.velocity.magnitude < 0.1f), 3);
 		foreach (var b in Puzzle.Instance.blocks) {
 			if (b.die || !b.is_prop) continue;
 			foreach (var n1 in b.neighbors.Keys.Where(n => n.prop == b.prop)) {
