@@ -87,6 +87,7 @@ public static class Play
 			typeof(GLog).GetField(name, statics).SetValue(null, string.Empty);
 		}
 		LayoutRankingList.last_adventure_key = null;
+		ServerData.rankings = null;
 	}
 
 	// a new player starts the game at this scene
@@ -152,20 +153,24 @@ public static class Play
 		return Mathf.RoundToInt(p.x) + " " + Mathf.RoundToInt(p.y);
 	}
 
-	// three touching blocks of one colour, as a drag over their screen positions
+	// three touching blocks of one colour at rest (a falling one would slip from under the drag), as a drag over their screen positions
 	public static string Chain()
 	{
-		// (blocks still falling would slip from under the drag)
-		Until(() => Puzzle.Instance.blocks.All(b => b.die || b.rigidbody2D.velocity.magnitude < 0.1f), 3);
-		foreach (var b in Puzzle.Instance.blocks) {
-			if (b.die || !b.is_prop) continue;
-			foreach (var n1 in b.neighbors.Keys.Where(n => n.prop == b.prop)) {
-				foreach (var n2 in n1.neighbors.Keys.Where(n => n != b && n.prop == b.prop)) {
-					return "drag " + At(b.transform.position) + " " + At(n1.transform.position) + " " + At(n2.transform.position);
+		Func<PuzzleBlock, bool> still = b => !b.die && b.rigidbody2D.velocity.magnitude < 0.1f;
+		string drag = null;
+		Until(() => {
+			foreach (var b in Puzzle.Instance.blocks.Where(still)) {
+				if (!b.is_prop) continue;
+				foreach (var n1 in b.neighbors.Keys.Where(n => n.prop == b.prop && still(n))) {
+					foreach (var n2 in n1.neighbors.Keys.Where(n => n != b && n.prop == b.prop && still(n))) {
+						drag = "drag " + At(b.transform.position) + " " + At(n1.transform.position) + " " + At(n2.transform.position);
+						return true;
+					}
 				}
 			}
-		}
-		return "tap #shake";
+			return false;
+		}, 3);
+		return drag ?? "tap #shake";
 	}
 
 	public static void EndTurn()

@@ -238,7 +238,7 @@ public class StageExtrasTests
 		float low = card.transform.position.y;
 		Play.Do(Drag(row));
 		Assert.True(Play.Until(() => leader.status.sp == Data.party.max_sps[0], 3));
-		Assert.Contains("\"Ready!!\"", Play.Screen());
+		Assert.True(Play.Until(() => Play.Screen().Contains("\"Ready!!\""), 1));
 		// a full card stands up
 		Assert.True(card.transform.position.y > low + 0.1f);
 

@@ -165,7 +165,7 @@ public class StageTests
 		// the helper is offered as a friend: the request goes to the server
 		Assert.True(Play.Until(() => Play.Screen().Contains("すけっと"), 10));
 		Play.Do("tap #submit");
-		Assert.True(Play.Until(() => Play.Screen().Contains("ランキング"), 15));
+		Assert.True(Play.Until(() => Play.Screen().Contains("ランキング") && ServerData.rankings != null, 15));
 		// the score went to the server with the result log and came back as the player's rank
 		Assert.Equal(Data.party.iscore, ServerData.rankings[Data.adventure.adventure_key].val);
 		Assert.Equal(1, ServerData.rankings[Data.adventure.adventure_key].rank);
