@@ -19,7 +19,7 @@ public class CharacterTests
 	{
 		Play.Start("title");
 		Play.Do("tap #init");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		Play.Do("wait 1");
 	}
 
@@ -106,7 +106,7 @@ public class CharacterTests
 		// a new game lists them in acquisition order again
 		Host.Start("title", dir);
 		Play.Do("tap #init");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		Play.Do("tap #character-menu", "tap #character-list");
 		Assert.True(Shows("#title-note-text \"入手\""));
 	}

@@ -17,7 +17,7 @@ public class EconomyTests
 	{
 		Play.Start("title");
 		Play.Do("tap #init");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		if (tutorial_done) Tutorial.Instance.Finish();
 	}
 

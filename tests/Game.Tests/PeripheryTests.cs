@@ -20,7 +20,7 @@ public class PeripheryTests
 		Play.Start("title");
 		Assert.True(Play.Until(() => !string.IsNullOrEmpty(Data.uid) && ServerData.term_values.state == GLog.Values.State.Loaded));
 		Play.Do("tap #init");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		Play.Do("wait 2");
 	}
 

@@ -116,12 +116,20 @@ public static class Play
 		return Host.ScreenText();
 	}
 
-	// runs frames until the condition holds (at most the given seconds of game time)
+	// the periphery's menus are up (its footer is drawn once the server has answered)
+	public static bool InMenus()
+	{
+		return Application.loadedLevelName == "periphery" && Screen().Contains("button #etc-menu");
+	}
+
+	// runs frames until the condition holds (at most the given seconds of game time; the game's own threads,
+	// as GLog's saves, run in real time: they get at least a tenth of it, however fast the frames go)
 	public static bool Until(Func<bool> condition, float seconds = 30f)
 	{
 		for (float t = 0; t < seconds; t += 0.1f) {
 			if (condition()) return true;
 			Engine.RunSeconds(0.1f);
+			Thread.Sleep(10);
 		}
 		return condition();
 	}

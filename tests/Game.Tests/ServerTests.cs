@@ -33,7 +33,7 @@ public class ServerTests
 	{
 		Play.Start("title");
 		Play.Do("tap #init");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		// the footer asks for the queue to be sent; each log is removed once sent
 		Assert.True(Play.Until(() => GLog.Instance.log_state == GLog.Values.State.NoLoad && SavePath.List("glogs").Count == 0));
 		var hits = Play.ServerGet("/_hits");
@@ -47,7 +47,7 @@ public class ServerTests
 	{
 		Play.Start("title");
 		Play.Do("tap #init");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery" && SavePath.DeSerialize("event_groups.txt", "serverterms") != null));
+		Assert.True(Play.Until(() => Play.InMenus() && SavePath.DeSerialize("event_groups.txt", "serverterms") != null));
 		// as the party screen's departure does, for the server's event quest
 		Data.SetPlayParty(0);
 		Data.SetAdventure(new ServerAdventure(new ServerAdventureCategory(new ServerAdventureGroup(-1), 1), 1));
@@ -63,7 +63,7 @@ public class ServerTests
 	{
 		Play.Start("title");
 		Play.Do("tap #init");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		Assert.True(Play.Until(() => Play.ServerGet("/_hits").Contains("screenview"), 60));
 	}
 }

@@ -29,7 +29,7 @@ public class SocialTests
 		Host.Start("title", Engine.DataPath);
 		Play.Do("tap #start");
 		if (!LayoutAgreement.CheckAgreeHash()) Play.Do("tap #agree");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery" && ServerData.friendorder_state == GLog.Values.State.Loaded));
+		Assert.True(Play.Until(() => Play.InMenus() && ServerData.friendorder_state == GLog.Values.State.Loaded));
 		Play.Do("wait 1");
 	}
 
@@ -251,6 +251,6 @@ public class SocialTests
 		Assert.False(new AdventureGroup(2).Cleard);
 		Assert.True(1 < Data.player.lv);
 		Play.Do("tap #start", "tap #agree");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 	}
 }

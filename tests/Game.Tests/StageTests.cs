@@ -119,7 +119,7 @@ public class StageTests
 		Assert.Contains("クリスタルが足りません", Play.Screen());
 		Play.Do("tap #cancel");
 		Play.Do("tap #cancel");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery", 20));
+		Assert.True(Play.Until(() => Play.InMenus(), 20));
 	}
 
 	[Fact]
@@ -129,7 +129,7 @@ public class StageTests
 		Play.Do("tap #pause");
 		Assert.Contains("終了してよろしいですか", Play.Screen());
 		Play.Do("tap #cancel");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery", 20));
+		Assert.True(Play.Until(() => Play.InMenus(), 20));
 	}
 
 	[Fact]
@@ -170,7 +170,7 @@ public class StageTests
 		Assert.Equal(Data.party.iscore, ServerData.rankings[Data.adventure.adventure_key].val);
 		Assert.Equal(1, ServerData.rankings[Data.adventure.adventure_key].rank);
 		Play.Do("tap #submit");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery", 30));
+		Assert.True(Play.Until(() => Play.InMenus(), 30));
 		Assert.True(Play.Until(() => Play.ServerGet("/_state").Contains("\"to\": \"" + helper.uid + "\"")));
 
 		// the rewards are kept at the next start

@@ -20,7 +20,7 @@ public class TitleTests
 		new Adventure(new AdventureCategory(new AdventureGroup(1), 1), 1).SetClear(1);
 		Host.Start("title", Engine.DataPath);
 		Play.Do("tap #start");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 	}
 
 	[Fact]
@@ -49,6 +49,6 @@ public class TitleTests
 
 		Assert.Equal(500, Data.coin_num);
 		Assert.Equal(5, Data.partys[0].Count(s => s != null));
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 	}
 }

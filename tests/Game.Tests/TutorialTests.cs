@@ -169,7 +169,7 @@ public class TutorialTests
 		Play.Quest(1, 1, 1).SetClear(1);
 		Tutorial.Instance.seek = Tutorial.SeekNo.Touch5;
 		Play.Do("tap #start", "tap #agree");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		Expect("おめでとう", 10);
 
 		// name
@@ -202,7 +202,7 @@ public class TutorialTests
 		Assert.True(Data.friend_point >= 200);
 		Host.Start("title", Engine.DataPath);
 		Play.Do("tap #start");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		Expect("「ガチャ」タッチして");
 		Play.Do("tap #cupsule-menu");
 		Expect("どちらかが必要");
@@ -242,7 +242,7 @@ public class TutorialTests
 		// from now on the title goes straight to the menus
 		Host.Start("title", Engine.DataPath);
 		Play.Do("tap #start");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "periphery"));
+		Assert.True(Play.Until(() => Play.InMenus()));
 		Play.Do("wait 2");
 		Assert.Equal("", Balloon());
 	}
