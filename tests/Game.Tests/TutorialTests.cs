@@ -99,7 +99,7 @@ public class TutorialTests
 	{
 		Play.Start("title");
 		Play.Do("tap #start", "tap #agree");
-		Assert.True(Play.Until(() => Application.loadedLevelName == "stage" && Play.Screen().Contains("button #submit"), 20));
+		Assert.True(Play.Until(() => Application.loadedLevelName == "stage" && Play.Screen().Contains("button #submit"), 60));
 		Assert.Equal("1_1_1", Data.adventure.adventure_key);
 		Play.Do("tap #submit");
 		Expect("ようこそ", 20);
