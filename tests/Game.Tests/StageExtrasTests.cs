@@ -64,7 +64,10 @@ public class StageExtrasTests
 		var p = new Vector2(int.Parse(at.Groups[1].Value), int.Parse(at.Groups[2].Value));
 		Engine.SetMouse(p, true);
 		Engine.SetMouse(p, false);
-		Play.Until(() => { moved.UnionWith(Puzzle.Instance.blocks.Where(b => b.rigidbody2D.velocity.magnitude > 1)); return false; }, 0.5f);
+		for (float t = 0; t < 0.5f; t += Engine.FrameTime) {
+			Engine.RunSeconds(Engine.FrameTime);
+			moved.UnionWith(Puzzle.Instance.blocks.Where(b => b.rigidbody2D.velocity.magnitude > 1));
+		}
 		return moved.Count;
 	}
 
