@@ -241,7 +241,8 @@ public class StageExtrasTests
 		float low = card.transform.position.y;
 		Play.Do(Drag(row));
 		Assert.True(Play.Until(() => leader.status.sp == Data.party.max_sps[0], 3));
-		Assert.True(Play.Until(() => Play.Screen().Contains("\"Ready!!\""), 1));
+		// the bar is hidden while the monsters attack or the next wave comes in
+		Assert.True(Play.Until(() => Play.Screen().Contains("\"Ready!!\""), 5));
 		// a full card stands up
 		Assert.True(card.transform.position.y > low + 0.1f);
 
