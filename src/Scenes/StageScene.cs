@@ -178,6 +178,7 @@ public partial class Scenes
 		return InPrefab(() => {
 			var go = new GameObject(name);
 			go.AddComponent<ParticleSystem>();
+			go.AddComponent<MeshRenderer>();
 			return go;
 		});
 	}

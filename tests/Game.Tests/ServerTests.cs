@@ -56,6 +56,8 @@ public class ServerTests
 		Assert.NotNull(ServerData.IndividualFiles.Get("bks/9.png"));
 		// its story shows the event's actor, an image of the server's terms
 		Assert.True(Play.Until(() => Engine.AllGameObjects.Any(go => go.GetComponent<XmlLayout.DomNode>() && go.GetComponent<XmlLayout.DomNode>().id == "act" && go.renderer), 20));
+		// the category's last quest: its story goes on to the fight, whose dust cloud plays
+		Assert.True(Play.Until(() => Engine.AllGameObjects.Any(go => go.name == "Bokosuka(Clone)" && go.GetComponent<ParticleSystem>().isPlaying), 20));
 	}
 
 	[Fact]
