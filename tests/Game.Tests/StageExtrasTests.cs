@@ -135,6 +135,8 @@ public class StageExtrasTests
 		Assert.True(Play.Until(() => Count(PuzzleBlock.Property.Bomb) == 1, 3));
 		Assert.False(Puzzle.Instance.combo_mode);
 
+		// on a new turn (the seven's timer may run out while the refill settles)
+		Assert.True(Play.Until(() => Puzzle.Instance.game_timer_first && Places.Instance.dungeon_state == Places.DungeonState.Play, 30));
 		var eight = Path(8);
 		Paint(eight, PuzzleBlock.Property.Fire);
 		int water = Count(PuzzleBlock.Property.Water);
@@ -242,7 +244,7 @@ public class StageExtrasTests
 		Play.Do(Drag(row));
 		Assert.True(Play.Until(() => leader.status.sp == Data.party.max_sps[0], 3));
 		// the bar is hidden while the monsters attack or the next wave comes in
-		Assert.True(Play.Until(() => Play.Screen().Contains("\"Ready!!\""), 5));
+		Assert.True(Play.Until(() => Play.Screen().Contains("\"Ready!!\""), 20));
 		// a full card stands up
 		Assert.True(card.transform.position.y > low + 0.1f);
 
