@@ -135,7 +135,7 @@ public class Parser
 
         public static StackVal ParseNumeric(string val)
         {
-            var sv = new StackVal(float.Parse(val));
+            var sv = new StackVal(float.Parse(val, System.Globalization.CultureInfo.InvariantCulture));
             sv.val_type = TreeType.Numeric;
 
             return sv;
@@ -333,7 +333,7 @@ public class Parser
         List<string> vals = new List<string>();
 
         int last_add_ope = -1;
-        int last_add_val = -1;
+        int last_add_val = 0;
 
         MatchCollection mc = treg.Matches(str);
         foreach (Match m in mc)
@@ -387,7 +387,7 @@ public class Parser
                 }
 
                 last_add_ope = -1;
-                last_add_val = -1;
+                last_add_val = vals.Count - 1;
 
                 continue;
             }
@@ -410,7 +410,7 @@ public class Parser
 
                 if (0 <= last_add_val)
                 {
-                    //前が演算子だから-1のかける演算子
+                    //前が演算子か先頭か(か,だから-1のかける演算子
                     vals.Add("-1");
                     types.Add(TreeType.Numeric);
 
@@ -437,7 +437,7 @@ public class Parser
                 vals.Add(m.Value);
                 types.Add(TreeType.Comma);
                 last_add_ope = -1;
-                last_add_val = -1;
+                last_add_val = vals.Count - 1;
 
                 continue;
             }
@@ -472,7 +472,8 @@ public class Parser
                     if (0 < opes.Count)
                     {
                         var last = opes.Peek();
-                        if (nval_grade < (byte)last.ope / 10)
+                        //-1のかける演算子は前の演算子より先に計算する
+                        if (nval_grade <= (byte)last.ope / 10 && vals[i - 1] != "-1")
                         {
                             grade_change = true;
                         }
@@ -482,7 +483,7 @@ public class Parser
                     {
                         while (0 < opes.Count)
                         {
-                            if (opes.Peek().val_type == TreeType.Start)
+                            if (opes.Peek().val_type != TreeType.Operator || (byte)opes.Peek().ope / 10 < nval_grade)
                             {
                                 break;
                             }
@@ -512,6 +513,7 @@ public class Parser
                         var top = opes.Pop();
                         if (top.val_type == TreeType.Function)
                         {
+                            if (types[i - 1] == TreeType.Function) top.fval = -1; //引数なし
                             results.Push(top);
                             break;
                         }
@@ -529,7 +531,7 @@ public class Parser
                     var comma = StackVal.ParseComma(val);
                     while (0 < opes.Count)
                     {
-                        if (opes.Peek().val_type == TreeType.Function || opes.Peek().val_type == TreeType.Start)
+                        if (opes.Peek().val_type == TreeType.Function || opes.Peek().val_type == TreeType.Start || opes.Peek().val_type == TreeType.Comma)
                         {
                             break;
                         }
@@ -591,6 +593,7 @@ public class Parser
                     break;
 
                 case TreeType.Function:
+                    if (val.fval < 0) comma = -1;
                     float[] fvals = new float[comma + 1];
                     for (int i = 0; i <= comma; i++)
                     {

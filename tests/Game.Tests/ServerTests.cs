@@ -29,6 +29,25 @@ public class ServerTests
 	}
 
 	[Fact]
+	public void TermFormulasAreCalculatedInTheUsualOrder()
+	{
+		// a term's calc column, as ServerData checks it
+		Assert.True(ServerData.CheckTerm("10-2-3==5 && 8/2/2==2"));
+		Assert.False(ServerData.CheckTerm("6==2*3+1"));
+		Assert.True(ServerData.CheckTerm("time(2010,1,1,2*3+1,0)==420"));
+		Assert.True(ServerData.CheckTerm("2*(-3)==-6 && 8/-2==-4 && time(2010,1,1,1,-1)==59"));
+		Assert.True(ServerData.CheckTerm("time()==0"));
+		Assert.True(ServerData.CheckTerm("time(2010,1,1,0,time(2010,1,1,0,5))==5"));
+		var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try {
+			Assert.True(ServerData.CheckTerm("0.5*4==2"));
+		} finally {
+			System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+		}
+	}
+
+	[Fact]
 	public void QueuedEconomyAndCharacterLogsAreSentToTheServer()
 	{
 		Play.Start("title");
