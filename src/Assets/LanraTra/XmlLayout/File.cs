@@ -67,7 +67,7 @@ public class File {
 
             Dictionary<string, string> paragraphs = Styles.ParseStrings(fragment);
 
-            string[] attributes = new string[]{"left", "top", "bottom", "right", "width", "height"};
+            string[] attributes = new string[]{"left", "top", "right", "bottom", "width", "height"};
 
             int index = 0;
             float left = 0, top = 0, right = 1, bottom = 1;
