@@ -240,7 +240,7 @@ namespace XmlLayout
                                 font = uri.font;
                             }
                             else if (buf_font_family != null) {
-                                var uri = (File)buf_src;
+                                var uri = new File((string)buf_font_family);
                                 font = uri.font;
                             }
 
@@ -257,7 +257,7 @@ namespace XmlLayout
                                     this.fontFaces = new Dictionary<string, UnityEngine.Font>();
                                 }
 
-                                this.fontFaces.Add(key, font);
+                                this.fontFaces[key] = font;
                             }
 
                         }

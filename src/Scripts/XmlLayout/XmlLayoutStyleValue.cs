@@ -277,6 +277,7 @@ namespace XmlLayout
                 switch (un)
                 {
                     case StyleValue.Unit.None:
+                    case StyleValue.Unit.Px:
                     case StyleValue.Unit.M:
                     case StyleValue.Unit.Per:
                         var sval = new XmlLayout.StyleValuePer();
@@ -335,12 +336,16 @@ namespace XmlLayout
                             break;
                     }
                 }
+                else if (char.IsLetter(ch))
+                {
+                    sb_unit.Append(ch);
+                }
             }
             if (fval_flag && sb_fval[0] != 'E')
             {
                 try
                 {
-                    fval = float.Parse(sb_fval.ToString());
+                    fval = float.Parse(sb_fval.ToString(), System.Globalization.CultureInfo.InvariantCulture);
                 }
                 catch
                 {

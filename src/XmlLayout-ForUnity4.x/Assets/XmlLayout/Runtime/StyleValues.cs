@@ -36,7 +36,7 @@ public class StyleValueSize : StyleValue
     float fval;Unit unit;
     if(ParseUnit(val, out fval, out unit)) {
       switch(unit) {// object parametric
-      case Unit.None: case Unit.M: case Unit.Per:
+      case Unit.None: case Unit.Px: case Unit.M: case Unit.Per:
         return new StyleValueSize {fval=fval,unit=unit};
       }
     }// simple parametric
