@@ -231,12 +231,13 @@ public class File {
                 Type restype = null;
                 switch(type) {
                 case "audio":   restype = typeof(AudioClip); break;
-                case "bytes":   restype = typeof(Byte[]); break;
-                case "text":    restype = typeof(String); break;
+                case "bytes":   restype = typeof(TextAsset); break;
+                case "text":    restype = typeof(TextAsset); break;
                 case "texture": restype = typeof(Texture2D); break;
                 case "font":    restype = typeof(Font); break;
                 }
                 var tmp = Resources.Load(path, restype);
+                if(tmp is TextAsset) return type == "bytes" ? (object)((TextAsset)tmp).bytes : ((TextAsset)tmp).text;
                 if(tmp != null) return tmp;
                 extension = false;
             }
