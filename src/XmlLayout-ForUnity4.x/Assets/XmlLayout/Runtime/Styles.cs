@@ -9,7 +9,7 @@ namespace XmlLayout
 public class Styles : Dictionary<string, StyleValue>
 { //-------------------------------------------------------------------
   public  enum Inherit { None, Inherit, Force, Rate, }
-  private const string QUOTE_PREG = "([\"'])(?>[^\\1]*)\\1";
+  private const string QUOTE_PREG = "([\"'])(.*?)\\1";
   private File _ownerUri;
   protected DomNode node;
   //
