@@ -1,6 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
+using System.Globalization;
 using UnityEngine;
 
 public class WebColors
@@ -231,40 +232,40 @@ public class WebColor
             {
                 if (match.Groups[4].Success)
                 {
-                    wcolor.r = float.Parse(match.Groups[3].Value) / 100f;
+                    wcolor.r = float.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture) / 100f;
                 } 
                 else
                 {
-                    wcolor.r = float.Parse(match.Groups[3].Value) / 255f;
+                    wcolor.r = float.Parse(match.Groups[3].Value, CultureInfo.InvariantCulture) / 255f;
                 }
 
                 if (match.Groups[6].Success)
                 {
-                    wcolor.g = float.Parse(match.Groups[5].Value) / 100f;
+                    wcolor.g = float.Parse(match.Groups[5].Value, CultureInfo.InvariantCulture) / 100f;
                 }
                 else
                 {
-                    wcolor.g = float.Parse(match.Groups[5].Value) / 255f;
+                    wcolor.g = float.Parse(match.Groups[5].Value, CultureInfo.InvariantCulture) / 255f;
                 }
 
                 if (match.Groups[8].Success)
                 {
-                    wcolor.b = float.Parse(match.Groups[7].Value) / 100f;
+                    wcolor.b = float.Parse(match.Groups[7].Value, CultureInfo.InvariantCulture) / 100f;
                 }
                 else
                 {
-                    wcolor.b = float.Parse(match.Groups[7].Value) / 255f;
+                    wcolor.b = float.Parse(match.Groups[7].Value, CultureInfo.InvariantCulture) / 255f;
                 }
 
                 if (match.Groups[9].Success)
                 {
                     if (match.Groups[10].Success)
                     {
-                        wcolor.a = float.Parse(match.Groups[9].Value) / 100f;
+                        wcolor.a = float.Parse(match.Groups[9].Value, CultureInfo.InvariantCulture) / 100f;
                     }
                     else
                     {
-                        wcolor.a = float.Parse(match.Groups[9].Value) / 256f;
+                        wcolor.a = float.Parse(match.Groups[9].Value, CultureInfo.InvariantCulture);
                     }
                 }
             }
