@@ -9,6 +9,7 @@ using ICSharpCode.SharpZipLib;
 /*
  * コンストラクタでソルトとパスワードを指定しますが、同じでないと復号化できません。
  * 暗号化・復号化にはRijndaelの256ビット暗号化モードを使用しています。
+ * 暗号化のたびにランダムなIVを作り、暗号文の先頭に書きます(復号化はそれを読みます)。
  */
 /// <summary>
 /// Crypter.　データRijndael256暗号化/復号化
@@ -67,16 +68,29 @@ public class Crypter
 		}
 	}
 	
-	public CryptoStream WrapDecrypt(Stream stream)
+	// fixed_iv: 先頭にIVのない、パスワードから作る固定IVで暗号化されたもの(サーバーの応答など)
+	public CryptoStream WrapDecrypt(Stream stream, bool fixed_iv = false)
 	{
-		ICryptoTransform decryptor = rijndael_managed.CreateDecryptor();
+		byte[] iv = rijndael_managed.IV;
+		if(!fixed_iv) {
+			int n = 0, len;
+			while(n < iv.Length && 0 < (len = stream.Read(iv, n, iv.Length - n))) {
+				n += len;
+			}
+		}
+		ICryptoTransform decryptor = rijndael_managed.CreateDecryptor(rijndael_managed.Key, iv);
 		var crypto_stream = new CryptoStream(stream, decryptor, CryptoStreamMode.Read);
 		return crypto_stream;
 	}
 	
 	public CryptoStream WrapEncrypt(Stream stream)
 	{
-		ICryptoTransform encryptor = rijndael_managed.CreateEncryptor();
+		byte[] iv = new byte[rijndael_managed.BlockSize / 8];
+		using(var rng = new RNGCryptoServiceProvider()) {
+			rng.GetBytes(iv);
+		}
+		stream.Write(iv, 0, iv.Length);
+		ICryptoTransform encryptor = rijndael_managed.CreateEncryptor(rijndael_managed.Key, iv);
 		var cryption_stream = new CryptoStream(stream, encryptor, CryptoStreamMode.Write);
 		return cryption_stream;
 	}

@@ -554,7 +554,7 @@ public class GLog : MonoBehaviour
 								GZipInputStream	ss = new GZipInputStream(new MemoryStream(wbuf));
 								if(encrypt) {
 									Crypter	enc = new Crypter(csrf_id + "saltsalt", csrf_key + "passwd");
-									using(var ds = enc.WrapDecrypt(ss)) {
+									using(var ds = enc.WrapDecrypt(ss, true)) {
 										StreamReader	ssn = new StreamReader(ds);
 										response = ssn.ReadToEnd();
 									}
@@ -575,7 +575,7 @@ public class GLog : MonoBehaviour
 							byte[]	wbuf = www.bytes;
 							RunThread	grt = new RunThread(()=>{
 								Crypter	enc = new Crypter(csrf_id + "saltsalt", csrf_key + "passwd");
-								using(var ds = enc.WrapDecrypt(new MemoryStream(wbuf))) {
+								using(var ds = enc.WrapDecrypt(new MemoryStream(wbuf), true)) {
 									StreamReader	ssn = new StreamReader(ds);
 									response = ssn.ReadToEnd();
 								}

@@ -87,6 +87,15 @@ public class SavePath
 UnityEngine.Debug.Log(filename + ", " + dirname);
 				UnityEngine.Debug.LogWarning(e);
 			}
+			if (ret == null) {
+				// 先頭にIVを書く前の、固定IVで暗号化されたファイル
+				try {
+					using (Stream s = new Crypter(SALT, PASSWD).WrapDecrypt(new FileStream(fname, FileMode.Open, FileAccess.Read), true)) {
+						ret = new BinaryFormatter().Deserialize(s);
+					}
+				} catch {
+				}
+			}
 			if (fs != null) {
 				try {
 					fs.Close();
