@@ -77,4 +77,19 @@ public class SaveDataTests
 		Assert.Equal(1234, Data.coin_num);
 		Assert.NotNull(Data.player);
 	}
+
+	[Fact]
+	public void EachSaveIsEncryptedAnewAndALongerNameIsASaveOfItsOwn()
+	{
+		Assert.True(SavePath.Serialize("coins", 5));
+		Thread.Sleep(2);
+		Assert.True(SavePath.Serialize("coins", 5));
+		var files = SavePath.Files("coins", null);
+		Assert.Equal(2, files.Count);
+		Assert.NotEqual(File.ReadAllBytes(files[0]), File.ReadAllBytes(files[1]));
+		// loading "coins" neither reads nor deletes the newer "coins.txt"
+		Assert.True(SavePath.Serialize("coins.txt", 7));
+		Assert.Equal(5, SavePath.DeSerialize("coins"));
+		Assert.Equal(7, SavePath.DeSerialize("coins.txt"));
+	}
 }

@@ -150,7 +150,7 @@ UnityEngine.Debug.Log(filename + ", " + dirname);
 			string[] files = Directory.GetFiles(path, filename + ".*.bin");
 			foreach (string s in files) {
 				Match m = reg.Match(s);
-				if (m.Success) {
+				if (m.Success && Path.GetFileName(s) == filename + m.Value) {
 					hs.Add(Convert.ToInt64(m.Groups["time"].Value, 16), s);
 				}
 			}
