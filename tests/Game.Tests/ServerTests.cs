@@ -68,4 +68,18 @@ public class ServerTests
 		Assert.True(Play.Until(() => Play.InMenus()));
 		Assert.True(Play.Until(() => Play.ServerGet("/_hits").Contains("screenview"), 60));
 	}
+
+	[Fact]
+	public void ALogIsSavedWhileACallToTheServerIsOnItsWay()
+	{
+		Play.Start("title");
+		int saved = SavePath.List("glogs").Count;
+		GLog.Instance.PutServer(new GLog.Values { path = "helper.xml" });
+		new GLog.Values { path = "log.xml" }.Send();
+		// no frame runs: the call is still on its way while the log's thread saves it
+		var watch = System.Diagnostics.Stopwatch.StartNew();
+		while (SavePath.List("glogs").Count == saved && watch.ElapsedMilliseconds < 5000) System.Threading.Thread.Sleep(50);
+		Assert.Equal(saved + 1, SavePath.List("glogs").Count);
+	}
+
 }

@@ -485,6 +485,9 @@ public class GLog : MonoBehaviour
 			}
 			headers["Accept-Encoding"] = "gzip";
 			www = new WWW(SERVER_URL + values.path, form.data, headers);
+		}
+		//	通信を待つ間はロックしない(ログを保存するスレッドを止めないように)
+		{
 			//	通信ができたら通信中のデータを消去する
 			bool	timeout_flag = false;
 			float	start_time = Time.realtimeSinceStartup;
