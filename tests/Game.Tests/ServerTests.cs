@@ -82,4 +82,13 @@ public class ServerTests
 		Assert.Equal(saved + 1, SavePath.List("glogs").Count);
 	}
 
+	[Fact]
+	public void AnEventQuestWithoutItsDungeonFileTakesNoneOfAnothers()
+	{
+		Play.Start("title");
+		Assert.True(Play.Until(() => SavePath.DeSerialize("dungeons-1_1_1.txt", "serverterms") != null));
+		var category = new ServerAdventureCategory(new ServerAdventureGroup(-1), 1);
+		Assert.Equal(4, ServerDungeon.MakeDungeons(new ServerAdventure(category, 1)).Count);
+		Assert.Empty(ServerDungeon.MakeDungeons(new ServerAdventure(category, 2)));
+	}
 }

@@ -17,6 +17,8 @@ public class ServerDungeon : Dungeon {
 			var data = (string)SavePath.DeSerialize("dungeons"+group_no+"_"+category_no+"_"+adventure_no+".txt", ServerData.SERVER_TERMS_PATH);
 			if(data != null) {
 				resource_datas = ResourceStrings.Parse(data);
+			} else {
+				resource_datas = new ResourceStrings(new List<ResourceHash>());
 			}
 			resource_group_no = group_no;
 			resource_category_no = category_no;
