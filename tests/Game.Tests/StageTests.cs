@@ -178,4 +178,13 @@ public class StageTests
 		Assert.Equal(won, Data.coin_num);
 		Assert.Equal(rank_exp, Data.player.exp);
 	}
+
+	[Fact]
+	public void AQuestPlaceWhoseOnlyMonsterHasNoChanceLeavesTheOthers()
+	{
+		Play.Fresh();
+		var dungeon = Quest(1, 1, 1).dungeons[1];
+		dungeon.hash = new ResourceHash { { "mnum", "1" }, { "mons", "0_1:0,1_2:100" }, { "mpowers", "" }, { "lv", "1" } };
+		Assert.Equal(new[] { 2 }, dungeon.monsters.Select(m => m.no));
+	}
 }

@@ -120,7 +120,7 @@ public class Dungeon {
 
 
 				if (mnum != 0 && 0 < status_nos.Count) {
-					for (int i = 0; i < status_nos.Count; i++) {
+					foreach (int i in status_nos.Keys) {
 						int k = 0;
 						while (true) {
 							var per = status_pers[i][k];
