@@ -179,4 +179,17 @@ public class EconomyTests
 		Assert.Equal(2, Data.crystal_num);
 		Assert.True(Showing<LayoutShopMenu>());
 	}
+
+	[Fact]
+	public void ACapsuleAskingForARarityItsMonstersLackStillDraws()
+	{
+		Play.Fresh();
+		Status.LoadDefaultCapsule();
+		var vals = new ResourceHash { { "num", "1" }, { "rare5", "1" } };
+		System.Collections.Generic.List<Status> drawn = null;
+		var draw = new System.Threading.Thread(() => drawn = Status.Cupsule("1", vals, 0)) { IsBackground = true };
+		draw.Start();
+		Assert.True(draw.Join(10000));
+		Assert.Single(drawn);
+	}
 }

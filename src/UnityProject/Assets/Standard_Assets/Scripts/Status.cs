@@ -1011,7 +1011,11 @@ public class Status : IDeserializationCallback
                 try
                 {
                     int rare = int.Parse(kv.Key.Replace("rare", string.Empty));
-                    gen_ranks[rare] = vals.Int(kv.Key);
+                    // 出せるモンスターにないレア度は求めない(引き直しが終わらない)
+                    if (ret_array.Exists(s => rare <= s.rare))
+                    {
+                        gen_ranks[rare] = vals.Int(kv.Key);
+                    }
                 }
                 catch
                 {
@@ -1026,7 +1030,10 @@ public class Status : IDeserializationCallback
                 try
                 {
                     int prop = int.Parse(kv.Key.Replace("prop", string.Empty));
-                    gen_props[(Property)(byte)prop] = vals.Int(kv.Key);
+                    if (ret_array.Exists(s => s.prop == (Property)(byte)prop))
+                    {
+                        gen_props[(Property)(byte)prop] = vals.Int(kv.Key);
+                    }
                 }
                 catch
                 {
