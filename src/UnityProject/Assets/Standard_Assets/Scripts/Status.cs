@@ -309,6 +309,10 @@ public class Status : IDeserializationCallback
                 {
                     tmp_max_hp = Data.party.max_hps[idx];
                 }
+                if (tmp_max_hp < hp)
+                {
+                    _hp = tmp_max_hp;
+                }
             }
             else
             {
