@@ -142,7 +142,7 @@ public class Status : IDeserializationCallback
     {
         get
         {
-            return (int)((createdatetime - new DateTime(2000, 1, 1)).Ticks / 1000000);
+            return (int)((createdatetime - new DateTime(2000, 1, 1)).Ticks / 10000000);
         }
     }
     public string createterm_text
