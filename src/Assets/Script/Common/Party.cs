@@ -547,7 +547,7 @@ public class PlayParty : Party
 
     public override void Add(Status status)
     {
-    	for( int i=0; i < CHARACTER_NUM + 1; ++i ) {
+    	for( int i=0; i < CHARACTER_NUM; ++i ) {
     		if ( this[i] == null ) {
     			this[i] = status;
     			return;
