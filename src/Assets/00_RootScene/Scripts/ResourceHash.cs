@@ -86,7 +86,7 @@ public class ResourceHash : Dictionary<string,string>
 		float val = 0;
 		try {
 			val = float.Parse(str.Substring(0, n));
-			return val * src_val;
+			return val * src_val / 100;
 		} catch {
 		}
 		return 0;
