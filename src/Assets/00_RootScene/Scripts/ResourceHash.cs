@@ -25,6 +25,9 @@ public class ResourceHash : Dictionary<string,string>
 		}
 		set {
 			base[key] = value;
+			cache_floats = null;
+			cache_ints = null;
+			cache_int_arrays = null;
 		}
 	}
 
