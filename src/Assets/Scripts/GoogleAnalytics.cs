@@ -253,7 +253,7 @@ public class GoogleAnalytics : MonoBehaviour
 				if(enabled == false) break;
 				if(force_send_log) break;
 				if(log == null) continue;
-				if(log.tick_century + TimeSpan.FromSeconds(put_server_time).Ticks < DateTime.UtcNow.Ticks) {
+				if(log.tick_century + TimeSpan.FromSeconds(put_server_time).Ticks < (DateTime.UtcNow - new DateTime(2000, 1, 1)).Ticks) {
 					send = true;
 				}
 				if(send) {
