@@ -127,7 +127,7 @@ public class GoogleAnalytics : MonoBehaviour
 				if(string.IsNullOrEmpty(item_code) == false) query.AddField("ic", item_code);
 				if(string.IsNullOrEmpty(item_price) == false) query.AddField("ip", item_price);
 				if(item_quantity != 0) query.AddField("iq", item_quantity.ToString());
-				if(string.IsNullOrEmpty(currency_code) == false) query.AddField("iv", currency_code);
+				if(string.IsNullOrEmpty(currency_code) == false) query.AddField("cu", currency_code);
 				return query;
 			}
 		}
