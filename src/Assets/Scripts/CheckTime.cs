@@ -49,7 +49,7 @@ public class CheckTime
 	{
 		foreach(string key in cnts.Keys) {
 			float avg = sums[key] / cnts[key];
-			Debug.Log(key + " = avg:" + avg + ", sum:" + sums[key] + ", cnt:" + cnts[key] + ", last:" + lasts[key]);
+			Debug.Log(key + " = avg:" + avg + ", sum:" + sums[key] + ", cnt:" + cnts[key] + ", last:" + GetLast(key));
 		}
 	}
 }
