@@ -5,8 +5,9 @@ public static class MobileBundleVersion
 	public static string GetAppVersion()
 	{
 #if UNITY_ANDROID
-		AndroidJavaClass jc = new AndroidJavaClass("jp.co.solletro.Glasgow.analog.GlogBundleVersion");
-		return (string) jc.CallStatic<string>("getAppVersion");
+		using(AndroidJavaClass jc = new AndroidJavaClass("jp.co.solletro.Glasgow.analog.GlogBundleVersion")) {
+			return (string) jc.CallStatic<string>("getAppVersion");
+		}
 #elif	UNITY_IPHONE
 		return UnityEngine.iOS.Device.generation.ToString();
 #elif UNITY_WP8
