@@ -262,13 +262,13 @@ public class ServerData {
 		foreach(var set in term) {
 			string name = null;
 			if (term_texts.TryGetValue(set.Key, out name)) {
-				if (sb.Length!=0) {
-					sb.Append(", ");
-				}
 				if(term[set.Key+"_unit"]=="%") {
 					var val = int.Parse(set.Value);
 					if (val == 100) {
 						continue;
+					}
+					if (sb.Length!=0) {
+						sb.Append(", ");
 					}
 					sb.Append(name);
 					sb.Append(":");
@@ -288,6 +288,9 @@ public class ServerData {
 					var val = int.Parse(set.Value);
 					if(val == 0) {
 						continue;
+					}
+					if (sb.Length!=0) {
+						sb.Append(", ");
 					}
 					sb.Append(name);
 					sb.Append(":");
