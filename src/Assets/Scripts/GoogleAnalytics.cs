@@ -127,7 +127,7 @@ public class GoogleAnalytics : MonoBehaviour
 				if(string.IsNullOrEmpty(item_code) == false) query.AddField("ic", item_code);
 				if(string.IsNullOrEmpty(item_price) == false) query.AddField("ip", item_price);
 				if(item_quantity != 0) query.AddField("iq", item_quantity.ToString());
-				if(string.IsNullOrEmpty(currency_code) == false) query.AddField("iv", currency_code);
+				if(string.IsNullOrEmpty(currency_code) == false) query.AddField("cu", currency_code);
 				return query;
 			}
 		}
@@ -253,7 +253,7 @@ public class GoogleAnalytics : MonoBehaviour
 				if(enabled == false) break;
 				if(force_send_log) break;
 				if(log == null) continue;
-				if(log.tick_century + TimeSpan.FromSeconds(put_server_time).Ticks < DateTime.UtcNow.Ticks) {
+				if(log.tick_century + TimeSpan.FromSeconds(put_server_time).Ticks < (DateTime.UtcNow - new DateTime(2000, 1, 1)).Ticks) {
 					send = true;
 				}
 				if(send) {

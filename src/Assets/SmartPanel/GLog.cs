@@ -485,6 +485,9 @@ public class GLog : MonoBehaviour
 			}
 			headers["Accept-Encoding"] = "gzip";
 			www = new WWW(SERVER_URL + values.path, form.data, headers);
+		}
+		//	通信を待つ間はロックしない(ログを保存するスレッドを止めないように)
+		{
 			//	通信ができたら通信中のデータを消去する
 			bool	timeout_flag = false;
 			float	start_time = Time.realtimeSinceStartup;
@@ -554,7 +557,7 @@ public class GLog : MonoBehaviour
 								GZipInputStream	ss = new GZipInputStream(new MemoryStream(wbuf));
 								if(encrypt) {
 									Crypter	enc = new Crypter(csrf_id + "saltsalt", csrf_key + "passwd");
-									using(var ds = enc.WrapDecrypt(ss)) {
+									using(var ds = enc.WrapDecrypt(ss, true)) {
 										StreamReader	ssn = new StreamReader(ds);
 										response = ssn.ReadToEnd();
 									}
@@ -575,7 +578,7 @@ public class GLog : MonoBehaviour
 							byte[]	wbuf = www.bytes;
 							RunThread	grt = new RunThread(()=>{
 								Crypter	enc = new Crypter(csrf_id + "saltsalt", csrf_key + "passwd");
-								using(var ds = enc.WrapDecrypt(new MemoryStream(wbuf))) {
+								using(var ds = enc.WrapDecrypt(new MemoryStream(wbuf), true)) {
 									StreamReader	ssn = new StreamReader(ds);
 									response = ssn.ReadToEnd();
 								}

@@ -25,6 +25,9 @@ public class ResourceHash : Dictionary<string,string>
 		}
 		set {
 			base[key] = value;
+			cache_floats = null;
+			cache_ints = null;
+			cache_int_arrays = null;
 		}
 	}
 
@@ -86,7 +89,7 @@ public class ResourceHash : Dictionary<string,string>
 		float val = 0;
 		try {
 			val = float.Parse(str.Substring(0, n));
-			return val * src_val;
+			return val * src_val / 100;
 		} catch {
 		}
 		return 0;

@@ -142,7 +142,7 @@ public class Status : IDeserializationCallback
     {
         get
         {
-            return (int)((createdatetime - new DateTime(2000, 1, 1)).Ticks / 1000000);
+            return (int)((createdatetime - new DateTime(2000, 1, 1)).Ticks / 10000000);
         }
     }
     public string createterm_text
@@ -308,6 +308,10 @@ public class Status : IDeserializationCallback
                 if (0 <= idx)
                 {
                     tmp_max_hp = Data.party.max_hps[idx];
+                }
+                if (tmp_max_hp < hp)
+                {
+                    _hp = tmp_max_hp;
                 }
             }
             else
@@ -1011,7 +1015,11 @@ public class Status : IDeserializationCallback
                 try
                 {
                     int rare = int.Parse(kv.Key.Replace("rare", string.Empty));
-                    gen_ranks[rare] = vals.Int(kv.Key);
+                    // 出せるモンスターにないレア度は求めない(引き直しが終わらない)
+                    if (ret_array.Exists(s => rare <= s.rare))
+                    {
+                        gen_ranks[rare] = vals.Int(kv.Key);
+                    }
                 }
                 catch
                 {
@@ -1026,7 +1034,10 @@ public class Status : IDeserializationCallback
                 try
                 {
                     int prop = int.Parse(kv.Key.Replace("prop", string.Empty));
-                    gen_props[(Property)(byte)prop] = vals.Int(kv.Key);
+                    if (ret_array.Exists(s => s.prop == (Property)(byte)prop))
+                    {
+                        gen_props[(Property)(byte)prop] = vals.Int(kv.Key);
+                    }
                 }
                 catch
                 {

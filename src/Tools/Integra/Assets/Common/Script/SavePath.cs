@@ -87,6 +87,15 @@ public class SavePath
 UnityEngine.Debug.Log(filename + ", " + dirname);
 				UnityEngine.Debug.LogWarning(e);
 			}
+			if (ret == null) {
+				// 先頭にIVを書く前の、固定IVで暗号化されたファイル
+				try {
+					using (Stream s = new Crypter(SALT, PASSWD).WrapDecrypt(new FileStream(fname, FileMode.Open, FileAccess.Read), true)) {
+						ret = new BinaryFormatter().Deserialize(s);
+					}
+				} catch {
+				}
+			}
 			if (fs != null) {
 				try {
 					fs.Close();
@@ -141,7 +150,7 @@ UnityEngine.Debug.Log(filename + ", " + dirname);
 			string[] files = Directory.GetFiles(path, filename + ".*.bin");
 			foreach (string s in files) {
 				Match m = reg.Match(s);
-				if (m.Success) {
+				if (m.Success && Path.GetFileName(s) == filename + m.Value) {
 					hs.Add(Convert.ToInt64(m.Groups["time"].Value, 16), s);
 				}
 			}
