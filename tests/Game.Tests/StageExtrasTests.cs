@@ -513,8 +513,8 @@ public class StageExtrasTests
 		Assert.Equal("Turn 2", Counters(shout));
 		Assert.True(Enumerable.Range(0, 5).All(i => Data.party.atks[i] > atks[i]));
 		// (the test's shortcut) the monster holds out, and hits each card above the least damage (which varies by one)
+		monster.status.local_hook_status += (status, param, val) => param == "atk" ? val + 100 : param == "maxhp" ? 100000 : val;
 		monster.status.hp = 100000;
-		monster.status.local_hook_status += (status, param, val) => param == "atk" ? val + 100 : val;
 		int half = Hit();
 		Assert.Equal("Turn 1", Counters(barrier));
 		Assert.Equal("Turn 1", Counters(shout));
