@@ -334,7 +334,7 @@ public class LayoutPanel : LayoutDrawer
             {
                 case XmlLayout.StyleValueLayout.Layout.Horizontal:
                     dir = Vector3.right;
-                    if (slist.scroll <= slist.line_size.x * slist.list.Count - slist.box_size.x)
+                    if (slist.scroll >= slist.line_size.x * slist.list.Count - slist.box_size.x)
                     {
                         slist.scroll = slist.line_size.x * slist.list.Count - slist.box_size.x;
                         slist.scroll_edge = true;
@@ -348,7 +348,7 @@ public class LayoutPanel : LayoutDrawer
                     count = Mathf.CeilToInt(slist.box_size.x / slist.line_size.x + slist.show_margin * 2);
                     break;
                 case XmlLayout.StyleValueLayout.Layout.Vertical:
-                    if (slist.scroll <= slist.line_size.y * slist.list.Count - slist.box_size.y)
+                    if (slist.scroll >= slist.line_size.y * slist.list.Count - slist.box_size.y)
                     {
                         slist.scroll = slist.line_size.y * slist.list.Count - slist.box_size.y;
                         slist.scroll_edge = true;
