@@ -239,6 +239,16 @@ public class SocialTests
 	}
 
 	[Fact]
+	public void EscapeOnTheFirstScreenGoesBackToTheTitle()
+	{
+		NewPlayer();
+		ToPeriphery();
+		// the news, the menus' first screen, has a back button: escape there is the way back to the title
+		Play.Do("key escape");
+		Assert.True(Play.Until(() => Application.loadedLevelName == "title"));
+	}
+
+	[Fact]
 	public void TheSimulationClearsEveryQuestUpToTheChosenGroup()
 	{
 		NewPlayer();

@@ -163,7 +163,7 @@ public class PanelChoice : MonoBehaviour {
 			return false;
 		}
 
-		if (1 < panels.Count) { 
+		if (0 < panels.Count) { 
 			var panel = panels[panels.Count-1];
 
 			if (panel.can_back) {
