@@ -1,10 +1,11 @@
 using UnityEngine;
+using System.Collections;
 
 /**
 	コルーチンで使用する。リアルタイムにコルーチン処理を待つ
 	yieldで指定してください。
 */
-public class WaitForRealSeconds : YieldInstruction
+public class WaitForRealSeconds : YieldInstruction, IEnumerator
 {
 	public WaitForRealSeconds(float duration)
 	{
@@ -19,7 +20,7 @@ public class WaitForRealSeconds : YieldInstruction
 	
 	public bool MoveNext()
 	{
-		if( _endTime + _duration <= Time.realtimeSinceStartup )
+		if( Time.realtimeSinceStartup < _endTime )
 		{
 			return true;
 		}
