@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
 using UnityEngine;
@@ -490,10 +491,14 @@ public class Word : MonoBehaviour {
 			}
 			if (max_poly_idx != -1) {
 				int cidx = 0;
-				int rep_num = mesh.vertexCount / 4 / (max_poly_idx+1);
-				for (int i = rep_num-1; 0 <= i; i--) {
+				for (int i = 8; 0 <= i; i--) {
 					foreach (CharInfo ci in cinfos) {
 						if (ci.poly_idx == -1) continue;
+						OutlinePosition pos = outlinePosition;
+						if (ci.outlinePosition != 0xff) pos = (OutlinePosition)ci.outlinePosition;
+						float ow = outlineWidth;
+						if (ci.outlineHeight) ow = ci.outlineHeight.Get(ow);
+						if (i != 0 && (ow == 0 || (pos & outlines[i-1]) != outlines[i-1])) continue;
 						Color col;
 						if (i == 0) {
 							col = color;
@@ -533,9 +538,9 @@ public class Word : MonoBehaviour {
 		if (richText) {
 			string rep = @"(?:" + @"<\s*color\s*=\s*(?<color>[\w#]+)\s*>" + "|"
 				+ @"<\s*outlinecolor\s*=\s*(?<outlinecolor>[\w#]+)\s*>" + "|"
-				+ @"<\s*outlinewidth\s*=\s*(?<outlinewidth>[\d\.]+)(?<outlinewidthunit>[%]?)\s*>" + "|"
-				+ @"<\s*size\s*=\s*(?<size>[\d\.]+)(?<sizeunit>[%]?)\s*>" + "|"
-				+ @"<\s*height\s*=\s*(?<height>[\d\.]+)(?<heightunit>[%]?)\s*>" + "|"
+				+ @"<\s*outlinewidth\s*=\s*(?<outlinewidth>\d*\.?\d+)(?<outlinewidthunit>[%]?)\s*>" + "|"
+				+ @"<\s*size\s*=\s*(?<size>\d*\.?\d+)(?<sizeunit>[%]?)\s*>" + "|"
+				+ @"<\s*height\s*=\s*(?<height>\d*\.?\d+)(?<heightunit>[%]?)\s*>" + "|"
 				+ @"<\s*outline\s*=\s*(?<outline>[\w]+)\s*>" + "|"
 				+ @"<\s*(?<tag>[bi])\s*>" + "|"
 				+ @"<\s*/\s*(?<close>[\w]+)\s*>" + "|"
@@ -572,7 +577,7 @@ public class Word : MonoBehaviour {
 				} else if (m.Groups["outlinewidth"].Success) {
 					st.Push(st.Peek().CopyProperty());
 					xl.StyleValuePer sv = new xl.StyleValuePer();
-					float fval = float.Parse(m.Groups["outlinewidth"].Value);
+					float fval = float.Parse(m.Groups["outlinewidth"].Value, CultureInfo.InvariantCulture);
 					sv.fval = fval;
 					if (m.Groups["outlinewidthunit"].Value == "%") {
 						sv.fval /= 100;
@@ -581,11 +586,12 @@ public class Word : MonoBehaviour {
 					st.Peek().outlineHeight = sv;
 				} else if (m.Groups["outline"].Success) {
 					st.Push(st.Peek().CopyProperty());
-					st.Peek().outlinePosition = (byte)Enum.Parse(typeof(OutlinePosition), m.Groups["outline"].Value, true);
+					OutlinePosition outline_pos;
+					if (Enum.TryParse(m.Groups["outline"].Value, true, out outline_pos)) st.Peek().outlinePosition = (byte)outline_pos;
 				} else if (m.Groups["size"].Success) {
 					st.Push(st.Peek().CopyProperty());
 					xl.StyleValuePer sv = new xl.StyleValuePer();
-					float fval = float.Parse(m.Groups["size"].Value);
+					float fval = float.Parse(m.Groups["size"].Value, CultureInfo.InvariantCulture);
 					sv.fval = fval;
 					if (m.Groups["sizeunit"].Value == "%") {
 						sv.fval /= 100;
@@ -595,7 +601,7 @@ public class Word : MonoBehaviour {
 				} else if (m.Groups["height"].Success) {
 					st.Push(st.Peek().CopyProperty());
 					xl.StyleValuePer sv = new xl.StyleValuePer();
-					float fval = float.Parse(m.Groups["height"].Value);
+					float fval = float.Parse(m.Groups["height"].Value, CultureInfo.InvariantCulture);
 					sv.fval = fval;
 					if (m.Groups["heightunit"].Value == "%") {
 						sv.fval /= 100;
@@ -612,7 +618,7 @@ public class Word : MonoBehaviour {
 					case "outlinecolor":
 					case "size":
 					case "height":
-						st.Pop();
+						if (1 < st.Count) st.Pop();
 						break;
 					default:
 						string str_close = m.Groups["close"].Value;

@@ -217,4 +217,30 @@ public class PeripheryTests
 		Assert.True(Play.Until(() => !GLog.uname_changed, 10));
 		Assert.Contains("ぷにマスター", Play.ServerGet("/_state"));
 	}
+
+	// the texts of every screen (Word): rich text tags
+	[Fact]
+	public void RichTextDrawsUnmatchedTagsAndDecimalsOfAnyCultureAndRecoloursEachQuad()
+	{
+		Play.Start("title");
+		var word = new GameObject("word").AddComponent<Word>();
+		word.outlineWidth = 0.1f;
+		var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+		System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+		try {
+			// a stray closing tag, an unknown outline, a decimal height on a comma-decimal device; 'a' has four outlines, 'b' one, 'c' none
+			word.text = "</b>a<outline=top>b</outline><outline=no><height=0.5><outlinewidth=0>c";
+			Play.Do("wait 0.1");
+		} finally {
+			System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+		}
+		var mesh = word.GetComponent<MeshFilter>().mesh;
+		Assert.Equal(8 * 4, mesh.vertexCount);
+		Assert.True(mesh.bounds.size.y < 1.5f, mesh.bounds.ToString());
+		var red = new Color(1, 0, 0);
+		word.color = red;
+		Play.Do("wait 0.1");
+		var w = Color.white;
+		Assert.Equal(new[] { w, w, w, w, w, red, red, red }, mesh.colors.Where((c, i) => i % 4 == 0));
+	}
 }
