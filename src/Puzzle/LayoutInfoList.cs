@@ -207,7 +207,7 @@ public class LayoutInfoList : LayoutMenu
 
 					review_func = delegate() {
 						string review_message = "<height=80%>いつも遊んでくれてありがとう！\n\nもしよかったら、\nぷにバトの楽しい思い出をレビューしてね\n\nレビューを書いて\nフレンドポイント200ptＧＥＴ！</height>";
-						ServerData.server_invitationpoints.Clear();
+						if(ServerData.server_invitationpoints != null)ServerData.server_invitationpoints.Clear();
 						Data.Save();
 						LayoutAlert review_alert = PanelChoice.Instance.CreateAlert();
 						review_alert.SetText(review_message);

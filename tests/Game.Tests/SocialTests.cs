@@ -155,6 +155,14 @@ public class SocialTests
 		Assert.Contains("連続1日目", Play.Screen());
 		Assert.Equal(coin + 1000, Data.coin_num);
 		Assert.Equal(5, Data.total_day_cnt);
+		// every fifth day asks for a review, also before the server's points have come (a new process)
+		Data.one_day_cnt = 4;
+		Data.one_date = DateTime.UtcNow.AddDays(-1);
+		ServerData.server_invitationpoints = null;
+		Play.Do("tap #submit", "tap #etc-menu", "tap #info-list");
+		Assert.Contains("連続5日目", Play.Screen());
+		Play.Do("tap #submit");
+		Assert.Contains("レビューする", Play.Screen());
 	}
 
 	[Fact]
