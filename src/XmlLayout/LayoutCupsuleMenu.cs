@@ -46,7 +46,7 @@ public class LayoutCupsuleMenu : LayoutPanel {
 
         var rt = new RunThread(() => {
             ResourceStrings capsules = null;
-            ResourceStrings term_capsules = null;
+            ResourceStrings term_capsules = default_term_resource_datas;
 
             string text = (string)SavePath.DeSerialize("capsules.txt", "serverterms");
             if (text != null)

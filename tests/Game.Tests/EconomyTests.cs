@@ -71,6 +71,16 @@ public class EconomyTests
 	}
 
 	[Fact]
+	public void ServerCapsulesWithoutTheirTermsAreListedByTheDefaultTerms()
+	{
+		NewGame();
+		// the server has sent its capsule table, but not the capsules' terms
+		SavePath.Serialize("capsules.txt", ((TextAsset)Resources.Load("default_capsules")).text, ServerData.SERVER_TERMS_PATH);
+		Play.Do("tap #cupsule-menu", "wait 1");
+		Assert.Contains("レアガチャ", Play.Screen());
+	}
+
+	[Fact]
 	public void AFullBoxIsExpandedForACrystalBeforeTheDraw()
 	{
 		NewGame();
