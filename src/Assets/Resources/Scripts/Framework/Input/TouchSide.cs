@@ -41,7 +41,7 @@ public class TouchSide : MonoBehaviour
 				{
 					Vector3 v = cmr.ScreenToWorldPoint(ScreenPosition + Vector3.forward * cmr.farClipPlane - ScreenVector);
 					float oldLength = (hitOld.point - cmr.transform.position).magnitude;
-					Vector3 p = v * (oldLength / v.magnitude);
+					Vector3 p = (v - cmr.transform.position) * (oldLength / (v - cmr.transform.position).magnitude) + cmr.transform.position;
 
 					return hitOld.point - p;
 				}
@@ -156,6 +156,7 @@ public class TouchSide : MonoBehaviour
 		if( longDownFunc!=null ){
 			long_tap_wait_flag = true;
 			tap_wait =0.0f;
+			last_tap_event = CreateEvent(cmr);
 		}
 		
 		return end;
