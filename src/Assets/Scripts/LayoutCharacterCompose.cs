@@ -85,7 +85,7 @@ public class LayoutCharacterCompose : LayoutCharacterUp {
 			if (pers [ii] < min_per) {
 				pers [ii] = min_per;
 			}
-			tpers [ii] = (int)UnityEngine.Mathf.RoundToInt(pers [ii] * 100);
+			tpers [ii] = (int)UnityEngine.Mathf.RoundToInt(composes [ii].per / sum_per * 100);
 		}
 		var max_height = 0f;
 		var max_hheight = 0f;
