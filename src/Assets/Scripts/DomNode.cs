@@ -659,6 +659,7 @@ namespace XmlLayout
 		
 		public DomNode AppendChild(DomNode child)
 		{
+			if (child.parent) child.parent._childNodes = null;
 			child.transform.parent = transform;
 			_childNodes = null;
 			SendRedraw(Redraw.All);
@@ -982,7 +983,7 @@ namespace XmlLayout
 				switch ((StyleValueCollider.Collider)collider_t) {
 				case StyleValueCollider.Collider.Mesh:{
 					// remove another collider
-					if (collider != null && collider as MeshCollider)
+					if (collider != null)
 						GameObject.Destroy(collider);
 					
 					// attach collider
@@ -996,7 +997,7 @@ namespace XmlLayout
 				}
 				case StyleValueCollider.Collider.Box:{
 					// remove another collider
-					if (collider != null && collider as BoxCollider)
+					if (collider != null)
 						GameObject.Destroy(collider);
 					
 					// attach collider
