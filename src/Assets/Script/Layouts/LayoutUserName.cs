@@ -40,7 +40,7 @@ public class LayoutUserName : LayoutMenu
 		}
 	}
 	
-	public GUIStyle style = GUIStyle.none;
+	public GUIStyle style = new GUIStyle();
 	string input_text = string.Empty;
 	void OnGUI()
 	{
