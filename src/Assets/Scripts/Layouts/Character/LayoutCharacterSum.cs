@@ -142,7 +142,8 @@ public class LayoutCharacterSum : LayoutCharacter
 				"delay", 0.2f * cnt,
 				"time", 0.3f,
 				"easetype", iTween.EaseType.easeInBack,
-				"oncomplete", "sub_end"
+				"oncomplete", "sub_end",
+				"oncompletetarget", gameObject
 			));
 			iTween.FadeTo(sub.gameObject, iTween.Hash(
 				"alpha", 0,
