@@ -113,7 +113,7 @@ public class LayoutBar : MonoBehaviour
                 width = (now - min) / max;
                 if (perhook != null)
                     width = perhook(width);
-                width2 = (anim_now - now - min) / max;
+                width2 = (anim_now - now) / max;
             }
             if (text)
             {
