@@ -109,7 +109,11 @@ public class PanelAssistant : MonoBehaviour
 
             if (old_screen_size == now_screen_size)
             {
-                if (0 < old_screen_redraw--)
+                if (0 < old_screen_redraw)
+                {
+                    old_screen_redraw--;
+                }
+                else
                 {
                     redraw = false;
                 }
