@@ -117,7 +117,7 @@ public class FontOutline : MonoBehaviour
 		
 		TextMesh mesh = GetComponent<TextMesh>();
 		string text = null;
-		if(mesh.text != old_text || color.a != old_color.a || mesh.characterSize != old_character_size)
+		if(mesh.text != old_text || !color.Equals(old_color) || mesh.characterSize != old_character_size)
 		{
 			text = color_changer(mesh.text, color);
 			old_colored_text = text;
