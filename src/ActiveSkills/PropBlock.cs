@@ -40,7 +40,7 @@ namespace ActiveSkills {
 				keys [cnt++] = key;
 			}
 			for (int ii = 0; ii < keys.Length; ii++) {
-				int idx = (src_seek++ + ii) % keys.Length;
+				int idx = (src_seek + ii) % keys.Length;
 				var key = keys [idx];
 				if (0 < srcs [key]) {
 					srcs [key]--;
@@ -54,6 +54,7 @@ namespace ActiveSkills {
 					break;
 				}
 			}
+			src_seek++;
 
 			EndGuard ();
 
