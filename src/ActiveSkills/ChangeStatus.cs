@@ -21,6 +21,7 @@ namespace ActiveSkills {
 			"enemyexp",
 			"cost",
 			"sper",
+			"lefthp",
 		};
 
 		protected override IEnumerator run () {
@@ -48,6 +49,7 @@ namespace ActiveSkills {
 					changes [key] = valnum;
 
 					switch (key) {
+					case "lefthp": continue;
 					case "atk": message += "攻撃力"; break;
 					case "def": message += "防御力"; break;
 					case "maxhp": message += "最大HP"; break;
@@ -97,7 +99,8 @@ namespace ActiveSkills {
 		protected int HookStatusCallback (Status cstatus, string param, int val) {
 			if (statuses.ContainsKey (cstatus)) {
 				ValNum barrier_valnum;
-				if (changes.TryGetValue ("lefthp", out barrier_valnum)) {
+				// (最大HPはしきい値の計算に使うので、しきい値を見ない)
+				if (param != "maxhp" && changes.TryGetValue ("lefthp", out barrier_valnum)) {
 					if (Data.party == null) return val;
 
 					float left_hp = 0;
