@@ -78,11 +78,17 @@ public class StageExtrasTests
 
 	static StatusOwner Leader { get { return Characters.Instance.characters[0]; } }
 
-	// the skill a row of askills names, as its cut-in ends (ActiveSkillPanel.stop_wait)
-	static ActiveSkills.ASkillObj Cast(string obj, StatusOwner owner)
+	// the skill a row of askills names, as its cut-in ends (ActiveSkillPanel.stop_wait); other values, as the server's terms may give them
+	static ActiveSkills.ASkillObj Cast(string obj, StatusOwner owner, string vals = null)
 	{
 		int no = Enumerable.Range(1, Skill.Length).First(n => new Skill(n).hash["obj"] == obj);
-		return ActiveSkillPanel.CreateASkillObj(new Skill(no), owner);
+		var skill = new Skill(no);
+		if (vals != null) {
+			skill.hash = new ResourceHash();
+			foreach (var kv in new Skill(no).hash) skill.hash[kv.Key] = kv.Value;
+			skill.hash["vals"] = vals;
+		}
+		return ActiveSkillPanel.CreateASkillObj(skill, owner);
 	}
 
 	// the time/turn counters shown over the party's cards (or one card)
@@ -523,6 +529,14 @@ public class StageExtrasTests
 		Assert.Equal("", Counters(shout));
 		Assert.Equal(atks, Data.party.atks);
 		Assert.InRange(Hit(), half * 2 - 8, half * 2 + 8);
+
+		// a raise that holds only while the party's HP is at most half
+		Data.party.hp = Data.party.max_hp;
+		Cast("ChangeStatus", shout, "atk:30,atk_unit:%,character:all,turn:2,lefthp:50,lefthp_unit:%");
+		Play.Do("wait 0.2");
+		Assert.Equal(atks, Data.party.atks);
+		Data.party.hp = Data.party.max_hp / 2;
+		Assert.True(Enumerable.Range(0, 5).All(i => Data.party.atks[i] > atks[i]));
 	}
 
 	[Fact]
@@ -542,6 +556,12 @@ public class StageExtrasTests
 		Cast("PropBlock", Leader);
 		Play.Do("wait 1");
 		Assert.Equal(10, Count(PuzzleBlock.Property.Fire));
+		// two colours: the other goes on when the first runs out
+		Paint(new PuzzleBlock[0]);
+		Cast("PropBlock", Leader, "sblock:10,block_prop0:2,block_prop2:8");
+		Play.Do("wait 1");
+		Assert.Equal(2, Count(PuzzleBlock.Property.Fire));
+		Assert.Equal(8, Count(PuzzleBlock.Property.Nature));
 
 		// five in a row start combo mode for 10 seconds
 		Cast("ChainNum", Leader);
