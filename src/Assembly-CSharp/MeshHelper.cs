@@ -439,6 +439,13 @@ public class MeshHelper : MonoBehaviour {
             }
 
 
+            //パック前の材質（パック後の材質からは元のテクスチャが取れない）
+            Dictionary<Component, Material> srcMats = new Dictionary<Component, Material>();
+            foreach (Component c in targetObjs) {
+                if (c && c.renderer) srcMats[c] = c.renderer.sharedMaterial;
+            }
+
+            List<Component> works = new List<Component>();
             //テクスチャ名毎に、テクスチャを配置
             foreach (string texName in textureNames) {
 
@@ -466,13 +473,13 @@ public class MeshHelper : MonoBehaviour {
 
                 Material shardCreatedPackMatTexName = null;
 
-                List<Component> works = new List<Component>();
                 foreach (Component c in targetObjs) {
                     if (c && c.renderer && c.renderer.sharedMaterial
                             && c.renderer.sharedMaterial.shader == s
                             && c.renderer.sharedMaterial.mainTexture) {
 
-                        Texture2D tex = (Texture2D)c.renderer.sharedMaterial.GetTexture(texName);
+                        Texture2D tex = (Texture2D)srcMats[c].GetTexture(texName);
+                        if (!tex) continue;
                         Rect rect = tex2rect[tex];
                         bool is_translate = true;
                         //メッシュフィルタを参考に座標を置き換える
@@ -518,15 +525,15 @@ public class MeshHelper : MonoBehaviour {
                     }
                 }
 
-                //変換の終わったものを後は対象としない
-                foreach (Component c in works) {
-                    targetObjs.Remove(c);
-                }
-
                 pacTex.Compress(true);
                 if (shardCreatedPackMatTexName != null) {
                     shardCreatedPackMatTexName.SetTexture(texName, pacTex);
                 }
+            }
+
+            //変換の終わったものを後は対象としない
+            foreach (Component c in works) {
+                targetObjs.Remove(c);
             }
         }
         return rects;
