@@ -813,7 +813,6 @@ public class Tutorial : MonoBehaviour
                   capsule_character = status;
                   max_rare = status.rare;
                 }
-                break;
               }
             }
           }
