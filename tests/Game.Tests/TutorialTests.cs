@@ -246,4 +246,32 @@ public class TutorialTests
 		Play.Do("wait 2");
 		Assert.Equal("", Balloon());
 	}
+
+	[Fact]
+	public void ATeamLessonResumedAfterARestartSwapsInTheRarestMonsterOutsideTheParty()
+	{
+		// the gacha lesson is behind this player, but the game was restarted since: the drawn monster is not known
+		Play.Start("title");
+		Play.Quest(1, 1, 1).SetClear(1);
+		Tutorial.Instance.seek = Tutorial.SeekNo.Team1;
+		// (the test's shortcut) two monsters of the leader's colour join, the rarer one last
+		var prop = Data.partys[Data.party_idx][0].prop;
+		var kin = Enumerable.Range(1, Status.Length).Select(n => new Status(n)).Where(s => s.prop == prop).OrderBy(s => s.rare).ToList();
+		var rare = kin.Last();
+		Assert.True(kin[0].rare < rare.rare);
+		Data.statuses.Add(kin[0]);
+		Data.statuses.Add(rare);
+		Play.Do("tap #start", "tap #agree");
+		Assert.True(Play.Until(() => Play.InMenus()));
+		Expect("「モンスター」を");
+		Play.Do("tap #character-menu");
+		Expect("「チーム編成」");
+		Play.Do("tap #party");
+		Expect("同じ属性");
+		TapPointed();
+		Expect("さっき手に入れた");
+		TapPointed();
+		Expect("冒険に出かけよう");
+		Assert.Contains(rare, Data.partys[Data.party_idx]);
+	}
 }
