@@ -44,6 +44,7 @@ public class Rumps : StatusRenderer
 
 		for (int i=0; i<rumps.Count; i++) {
 			rumps [i].on = (i < now);
+			rumps [i].rump_type = rump_type;
 			rumps [i].transform.localPosition =
 				new Vector3 (height * (i + 0.5f - rumps.Count / 2f), 0, 0);
 		}
