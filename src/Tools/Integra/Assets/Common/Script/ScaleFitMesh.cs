@@ -19,7 +19,7 @@ public class ScaleFitMesh
 				mesh.transform.localScale = Vector3.one;
 
 				// その子オブジェクトもscaleかける
-				foreach (Transform t in mesh.GetComponentsInChildren<Transform>()) {
+				foreach (Transform t in mesh.transform) {
 					if (mesh.transform != t) {
 						Vector3 vec2 = t.localScale;
 						vec2.x *= vec.x;
