@@ -133,7 +133,7 @@ public class LayoutHeaderStage : LayoutPanel
 				int now = Data.party.iscore;
 				anim = anims.Add(new XmlLayout.AnimDelegate((float)old,(float)now,0f,0.5f,iTween.EaseType.easeOutBounce))
 					.SetFunc(delegate(float fval) {
-					score.text = Data.party.score.ToString("#,0");
+					score.text = Mathf.RoundToInt(fval).ToString("#,0");
 					return true;
 				});
 				old = now;

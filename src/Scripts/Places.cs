@@ -86,6 +86,7 @@ public class Places : MonoBehaviour
 		Ray ray = new Ray( pos, -Vector3.up );
 		Vector3 point = pos;
 		RaycastHit[] hits = Physics.RaycastAll( ray, pos.y );
+		System.Array.Sort(hits, (a, b) => a.distance.CompareTo(b.distance));
 		foreach(RaycastHit hit in hits){
 			if(!hit.collider.isTrigger && hit.collider.attachedRigidbody){
 				point = hit.point;
@@ -168,7 +169,7 @@ public class Places : MonoBehaviour
 			for(int i=0;i<statuses.Length;i++){
 				Transform m = made_monsters[i];
 				Vector3 pos = m.localPosition;
-				pos.x *= correction * correction;
+				pos.x *= correction;
 				m.localPosition = pos;
 			}
 		}

@@ -129,7 +129,7 @@ public class Damage : MonoBehaviour {
 		float sec = update_timer;
 		if (1 < sec) sec = 1;
 		float scale = 0f;
-		scale += Mathf.Sqrt(Mathf.Sqrt(Mathf.Sqrt(1+damage/max_hp))) * Mathf.Abs(Mathf.Cos(sec*5*Mathf.PI*2));
+		scale += Mathf.Sqrt(Mathf.Sqrt(Mathf.Sqrt(1+(float)damage/max_hp))) * Mathf.Abs(Mathf.Cos(sec*5*Mathf.PI*2));
 		number_mesh.height = initCharasize * scale;
 		number_mesh.text = damage + string.Empty;
 

@@ -53,7 +53,7 @@ public class DamageSub : MonoBehaviour {
 			week.localEulerAngles = Vector3.zero;
 			WeekPanel wpanel = week.GetComponent<WeekPanel>();
 			wpanel.prop = prop;
-			wpanel.scale = 1f + Mathf.Sqrt(Mathf.Sqrt(damage/max_hp));
+			wpanel.scale = 1f + Mathf.Sqrt(Mathf.Sqrt((float)damage/max_hp));
 			if (2f <= prop_bias) {
 				wpanel.prop_bias_no = 1;
 			} else if (1.5f <= prop_bias) {

@@ -212,10 +212,11 @@ public class Monster : MonoBehaviour {
 		}
 		
 		if (status.die) {
+			if (mpanel) Destroy(mpanel.gameObject);
 			yield break;
 		}
 		// 自分を元に戻す
-		iTween.FadeTo(original.gameObject, iTween.Hash("alpha", 1f, "time", 0.4f, "complete", "no_transparent"));
+		iTween.FadeTo(original.gameObject, iTween.Hash("alpha", 1f, "time", 0.4f, "oncomplete", "no_transparent", "oncompletetarget", gameObject));
 		if (mpanel) Destroy(mpanel.gameObject);
 		mpanel = null;
 	}

@@ -36,7 +36,7 @@ public class Puzzle : MonoBehaviour {
 
 	private int last_frame_type = 0;
 
-	private int max_hint_timer = 2;
+	private float max_hint_timer = 2;
 	private float hint_timer;
 	private List<PuzzleBlock> hint_blocks;
 

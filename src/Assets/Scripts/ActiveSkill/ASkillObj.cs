@@ -478,7 +478,7 @@ namespace ActiveSkills
 		{
 			for( int i=0; i<objs.Count; ++i )
 			{
-				int n = Random.Range( 0, objs.Count );
+				int n = Random.Range( i, objs.Count );
 				if( i == n ) continue;
 				
 				var o = objs[n];
@@ -722,6 +722,7 @@ namespace ActiveSkills
 					// DEad 가 가장 우선순위는 아니다.
 
 					monsters.Sort(delegate(StatusOwner m1, StatusOwner m2) {
+							if( m1 == m2 ) return 0;
 							if( m1.status.die && m2.status.die ) return 0;
 							if( m1.status.die  ) return 1;
 							if( m2.status.die ) return -1;

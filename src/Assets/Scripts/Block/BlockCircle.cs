@@ -177,6 +177,7 @@ public class BlockCircle : MonoBehaviour, Pool
         force_swing = 0;
         force_deg = 0;
         force_per = 0;
+        animating_force = 0;
         coin = null;
         egg_status = null;
         size = 1f;

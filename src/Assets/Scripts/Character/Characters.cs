@@ -338,8 +338,8 @@ public class Characters : MonoBehaviour {
 			orders.Sort(delegate(AttackOrder ao1, AttackOrder ao2) {
 				if(ao1 == ao2) return 0;
 				
-				if(!ao1.monster.status.die && ao1.monster == Places.Instance.target_monster) return -1; // 優先1
-				if(!ao2.monster.status.die && ao2.monster == Places.Instance.target_monster) return 1;	
+				if(!ao1.monster.status.die && ao1.monster == Places.Instance.target_monster && ao2.monster != ao1.monster) return -1; // 優先1
+				if(!ao2.monster.status.die && ao2.monster == Places.Instance.target_monster && ao1.monster != ao2.monster) return 1;	
 				
 				if(!ao1.monster.status.die && ao2.monster.status.die) return -1; // 優先2
 				if(ao1.monster.status.die && !ao2.monster.status.die) return 1;

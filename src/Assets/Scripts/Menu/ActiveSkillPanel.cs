@@ -16,7 +16,7 @@ public class ActiveSkillPanel : LayoutPanel
 
 	private ParticleSystem [] particles = null;
 	private float particle_alpha = 0.5f;
-	private float particle_old_time = Time.realtimeSinceStartup;
+	private float particle_old_time;
 
 	void Awake() {
 		Time.timeScale = 0;		// どんなに重くても止めておく。
@@ -129,6 +129,7 @@ public class ActiveSkillPanel : LayoutPanel
 			// 予め少し進めておく
 			particle.Simulate (2f,true,false);
 		}
+		particle_old_time = Time.realtimeSinceStartup;
 		Sounds.Play("Sounds/attack_super1");
 	}
 	// 動き終るの待ってキャラも焦点化
