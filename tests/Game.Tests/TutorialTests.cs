@@ -216,14 +216,7 @@ public class TutorialTests
 
 		// team: the drawn monster takes the place of one of its colour
 		Next("「モンスター」を");
-		Play.Do("tap #character-menu");
-		Expect("「チーム編成」");
-		Play.Do("tap #party");
-		Expect("同じ属性");
-		TapPointed();
-		Expect("さっき手に入れた");
-		TapPointed();
-		Expect("冒険に出かけよう");
+		TeamLesson();
 		Assert.Contains(drawn, Data.partys[Data.party_idx]);
 
 		// quest: group, category, stamina, then off to quest 1-1-2
@@ -247,6 +240,19 @@ public class TutorialTests
 		Assert.Equal("", Balloon());
 	}
 
+	// the team lesson, from the monster menu to the quest lesson
+	static void TeamLesson()
+	{
+		Play.Do("tap #character-menu");
+		Expect("「チーム編成」");
+		Play.Do("tap #party");
+		Expect("同じ属性");
+		TapPointed();
+		Expect("さっき手に入れた");
+		TapPointed();
+		Expect("冒険に出かけよう");
+	}
+
 	[Fact]
 	public void ATeamLessonResumedAfterARestartSwapsInTheRarestMonsterOutsideTheParty()
 	{
@@ -264,14 +270,7 @@ public class TutorialTests
 		Play.Do("tap #start", "tap #agree");
 		Assert.True(Play.Until(() => Play.InMenus()));
 		Expect("「モンスター」を");
-		Play.Do("tap #character-menu");
-		Expect("「チーム編成」");
-		Play.Do("tap #party");
-		Expect("同じ属性");
-		TapPointed();
-		Expect("さっき手に入れた");
-		TapPointed();
-		Expect("冒険に出かけよう");
+		TeamLesson();
 		Assert.Contains(rare, Data.partys[Data.party_idx]);
 	}
 }
