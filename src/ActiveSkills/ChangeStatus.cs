@@ -4,8 +4,6 @@ using System.Collections.Generic;
 
 namespace ActiveSkills {
 	public class ChangeStatus : ASkillObj {
-		static Dictionary <string, int> nr;
-
 		Dictionary <Status, bool> statuses = new Dictionary <Status, bool> ();
 		Dictionary <string, ValNum> changes = new Dictionary <string, ValNum> ();
 

@@ -218,6 +218,4 @@ public class ItemEffect : MonoBehaviour {
 
 		Destroy(gameObject, 1.0f);
 	}
-
-	static Dictionary<string, int> pl;
 }
