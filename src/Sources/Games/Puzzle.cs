@@ -127,7 +127,7 @@ public class Puzzle : MonoBehaviour {
 					break;
 				}
 			}
-			if ((int)Tutorial.Instance.seek < 22 && 4 < (int)property) {
+			if ((int)Tutorial.Instance.seek < (int)Tutorial.SeekNo.Touch4 && 4 < (int)property) {
 				continue;
 			}
 			if (property != PuzzleBlock.Property.None) {
@@ -484,7 +484,7 @@ public class Puzzle : MonoBehaviour {
 			}
 		}
 
-		if (!Places.Instance.CheckStop() || (int)Tutorial.Instance.seek <= 3)
+		if (!Places.Instance.CheckStop() || (int)Tutorial.Instance.seek <= (int)Tutorial.SeekNo.Touch1)
 			hint_timer -= Time.fixedDeltaTime;
 		else
 			hint_timer = max_hint_timer;
@@ -607,7 +607,7 @@ public class Puzzle : MonoBehaviour {
 						StartCoroutine ("tutorial_touch1_anim");
 					}
 				}
-				if (hint_blocks == null && (int)Tutorial.Instance.seek <= 3) {
+				if (hint_blocks == null && (int)Tutorial.Instance.seek <= (int)Tutorial.SeekNo.Touch1) {
 					// 消して貰わなければヒントが出ないチュートリアル
 					// 消えてしまったブロックをまた出すのは可能だが、出ない場合は再度配列をシャッフルしてやり直し
 					Shuffle();
@@ -658,7 +658,7 @@ public class Puzzle : MonoBehaviour {
 	}
 
 	public void Shuffle() {
-		if (3 < (int)Tutorial.Instance.seek) {
+		if ((int)Tutorial.SeekNo.Touch1 < (int)Tutorial.Instance.seek) {
 			AudioSource se = Sounds.Play ("Sounds/shuffle");
 			se.volume *= 3;
 		}
