@@ -238,7 +238,7 @@ public class Status : IDeserializationCallback
     {
         get
         {
-            return (Property)(byte.Parse(hash["prop"]) % 5);
+            return (Property)(byte.Parse(hash["prop"]) % PROPERTY_NUM);
         }
     }
 
