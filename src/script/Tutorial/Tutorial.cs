@@ -181,7 +181,7 @@ public class Tutorial : MonoBehaviour
 	
 	bool next_seek = true;
 	public void NextSeek() {
-	  seek = (SeekNo)(seek + 1);
+	  seek = seek + 1;
 	  next_seek = true;
 	  GoogleAnalytics.GAScreen ga = new GoogleAnalytics.GAScreen();
 	  ga.title = "チュートリアル:" + seek;

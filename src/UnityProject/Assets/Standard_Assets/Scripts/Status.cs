@@ -160,11 +160,11 @@ public class Status : IDeserializationCallback
             }
             else if (sum_minutes < 1440)
             {
-                return (int)(sum_minutes / 60) + "時間前";
+                return sum_minutes / 60 + "時間前";
             }
             else
             {
-                return (int)(sum_minutes / 1440) + "日前";
+                return sum_minutes / 1440 + "日前";
             }
         }
     }
