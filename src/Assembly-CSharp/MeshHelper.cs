@@ -59,8 +59,7 @@ public class MeshHelper : MonoBehaviour {
     public static Mesh Get(Component obj) {
         MeshFilter mf = obj.GetComponent<MeshFilter>();
         if (!mf) return null;
-        Mesh mesh=mf.mesh;
-        return mesh;
+        return mf.mesh;
     }
     //! メッシュの設定
     public static void Set(Component obj, Mesh mesh) {
@@ -72,8 +71,7 @@ public class MeshHelper : MonoBehaviour {
     public static Mesh GetShared(Component obj) {
         MeshFilter mf = obj.GetComponent<MeshFilter>();
         if (!mf) return null;
-        Mesh mesh = mf.sharedMesh;
-        return mesh;
+        return mf.sharedMesh;
     }
     //! メッシュの設定
     public static void SetShared(Component obj, Mesh mesh) {

@@ -77,8 +77,7 @@ public class Puzzle : MonoBehaviour {
 		trans.parent = transform;
 		trans.localEulerAngles = Vector3.zero;
 		trans.localScale = Vector3.one;
-		PuzzleBlock block = trans.GetComponent<PuzzleBlock>();
-		return block;
+		return trans.GetComponent<PuzzleBlock>();
 	}
 
 	public PuzzleBlock Add(PuzzleBlock.Property prop) {
@@ -719,9 +718,7 @@ public class Puzzle : MonoBehaviour {
 
 	bool IsNeighbor(PuzzleBlock block1, PuzzleBlock block2) {
 		// 直接隣り合っていないパターンも考慮
-		bool neighbor = false;
-		neighbor = block1.neighbors.ContainsKey(block2);
-		return neighbor;
+		return block1.neighbors.ContainsKey(block2);
 	}
 
 	bool Combo() {

@@ -1045,7 +1045,6 @@ public class Tutorial : MonoBehaviour
 	    550, 551, 552, 553,
 	    554, 555, 556, 557,
 	  };
-	  Status status = new Status(bids[Random.Range(0, bids.Length)]);
-	  return status;
+	  return new Status(bids[Random.Range(0, bids.Length)]);
 	}
 }

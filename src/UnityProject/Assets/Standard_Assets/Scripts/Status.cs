@@ -385,8 +385,7 @@ public class Status : IDeserializationCallback
     }
     public int Exp2Level(int exp)
     {
-        int lv = ExpToLevel(exp, lv_bias);
-        return lv;
+        return ExpToLevel(exp, lv_bias);
     }
     public int max_lv
     {
@@ -511,8 +510,7 @@ public class Status : IDeserializationCallback
     }
     public int Level2Exp(int lv)
     {
-        int lv_exp = LevelToExp(lv, lv_bias);
-        return lv_exp;
+        return LevelToExp(lv, lv_bias);
     }
     public int exp_in_lv
     {
@@ -750,8 +748,7 @@ public class Status : IDeserializationCallback
     {
         //sumexp == 0 => lv 1
         double ret = Math.Exp(LV_EXP_BIAS * Math.Log((double)sumexp / bias + 1));
-        int lv = (int)ret;
-        return lv;
+        return (int)ret;
     }
     /// <summary>
     /// lv 1 (spawn時) => exp 0 (no=1)
