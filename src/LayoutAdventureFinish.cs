@@ -29,8 +29,8 @@ public class LayoutAdventureFinish : LayoutPanel {
 	private XmlLayout.NodeList lv_nodes = new XmlLayout.NodeList();
 	protected override void OnReady() {
 		base.OnReady();
-		XmlLayout.DomNode lkns = doc.GetElementByClassName("line-box");
-		if(lkns) {
+		XmlLayout.DomNode line_box = doc.GetElementByClassName("line-box");
+		if(line_box) {
 			statuses = new List<Status>();
 			foreach(Status member in Data.party) {
 				if(member != null && member.code != 0) {

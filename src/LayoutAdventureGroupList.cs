@@ -36,8 +36,8 @@ public class LayoutAdventureGroupList : LayoutPanel {
 	}
 	protected override void OnReady() {
 		base.OnReady();
-		XmlLayout.DomNode lkns = doc.GetElementByClassName("line-box");
-		if(lkns) {
+		XmlLayout.DomNode line_box = doc.GetElementByClassName("line-box");
+		if(line_box) {
 			List<AdventureGroup> adventure_groups = null;
 			if(server_mode) {
 				adventure_groups = ServerAdventureGroup.AdventureGroups();
