@@ -274,9 +274,9 @@ namespace XmlLayout
             {
                 foreach(KeyValuePair<string, List<BlockOrder>> kvp2 in kvp.Value)
                 {
-                    foreach(BlockOrder vvv in kvp2.Value)
+                    foreach(BlockOrder order in kvp2.Value)
                     {
-                        sb.Append(vvv.orderlist);
+                        sb.Append(order.orderlist);
                         sb.AppendLine();
                     }
                 }
