@@ -80,15 +80,15 @@ public class LayoutPartyHelper : LayoutParty {
 
   // 開始できる状態か
   bool CheckCanStart(DomNode node,TouchSide.Event evt) {
-    bool not_created = false;
+    bool has_member = false;
     for(int i = 0 ; i < Party.CHARACTER_NUM ; i++) {
       if(party[i] != null) {
-        not_created = true;
+        has_member = true;
         break;
       }
     }
 
-    if(!not_created) {
+    if(!has_member) {
       // パーティー編成へ
       LayoutAlert al = PanelChoice.Instance.CreateAlert();
       al.SetText("パーティーに、モンスターが参加していません。\n\nパーティーを選択しましょう。");
