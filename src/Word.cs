@@ -353,17 +353,17 @@ public class Word : MonoBehaviour {
 				_startX = 1;
 				break;
 			}
-			float _startY = 0;
+			float _anchorX = 0;
 			switch (anchor) {
 			case TextAnchor.UpperRight:
 			case TextAnchor.MiddleRight:
 			case TextAnchor.LowerRight:
-				_startY = 1;
+				_anchorX = 1;
 				break;
 			case TextAnchor.UpperCenter:
 			case TextAnchor.MiddleCenter:
 			case TextAnchor.LowerCenter:
-				_startY = 0.5f;
+				_anchorX = 0.5f;
 				break;
 			}
 			float startY = 0;
@@ -400,14 +400,14 @@ public class Word : MonoBehaviour {
 			if (widss.Count != 0) {
 				for (int j = 8; j >= 0; j--) {
 					Color col;
-					float startX = (maxWidth - widss[0]) * _startX - maxWidth * _startY;
+					float startX = (maxWidth - widss[0]) * _startX - maxWidth * _anchorX;
 					float posY = startY;
 					int linepn = 0;
 					int pn = 0;
 					foreach (CharInfo ci in cinfos) {
 						if (linepn != ci.line_index) {
 							linepn = ci.line_index;
-							startX = (maxWidth - widss[linepn]) * _startX - maxWidth * _startY;
+							startX = (maxWidth - widss[linepn]) * _startX - maxWidth * _anchorX;
 							posY += heightss[linepn];
 						}
 						Rect rect = ci.vert;
