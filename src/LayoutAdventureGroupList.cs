@@ -54,7 +54,7 @@ public class LayoutAdventureGroupList : LayoutPanel {
 	}
 	protected override void SetLine(XmlLayout.DomNode node, int idx, object obj) {
 		AdventureGroup ag = (AdventureGroup)obj;
-		XmlLayout.DomText domname = (XmlLayout.DomText)(object)(node.GetElementByClassName("name"));
+		XmlLayout.DomText domname = (XmlLayout.DomText)node.GetElementByClassName("name");
 		domname.text = ag.name;
 		XmlLayout.DomNode term = node.GetElementByClassName("plus");
 		if(term) {

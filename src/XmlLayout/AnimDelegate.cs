@@ -43,17 +43,17 @@ namespace XmlLayout
 
 		public AnimDelegate(float first_fval, float last_fval, float duration, string easeing) {
 			var ease_type = (iTween.EaseType)Enum.Parse(typeof(iTween.EaseType), easeing);
-			Init(first_fval, last_fval, 0, duration, ease_type, (AnimFuncVal)null);
+			Init(first_fval, last_fval, 0, duration, ease_type, null);
 		}
 		public AnimDelegate(float first_fval, float last_fval, float delay, float duration, string easeing) {
 			var ease_type = (iTween.EaseType)Enum.Parse(typeof(iTween.EaseType), easeing);
-			Init(first_fval, last_fval, delay, duration, ease_type, (AnimFuncVal)null);
+			Init(first_fval, last_fval, delay, duration, ease_type, null);
 		}
 		public AnimDelegate(float first_fval, float last_fval, float duration, iTween.EaseType ease_type) {
-			Init(first_fval, last_fval, 0, duration, ease_type, (AnimFuncVal)null);
+			Init(first_fval, last_fval, 0, duration, ease_type, null);
 		}
 		public AnimDelegate(float first_fval, float last_fval, float delay, float duration, iTween.EaseType ease_type = iTween.EaseType.linear) {
-			Init(first_fval, last_fval, delay, duration, ease_type, (AnimFuncVal)null);
+			Init(first_fval, last_fval, delay, duration, ease_type, null);
 		}
 		public AnimDelegate(float first_fval, float last_fval, float duration, iTween.EaseType ease_type, AnimFuncVal func) {
 			Init(first_fval, last_fval, 0, duration, ease_type, func);

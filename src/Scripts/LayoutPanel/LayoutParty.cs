@@ -40,7 +40,7 @@ public class LayoutParty : LayoutMenu {
         title = "サブパーティー"+party_idx;
       }
 
-      ((DomText)doc.GetElementById("chara-select-title").domText).text = title;
+      doc.GetElementById("chara-select-title").domText.text = title;
     }
 
     XmlLayout.File.ClearTextureInfoChache();
@@ -159,8 +159,8 @@ public class LayoutParty : LayoutMenu {
       for(int i = 0 ; i < party.Count ; i++) {
         Status character = party[i];
         if(character != null) {
-          bef_atks[(int)(byte)character.prop] += character.atk;
-          pat_atks[(int)(byte)character.prop] += atks[i];
+          bef_atks[(int)character.prop] += character.atk;
+          pat_atks[(int)character.prop] += atks[i];
         }
       }
 
@@ -324,7 +324,7 @@ public class LayoutParty : LayoutMenu {
     }
 
     if(down_character) {
-      down_node_left += evt.frameVector.x/(float)node.zoom;
+      down_node_left += evt.frameVector.x/node.zoom;
       if(down_node_left < character_poses[0].x) {
         down_node_left = character_poses[0].x;
       }
