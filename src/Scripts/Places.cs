@@ -402,7 +402,7 @@ public class Places : MonoBehaviour
 			}
 			yield return 0;
 		}
-		while((int)Tutorial.Instance.seek >= 13 && (int)Tutorial.Instance.seek <= 15){
+		while(Tutorial.Instance.seek >= Tutorial.SeekNo.MonsterAttackWait4 && Tutorial.Instance.seek <= Tutorial.SeekNo.HP2){
 			yield return 0;
 		}
 		yield return new WaitForSeconds( 1f );
