@@ -79,8 +79,7 @@ public class Crypter
 			}
 		}
 		ICryptoTransform decryptor = rijndael_managed.CreateDecryptor(rijndael_managed.Key, iv);
-		var crypto_stream = new CryptoStream(stream, decryptor, CryptoStreamMode.Read);
-		return crypto_stream;
+		return new CryptoStream(stream, decryptor, CryptoStreamMode.Read);
 	}
 	
 	public CryptoStream WrapEncrypt(Stream stream)
@@ -91,8 +90,7 @@ public class Crypter
 		}
 		stream.Write(iv, 0, iv.Length);
 		ICryptoTransform encryptor = rijndael_managed.CreateEncryptor(rijndael_managed.Key, iv);
-		var cryption_stream = new CryptoStream(stream, encryptor, CryptoStreamMode.Write);
-		return cryption_stream;
+		return new CryptoStream(stream, encryptor, CryptoStreamMode.Write);
 	}
 	
 	public byte[] Decrypt(byte[] bytes)

@@ -429,8 +429,7 @@ public class LayoutCupsule : LayoutPanel {
 	}
 	
 	static public List<Status> RandMonster (string no, ResourceHash vals, float rare_up_per) {
-		var rnd_statuses = Status.Cupsule (no, vals, rare_up_per);
-		return rnd_statuses;
+		return Status.Cupsule (no, vals, rare_up_per);
 	}
 
 }

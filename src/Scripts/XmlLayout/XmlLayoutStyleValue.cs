@@ -280,7 +280,6 @@ namespace XmlLayout
                     case StyleValue.Unit.Px:
                     case StyleValue.Unit.M:
                     case StyleValue.Unit.Per:
-                        var sval = new XmlLayout.StyleValuePer();
                         return new XmlLayout.StyleValuePer() { fval = fv, unit = un };
                 }
             }
