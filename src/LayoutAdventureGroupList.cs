@@ -36,8 +36,8 @@ public class LayoutAdventureGroupList : LayoutPanel {
 	}
 	protected override void OnReady() {
 		base.OnReady();
-		XmlLayout.DomNode lkns = doc.GetElementByClassName("line-box");
-		if(lkns) {
+		XmlLayout.DomNode line_box = doc.GetElementByClassName("line-box");
+		if(line_box) {
 			List<AdventureGroup> adventure_groups = null;
 			if(server_mode) {
 				adventure_groups = ServerAdventureGroup.AdventureGroups();
@@ -54,7 +54,7 @@ public class LayoutAdventureGroupList : LayoutPanel {
 	}
 	protected override void SetLine(XmlLayout.DomNode node, int idx, object obj) {
 		AdventureGroup ag = (AdventureGroup)obj;
-		XmlLayout.DomText domname = (XmlLayout.DomText)(object)(node.GetElementByClassName("name"));
+		XmlLayout.DomText domname = (XmlLayout.DomText)node.GetElementByClassName("name");
 		domname.text = ag.name;
 		XmlLayout.DomNode term = node.GetElementByClassName("plus");
 		if(term) {
