@@ -724,7 +724,7 @@ public class BlockCircle : MonoBehaviour, Pool
     {
         float v = 0;
 
-        transform.localPosition += new Vector3(0, 0, DELETE_TIME);
+        transform.localPosition += new Vector3(0, 0, 0.1f);
         float y = transform.localPosition.y;
 
         Light(0.8f);
@@ -818,7 +818,7 @@ public class BlockCircle : MonoBehaviour, Pool
             center += owner.transform.position;
         }
         center /= owners.Count;
-        center += Vector3.up * DELETE_TIME;
+        center += Vector3.up * 0.1f;
 
         Tails.Instance.Add(this);
 
@@ -839,7 +839,7 @@ public class BlockCircle : MonoBehaviour, Pool
             Vector3 pos = transform.position;
             pos.x = (epos.x - spos.x) * timer / anim_time + spos.x;
             pos.y = iTween.GetEasingFunction(iTween.EaseType.easeOutSine)(spos.y, epos.y, timer / anim_time);
-            pos.z = iTween.GetEasingFunction(iTween.EaseType.easeOutBack)(spos.z, epos.z - DELETE_TIME, timer / anim_time);
+            pos.z = iTween.GetEasingFunction(iTween.EaseType.easeOutBack)(spos.z, epos.z - 0.1f, timer / anim_time);
             transform.position = pos;
 
             yield return 0;
@@ -905,7 +905,7 @@ public class BlockCircle : MonoBehaviour, Pool
             Vector3 pos = transform.position;
             pos.x = (epos.x - spos.x) * timer / anim_time + spos.x;
             pos.y = iTween.GetEasingFunction(iTween.EaseType.easeInBack)(spos.y, epos.y, timer / anim_time);
-            pos.z = iTween.GetEasingFunction(iTween.EaseType.easeOutBack)(spos.z, epos.z - DELETE_TIME, timer / anim_time);
+            pos.z = iTween.GetEasingFunction(iTween.EaseType.easeOutBack)(spos.z, epos.z - 0.1f, timer / anim_time);
             transform.position = pos;
 
             yield return 0;
