@@ -441,14 +441,14 @@ public class Characters : MonoBehaviour {
 				"name", "drag",
 				"islocal", true,
 				"position", new Vector3(ChuckerX(last_cidx), 0, 0),
-				"time", PANEL_MARGIN,
+				"time", 0.2f,
 				"ignoretimescale", true
 			));
 			if(ccto) iTween.MoveTo(ccto.gameObject, iTween.Hash(
 				"name", "drag",
 				"islocal", true,
 				"position", new Vector3(ChuckerX(old_cidx), 0, 0),
-				"time", PANEL_MARGIN,
+				"time", 0.2f,
 				"ignoretimescale", true
 			));
 			Sounds.Play("Sounds/move_chara", drag_panel);
