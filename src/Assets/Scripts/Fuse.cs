@@ -51,7 +51,7 @@ public class Fuse : MonoBehaviour {
 		while (true) {
 			_timer -= Time.deltaTime * TIMER_BIAS;
 			text.text = Mathf.CeilToInt(timer).ToString();
-			text.characterSize = init_csize * (TIMER_BIAS - (Mathf.CeilToInt(timer)-timer));
+			text.characterSize = init_csize * (2f - (Mathf.CeilToInt(timer)-timer));
 			text.GetComponent<FontOutline>().ForceRedraw();
 
 			float speed = init_x/max_timer;
