@@ -390,7 +390,7 @@ public class BlockCircle : MonoBehaviour, Pool
                     continue;
                 }
             }
-            float center_force_len = Mathf.Sin(force_swing + Mathf.PI / 2 + Mathf.PI / 2) * 0.5f * force_per;
+            float center_force_len = Mathf.Sin(force_swing + Mathf.PI / 2 + Mathf.PI / 2) * CENTER_PULU_SIZE * force_per;
 
             old_bradius = bradius;
             old_force_len = force_len;
