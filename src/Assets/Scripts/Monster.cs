@@ -280,7 +280,7 @@ public class Monster : MonoBehaviour {
 	{
 		Vector2 size = GetComponentInChildren<MonsterCharacter>().size;
 		Bounds local_bounds = new Bounds(Vector3.zero, Vector3.one);
-		local_bounds.SetMinMax(new Vector3(size.x, size.x, size.x) / -2, new Vector3(size.x / 2, size.y + 0.42f, size.x / 2));
+		local_bounds.SetMinMax(new Vector3(size.x, size.x, size.x) / -2, new Vector3(size.x / 2, size.y + MonsterCharacter.MAGIN_BOTTOM, size.x / 2));
 		return local_bounds;
 	}
 
