@@ -5,7 +5,7 @@ public class LayoutAdventureCategoryList : LayoutPanel {
 
 	public override bool back_reload { get { return false; } }
 
-	public override int animate_type { get { return 0; } }
+	public override int animate_type { get { return AnimateType.None; } }
 
 	bool server_mode { get {
 			var group = (AdventureGroup)before_node["adventure_group"];

@@ -9,7 +9,7 @@ public class LayoutCharacterSum : LayoutCharacter
 	{
 		get
 		{
-			return 0;
+			return AnimateType.None;
 		}
 	}
 
