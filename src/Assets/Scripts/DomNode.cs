@@ -967,7 +967,7 @@ namespace XmlLayout
 			StyleValueFile texture = GetStyle("texture") as StyleValueFile;
 			if (texture) {
 				File img_path = (File)texture;
-				File.TextureInfo tinfo = img_path.texture as File.TextureInfo;
+				File.TextureInfo tinfo = img_path.texture;
 				if (tinfo) {
 					// build material holder
 					CreateLayoutRenderer();
@@ -1868,7 +1868,7 @@ namespace XmlLayout
 		public float characterHeight
 		{
 			get{
-				StyleValue character_size = GetStyle("character-height") as StyleValue;
+				StyleValue character_size = GetStyle("character-height");
 				if (!character_size) {
 					if (cache.parent != null) {
 						return cache.parent.characterHeight;
@@ -1882,7 +1882,7 @@ namespace XmlLayout
 		public float characterLineSpacing
 		{
 			get{
-				StyleValue character_size = GetStyle("character-line-spacing") as StyleValue;
+				StyleValue character_size = GetStyle("character-line-spacing");
 				if (!character_size) {
 					if (cache.parent != null) {
 						return cache.parent.characterLineSpacing;

@@ -71,8 +71,8 @@ public class Fuse : MonoBehaviour {
 			if (timer <= 0f) break;
 		}
 
-		((GameObject)flame.gameObject).SetActive(true);
-		((GameObject)fire.gameObject).SetActive(false);
+		flame.gameObject.SetActive(true);
+		fire.gameObject.SetActive(false);
 		
 		iTween.MoveBy(rocket.gameObject, iTween.Hash("x", 3f, "y", 5f, "z",-6f, "islocal",true, "delay",0.1f, "time",0.4f, "easetype",iTween.EaseType.easeInBack));
 

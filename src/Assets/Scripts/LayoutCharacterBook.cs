@@ -214,7 +214,7 @@ public class LayoutCharacterBook : LayoutCharacterList {
 			var state = (DomText)node.GetElementByClassName ("state");
 			state.text = "No." + status.no;
 			if (!Data.bookstatuses.Haved (status.no)) {
-				var icon = (DomNode)node.GetElementByClassName ("icon");
+				var icon = node.GetElementByClassName ("icon");
 				icon.innerStyles.Add ("texture-color", "black");
 				node ["can_select"] = false;
 			}

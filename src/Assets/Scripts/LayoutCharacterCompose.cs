@@ -47,7 +47,7 @@ public class LayoutCharacterCompose : LayoutCharacterUp {
 		while (!composed) {
 			yield return 0;
 		}
-		((DomNode)doc.GetElementById ("composed-box")).innerStyles.Add ("visibility", "visible");
+		doc.GetElementById ("composed-box").innerStyles.Add ("visibility", "visible");
 		ShowButton ();
 	}
 	protected override void OnReady ()
@@ -85,7 +85,7 @@ public class LayoutCharacterCompose : LayoutCharacterUp {
 			if (pers [ii] < min_per) {
 				pers [ii] = min_per;
 			}
-			tpers [ii] = (int)UnityEngine.Mathf.RoundToInt(composes [ii].per / sum_per * 100);
+			tpers [ii] = UnityEngine.Mathf.RoundToInt(composes [ii].per / sum_per * 100);
 		}
 		var max_height = 0f;
 		var max_hheight = 0f;
@@ -105,7 +105,7 @@ public class LayoutCharacterCompose : LayoutCharacterUp {
 			node.innerStyles.Add ("height", height.ToString ());
 			head.innerStyles.Add ("width", width.ToString ());
 			var allow_width = 20f + per * 126f;
-			var allow = (DomNode)head.GetElementByClassName ("composed-arrow");
+			var allow = head.GetElementByClassName ("composed-arrow");
 			allow.innerStyles.Add ("width", allow_width.ToString ());
 			allow.innerStyles.Add ("height", allow_width.ToString ());
 			allow.innerStyles.Add ("space-left", ((width - allow_width)/2).ToString ());

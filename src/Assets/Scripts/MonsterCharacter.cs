@@ -112,7 +112,7 @@ public class MonsterCharacter : MonoBehaviour {
 			if (data == null) {
 				return null;
 			} 
-			texture = (Texture2D)ServerData.Bytes2Texture ((byte[])data);
+			texture = ServerData.Bytes2Texture ((byte[])data);
 		}
 		var xml_texture = new XmlLayout.File.TextureInfo (texture);
 
