@@ -1267,8 +1267,7 @@ namespace XmlLayout
 		public static DomNode Create()
 		{
 			GameObject go = new GameObject();
-			DomNode ret = go.AddComponent<DomNode>();
-			return ret;
+			return go.AddComponent<DomNode>();
 		}
 		
 		public virtual void SetNode(XmlNode node)

@@ -272,8 +272,7 @@ public class Monster : MonoBehaviour {
 		
 	public Vector3 getCenter() {
 		float size = GetComponentInChildren<MonsterCharacter>().size.y / 2;
-		var center = transform.position + Vector3.up * size;
-		return center;
+		return transform.position + Vector3.up * size;
 	}
 	
 	public Bounds getLocalBounds()

@@ -114,9 +114,7 @@ public class MonsterCharacter : MonoBehaviour {
 			} 
 			texture = ServerData.Bytes2Texture ((byte[])data);
 		}
-		var xml_texture = new XmlLayout.File.TextureInfo (texture);
-
-		return xml_texture;
+		return new XmlLayout.File.TextureInfo (texture);
 	}
 
 	public static object Texture(System.Uri uri, ref string fragment) {

@@ -106,8 +106,7 @@ public class Skill
     {
         get
         {
-            Type obj = Type.GetType("ActiveSkills." + hash["obj"], false, true);
-            return obj;
+            return Type.GetType("ActiveSkills." + hash["obj"], false, true);
         }
     }
 }

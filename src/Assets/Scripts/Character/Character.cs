@@ -42,8 +42,7 @@ public class Character : MonoBehaviour {
 			if (bytes == null) return null;
 			tex = ServerData.Bytes2Texture((byte[])bytes);
 		}
-		XmlLayout.File.TextureInfo ti = new XmlLayout.File.TextureInfo(tex);
-		return ti;
+		return new XmlLayout.File.TextureInfo(tex);
 	}
 
 	// XML レイアウトでキャラクターを表示したいとき入れる。

@@ -18,8 +18,7 @@ public class CharacterAttackNum : MonoBehaviour
 	void Start () {
 		renderer.sortingOrder = 7;
 		tmesh = GetComponent<Word>();
-		string ch_text = no+"";
-		tmesh.text = ch_text;
+		tmesh.text = no+"";
 		tmesh.color = Status.PropertyColor(prop);
 		init_height = tmesh.height;
 		init_pos = transform.localPosition;

@@ -116,8 +116,7 @@ public class Characters : MonoBehaviour {
 		}
 	
 		MeshHelper.PackMaterial(panel_imgs.ToArray(), 4);
-		Material new_mat = new Material(panel_materials[0].shader);
-		panel_materials[0] = new_mat;
+		panel_materials[0] = new Material(panel_materials[0].shader);
 		panel_materials[0].mainTexture = panel_imgs[0].renderer.sharedMaterial.mainTexture;
 	}
 	
@@ -158,8 +157,7 @@ public class Characters : MonoBehaviour {
 	}
 
 	public float ChuckerX(float cidx) {
-		float x = (chuckerWidth + Places.Instance.chucker_margin) * (cidx + 0.5f - Data.party.Count / 2.0f);
-		return x;
+		return (chuckerWidth + Places.Instance.chucker_margin) * (cidx + 0.5f - Data.party.Count / 2.0f);
 	}
 
 	public float chuckerWidth {
