@@ -1666,40 +1666,40 @@ namespace XmlLayout
 		public virtual float length
 		{
 			get{
-				StyleValueSize height = GetStyle("length") as StyleValueSize;
-				if (height) {
-					switch (height.greed) {
+				StyleValueSize length = GetStyle("length") as StyleValueSize;
+				if (length) {
+					switch (length.greed) {
 					case StyleValueSize.Greed.None:
-						return height.Get(cache.parent.cache.size.z, zoom);
+						return length.Get(cache.parent.cache.size.z, zoom);
 					case StyleValueSize.Greed.Greedy:
 						return cache.parent.cache.size.z;
 					}
 				}
 				
 				if (cache.parent != null) {
-					float pheight = cache.parent.cache.size.z;
-					float st_height = pheight;
+					float plength = cache.parent.cache.size.z;
+					float st_length = plength;
 					
 					StyleValue spaced = cache.space_far;
 					if (spaced)
-						st_height -= spaced.Get(pheight, zoom);
+						st_length -= spaced.Get(plength, zoom);
 					
 					spaced = cache.space_near;
 					if (spaced)
-						st_height -= spaced.Get(pheight, zoom);
+						st_length -= spaced.Get(plength, zoom);
 					
 					{
 						// text space is 100 % fit
 						StyleValue pos_far = cache.far;
 						StyleValue pos_near = cache.near;
 						if (pos_far && pos_near) {
-							float far = pos_far.Get(st_height, zoom);
-							float near = pos_near.Get(st_height, zoom);
-							st_height -= far + near;
+							float far = pos_far.Get(st_length, zoom);
+							float near = pos_near.Get(st_length, zoom);
+							st_length -= far + near;
 						}
 					}
 					
-					return st_height;
+					return st_length;
 				}
 				
 				return bounds.size.z;
