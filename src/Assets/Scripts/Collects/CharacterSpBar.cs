@@ -17,8 +17,8 @@ public class CharacterSpBar : LayoutPanel
 		base.OnLoad();
 
 		// バーの設定
-		DomNode ghp = doc.GetElementById( "sp" );
-		LayoutBar bar = ghp.gameObject.AddComponent<LayoutBar>();
+		DomNode sp_node = doc.GetElementById( "sp" );
+		LayoutBar bar = sp_node.gameObject.AddComponent<LayoutBar>();
 
 		// 自分をロードしたキャラを探して
 		owner = transform.parent.GetComponent<StatusOwner>();
