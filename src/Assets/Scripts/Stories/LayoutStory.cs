@@ -23,11 +23,11 @@ public class LayoutStory : LayoutPanel
 		fragment = "width:" + ACTOR_WIDTH + "px;height:" + (ACTOR_HEIGHT-1) + "px";
 		
 		// まずサーバ画像を取りに行く
-		var file2 = ServerData.TermFile(new System.Uri("serverdata:" + file + ".png"), ref fragment);
-		if (file2 != null)
+		var server_img = ServerData.TermFile(new System.Uri("serverdata:" + file + ".png"), ref fragment);
+		if (server_img != null)
 		{
-			((Texture2D)file2).filterMode = FilterMode.Point;
-			return file2;
+			((Texture2D)server_img).filterMode = FilterMode.Point;
+			return server_img;
 		}
 		var img = (TextAsset)Resources.Load(RESOURCE_ACTOR + "/" + file + ".png");
 		var tex = new Texture2D(16,16, TextureFormat.ARGB32, false);
