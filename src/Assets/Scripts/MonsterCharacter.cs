@@ -56,14 +56,14 @@ public class MonsterCharacter : MonoBehaviour {
 		if (!transform.parent) {
 			return;
 		}
-		bool transparent = false;
+		bool maked = false;
 
 		Monster monster = transform.parent.GetComponent<Monster> ();
 		if (monster) {
-			transparent = monster.maked;
+			maked = monster.maked;
 		}
 
-		if (transparent) {
+		if (maked) {
 			var lerpQuad = Quaternion.Lerp(Quaternion.identity, Quaternion.Euler(Camera.main.transform.eulerAngles), 0.5f);
 			transform.eulerAngles = lerpQuad.eulerAngles;
 
