@@ -967,7 +967,7 @@ namespace XmlLayout
 			StyleValueFile texture = GetStyle("texture") as StyleValueFile;
 			if (texture) {
 				File img_path = (File)texture;
-				File.TextureInfo tinfo = img_path.texture as File.TextureInfo;
+				File.TextureInfo tinfo = img_path.texture;
 				if (tinfo) {
 					// build material holder
 					CreateLayoutRenderer();
@@ -1267,8 +1267,7 @@ namespace XmlLayout
 		public static DomNode Create()
 		{
 			GameObject go = new GameObject();
-			DomNode ret = go.AddComponent<DomNode>();
-			return ret;
+			return go.AddComponent<DomNode>();
 		}
 		
 		public virtual void SetNode(XmlNode node)
@@ -1667,40 +1666,40 @@ namespace XmlLayout
 		public virtual float length
 		{
 			get{
-				StyleValueSize height = GetStyle("length") as StyleValueSize;
-				if (height) {
-					switch (height.greed) {
+				StyleValueSize length = GetStyle("length") as StyleValueSize;
+				if (length) {
+					switch (length.greed) {
 					case StyleValueSize.Greed.None:
-						return height.Get(cache.parent.cache.size.z, zoom);
+						return length.Get(cache.parent.cache.size.z, zoom);
 					case StyleValueSize.Greed.Greedy:
 						return cache.parent.cache.size.z;
 					}
 				}
 				
 				if (cache.parent != null) {
-					float pheight = cache.parent.cache.size.z;
-					float st_height = pheight;
+					float plength = cache.parent.cache.size.z;
+					float st_length = plength;
 					
 					StyleValue spaced = cache.space_far;
 					if (spaced)
-						st_height -= spaced.Get(pheight, zoom);
+						st_length -= spaced.Get(plength, zoom);
 					
 					spaced = cache.space_near;
 					if (spaced)
-						st_height -= spaced.Get(pheight, zoom);
+						st_length -= spaced.Get(plength, zoom);
 					
 					{
 						// text space is 100 % fit
 						StyleValue pos_far = cache.far;
 						StyleValue pos_near = cache.near;
 						if (pos_far && pos_near) {
-							float far = pos_far.Get(st_height, zoom);
-							float near = pos_near.Get(st_height, zoom);
-							st_height -= far + near;
+							float far = pos_far.Get(st_length, zoom);
+							float near = pos_near.Get(st_length, zoom);
+							st_length -= far + near;
 						}
 					}
 					
-					return st_height;
+					return st_length;
 				}
 				
 				return bounds.size.z;
@@ -1868,7 +1867,7 @@ namespace XmlLayout
 		public float characterHeight
 		{
 			get{
-				StyleValue character_size = GetStyle("character-height") as StyleValue;
+				StyleValue character_size = GetStyle("character-height");
 				if (!character_size) {
 					if (cache.parent != null) {
 						return cache.parent.characterHeight;
@@ -1882,7 +1881,7 @@ namespace XmlLayout
 		public float characterLineSpacing
 		{
 			get{
-				StyleValue character_size = GetStyle("character-line-spacing") as StyleValue;
+				StyleValue character_size = GetStyle("character-line-spacing");
 				if (!character_size) {
 					if (cache.parent != null) {
 						return cache.parent.characterLineSpacing;

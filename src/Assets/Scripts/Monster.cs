@@ -272,15 +272,14 @@ public class Monster : MonoBehaviour {
 		
 	public Vector3 getCenter() {
 		float size = GetComponentInChildren<MonsterCharacter>().size.y / 2;
-		var center = transform.position + Vector3.up * size;
-		return center;
+		return transform.position + Vector3.up * size;
 	}
 	
 	public Bounds getLocalBounds()
 	{
 		Vector2 size = GetComponentInChildren<MonsterCharacter>().size;
 		Bounds local_bounds = new Bounds(Vector3.zero, Vector3.one);
-		local_bounds.SetMinMax(new Vector3(size.x, size.x, size.x) / -2, new Vector3(size.x / 2, size.y + 0.42f, size.x / 2));
+		local_bounds.SetMinMax(new Vector3(size.x, size.x, size.x) / -2, new Vector3(size.x / 2, size.y + MonsterCharacter.MAGIN_BOTTOM, size.x / 2));
 		return local_bounds;
 	}
 

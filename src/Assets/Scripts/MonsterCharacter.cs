@@ -56,14 +56,14 @@ public class MonsterCharacter : MonoBehaviour {
 		if (!transform.parent) {
 			return;
 		}
-		bool transparent = false;
+		bool maked = false;
 
 		Monster monster = transform.parent.GetComponent<Monster> ();
 		if (monster) {
-			transparent = monster.maked;
+			maked = monster.maked;
 		}
 
-		if (transparent) {
+		if (maked) {
 			var lerpQuad = Quaternion.Lerp(Quaternion.identity, Quaternion.Euler(Camera.main.transform.eulerAngles), 0.5f);
 			transform.eulerAngles = lerpQuad.eulerAngles;
 
@@ -112,11 +112,9 @@ public class MonsterCharacter : MonoBehaviour {
 			if (data == null) {
 				return null;
 			} 
-			texture = (Texture2D)ServerData.Bytes2Texture ((byte[])data);
+			texture = ServerData.Bytes2Texture ((byte[])data);
 		}
-		var xml_texture = new XmlLayout.File.TextureInfo (texture);
-
-		return xml_texture;
+		return new XmlLayout.File.TextureInfo (texture);
 	}
 
 	public static object Texture(System.Uri uri, ref string fragment) {
