@@ -6,7 +6,7 @@ using XmlLayout;
 public class LayoutCupsule : LayoutPanel {
 	public static int statuses_seek;
 	public static List<Status> statuses = null;
-	public override int animate_type { get { return 0; } }
+	public override int animate_type { get { return AnimateType.None; } }
 	ResourceHash capsule_vals { get { return capsule.Hash("vals"); } }
 	string capsule_no { get { return capsule["no"]; } }
 	ResourceHash capsule { get { return (ResourceHash) before_node["capsule"]; } }
