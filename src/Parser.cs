@@ -115,7 +115,6 @@ public class Parser
         public string val;
         public TreeType val_type;
         public Operator ope;
-        private static Dictionary<string, int> ll;
 
         private StackVal(float fval)
         {

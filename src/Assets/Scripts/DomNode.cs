@@ -1944,8 +1944,5 @@ namespace XmlLayout
 				return new Bounds(Vector3.zero, Vector3.zero);
 			}
 		}
-		
-		static Dictionary<string, int> lt = null;
-		static Dictionary<string, int> lu = null;
 	}
 }

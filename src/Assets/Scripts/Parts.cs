@@ -7,8 +7,6 @@ public class Parts : LayoutPanel {
 	public loaded loaded_callback;
 	public string choice_id;
 
-	static Dictionary<string, int> na;
-
 	protected override void OnLoad() {
 		base.OnLoad();
 		if (!string.IsNullOrEmpty(choice_id)) {

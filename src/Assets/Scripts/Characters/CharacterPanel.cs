@@ -174,8 +174,6 @@ public class CharacterPanel : MonoBehaviour
 		this.state &= ( State ) ( 255 - state );
 	}
 
-	static TouchSide.EventFunc ph = null;
-
 	// ライト感度調整
 	Color setted_color = Color.white;
 	float setted_light = 1f;

@@ -24,7 +24,6 @@ public class LayoutEtcMenu : LayoutMenu {
 		return base.OnTouch(node, evt);
 	}
 	
-	static LayoutAlert.ClickCallback nx;
 	void ReNew() {
 		Data.Reset();
 		LayoutLoading.Instance.Show("title");
