@@ -126,7 +126,7 @@ public class Puzzle : MonoBehaviour {
 					break;
 				}
 			}
-			if ((int)Tutorial.Instance.seek < (int)Tutorial.SeekNo.Touch4 && 4 < (int)property) {
+			if (Tutorial.Instance.seek < Tutorial.SeekNo.Touch4 && 4 < (int)property) {
 				continue;
 			}
 			if (property != PuzzleBlock.Property.None) {
@@ -483,7 +483,7 @@ public class Puzzle : MonoBehaviour {
 			}
 		}
 
-		if (!Places.Instance.CheckStop() || (int)Tutorial.Instance.seek <= (int)Tutorial.SeekNo.Touch1)
+		if (!Places.Instance.CheckStop() || Tutorial.Instance.seek <= Tutorial.SeekNo.Touch1)
 			hint_timer -= Time.fixedDeltaTime;
 		else
 			hint_timer = max_hint_timer;
@@ -606,7 +606,7 @@ public class Puzzle : MonoBehaviour {
 						StartCoroutine ("tutorial_touch1_anim");
 					}
 				}
-				if (hint_blocks == null && (int)Tutorial.Instance.seek <= (int)Tutorial.SeekNo.Touch1) {
+				if (hint_blocks == null && Tutorial.Instance.seek <= Tutorial.SeekNo.Touch1) {
 					// 消して貰わなければヒントが出ないチュートリアル
 					// 消えてしまったブロックをまた出すのは可能だが、出ない場合は再度配列をシャッフルしてやり直し
 					Shuffle();
@@ -657,7 +657,7 @@ public class Puzzle : MonoBehaviour {
 	}
 
 	public void Shuffle() {
-		if ((int)Tutorial.SeekNo.Touch1 < (int)Tutorial.Instance.seek) {
+		if (Tutorial.SeekNo.Touch1 < Tutorial.Instance.seek) {
 			AudioSource se = Sounds.Play ("Sounds/shuffle");
 			se.volume *= 3;
 		}
