@@ -24,15 +24,15 @@ public class TouchSide : MonoBehaviour
 			{
 				Collider c = FirstHit.collider;
 				Ray ray = cmr.ScreenPointToRay(ScreenPosition);
-				RaycastHit hitOld;
-				bool ret = c.Raycast(ray, out hitOld, cmr.farClipPlane);
-				ray = cmr.ScreenPointToRay(ScreenPosition - ScreenVector);
 				RaycastHit hit;
-				bool retold = c.Raycast(ray, out hit, cmr.farClipPlane);
+				bool ret = c.Raycast(ray, out hit, cmr.farClipPlane);
+				ray = cmr.ScreenPointToRay(ScreenPosition - ScreenVector);
+				RaycastHit hitOld;
+				bool retold = c.Raycast(ray, out hitOld, cmr.farClipPlane);
 
 				if( ret && retold )
 				{
-					Vector3 diffVec = hitOld.point - hit.point;
+					Vector3 diffVec = hit.point - hitOld.point;
 
 					return diffVec;
 				}
@@ -40,20 +40,20 @@ public class TouchSide : MonoBehaviour
 				if( ret )
 				{
 					Vector3 v = cmr.ScreenToWorldPoint(ScreenPosition + Vector3.forward * cmr.farClipPlane - ScreenVector);
-					float oldLength = (hitOld.point - cmr.transform.position).magnitude;
+					float oldLength = (hit.point - cmr.transform.position).magnitude;
 					Vector3 p = (v - cmr.transform.position) * (oldLength / (v - cmr.transform.position).magnitude) + cmr.transform.position;
 
-					return hitOld.point - p;
+					return hit.point - p;
 				}
 
 				if( retold )
 				{
 					Vector3 start = cmr.transform.position;
 					Vector3 a = cmr.ScreenToWorldPoint(ScreenPosition + Vector3.forward * cmr.farClipPlane);
-					float length = (hit.point - start).magnitude;
+					float length = (hitOld.point - start).magnitude;
 					Vector3 p = (a - start) * (length / (a - start).magnitude) + start;
 
-					return p - hit.point;
+					return p - hitOld.point;
 				}
 
 				float z = this.FirstHit.transform.position.z - cmr.transform.position.z;
