@@ -227,27 +227,27 @@ public class TouchSide : MonoBehaviour
 			}
 			
 			Vector3 start = pointer_bufs[s];
-			Vector3 max = Vector3.zero;
+			Vector3 velocity = Vector3.zero;
 			Vector3 last = start;
 			for( int i=1; i<e; i++ ){
 				int n = (s+i)%BUF_NUM;
 				Vector3 v = pointer_bufs[n];
-				max += v-last;
+				velocity += v-last;
 				last = v;
 			}
-			max /= e;
+			velocity /= e;
 			
 			Event evt = CreateEvent(cmr);
 			
-			if( max != Vector3.zero ){
+			if( velocity != Vector3.zero ){
 				//フリック後に移動アニメを行う.
 				if( flickFunc != null ){
-					evt.ScreenVelocity = max;
+					evt.ScreenVelocity = velocity;
 					
 					end = flickFunc(evt);
 					flick_velocity = Vector3.zero;
 				}else{
-					flick_velocity = max;
+					flick_velocity = velocity;
 					flick_cmr = cmr;
 				}
 			}else if( moveFunc != null ){
