@@ -57,8 +57,8 @@ public class ItemResult
 		int		cidx = Data.party.GetCharacterIndex(status);
 		int		luk = Data.party.luks[cidx];
 
-		var		text = hash.Hash("chains");
-		foreach(var kv in text) {
+		var		chain_hash = hash.Hash("chains");
+		foreach(var kv in chain_hash) {
 			chains.Add(int.Parse(kv.Key), int.Parse(kv.Value) / 100f * (1 + luk / 100f));
 		}
 
