@@ -448,10 +448,10 @@ public class Party : List<Status>
 
 public class PlayParty : Party
 {
-    public PlayParty(Party dst)
+    public PlayParty(Party src)
     {
         for ( int i=0; i < Party.CHARACTER_NUM; ++i ) {
-            this[i] = dst[i];
+            this[i] = src[i];
             if ( this[i] != null )
                 this[i].sp = 0;
         }
