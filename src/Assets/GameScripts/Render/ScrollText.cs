@@ -185,12 +185,12 @@ public class ScrollText : MonoBehaviour {
 	
 	Vector3 RenderSize () {
 
-		Quaternion inse = Quaternion.Euler (-transform.eulerAngles);
+		Quaternion inverse = Quaternion.Euler (-transform.eulerAngles);
 		var cbounds = tm.renderer.bounds.size;
 		cbounds.x /= transform.lossyScale.x;
 		cbounds.y /= transform.lossyScale.y;
 		cbounds.z /= transform.lossyScale.z;
-		Vector3 mcv = inse * cbounds;
+		Vector3 mcv = inverse * cbounds;
 		
 		return mcv;
 		
