@@ -6,7 +6,7 @@ public static class MobileBundleVersion
 	{
 #if UNITY_ANDROID
 		using(AndroidJavaClass jc = new AndroidJavaClass("jp.co.solletro.Glasgow.analog.GlogBundleVersion")) {
-			return (string) jc.CallStatic<string>("getAppVersion");
+			return jc.CallStatic<string>("getAppVersion");
 		}
 #elif	UNITY_IPHONE
 		return UnityEngine.iOS.Device.generation.ToString();

@@ -338,7 +338,7 @@ public class ServerData {
 		var pow = term_vals.Int(key);
 		if (term_vals[key+"_unit"] == "%") {
 			var fpow = pow * 0.01f;
-			return (int)((float)max * fpow + 1f);
+			return (int)(max * fpow + 1f);
 		}
 		return (val + (float)pow);
 	}
@@ -511,7 +511,7 @@ public class ServerData {
 					server_invitationpoints[queuetype] = count;
 				}
 				else {
-					server_friendpoints[(int)friendtype] = count;
+					server_friendpoints[friendtype] = count;
 				}
 			}
 			if (isChanged) {

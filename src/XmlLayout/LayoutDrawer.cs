@@ -18,7 +18,7 @@ public class LayoutDrawer : MonoBehaviour {
     protected virtual void Start()
     {
         doc = DomDocument.Create();
-        (doc as Component).transform.parent = transform;
+        doc.transform.parent = transform;
         doc.OnTouch(OnTouch);
         doc.OnDown(OnDown);
         doc.OnUp(OnUp);

@@ -67,7 +67,7 @@ public class LayoutCharacter : LayoutMenu
 		exp_up_type = 1;
 		XmlLayout.NodeList state_vals = doc.GetElementsBySelector(".state-value");
 
-		((LayoutBar)doc.GetElementsBySelector("#state-exp-box .bar-box")[0].GetComponent<LayoutBar>()).anime_flag = false;
+		doc.GetElementsBySelector("#state-exp-box .bar-box")[0].GetComponent<LayoutBar>().anime_flag = false;
 		yield return new WaitForSeconds(0.5f);
 		
 		AudioSource audio = Sounds.Play("Sounds/exp_up", transform);

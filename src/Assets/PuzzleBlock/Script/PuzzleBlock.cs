@@ -133,7 +133,7 @@ public class PuzzleBlock : MonoBehaviour, Pool {
         case 3:
             return 1f;
         default:
-            return (float)(1f + (num - 3) * 0.05f);
+            return 1f + (num - 3) * 0.05f;
         }
     }
     public Status egg_status { set { circle.egg_status = value; } }

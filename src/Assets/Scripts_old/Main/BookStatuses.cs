@@ -99,7 +99,7 @@ public class BookStatuses : Dictionary<int, Status>
 		while (checked_pages.Count <= page_idx) {
 			checked_pages.Add(0);
 		}
-		checked_pages[page_idx] |= (int)(1 << (line_idx & 31));
+		checked_pages[page_idx] |= (1 << (line_idx & 31));
 	}
 
 	public int BingoFlgs(int page_idx)

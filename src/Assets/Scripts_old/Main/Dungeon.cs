@@ -98,7 +98,7 @@ public class Dungeon {
 
 				var mons = hash.HashEnumerator("mons");
 				while (mons.MoveNext()) {
-					var kv_mon = (KeyValuePair<string, string>)mons.Current;
+					var kv_mon = mons.Current;
 					var per = int.Parse(kv_mon.Value);
 					if (per <= 0)
 						continue;
