@@ -53,8 +53,7 @@ public class DomDocument : DomNode {
     public static DomDocument Create()
     {
         var go = new GameObject();
-        var doc = go.AddComponent<DomDocument>();
-        return doc;
+        return go.AddComponent<DomDocument>();
     }
 
     // ファイルをXMLとして読込む

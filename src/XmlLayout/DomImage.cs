@@ -23,8 +23,7 @@ public class DomImage : DomNode {
     public new static DomImage Create()
     {
         var go = new GameObject();
-        var image = go.AddComponent<DomImage>();
-        return image;
+        return go.AddComponent<DomImage>();
     }
 };
 }

@@ -22,8 +22,7 @@ public class DomPrimitive : DomNode {
     public new static DomPrimitive Create()
     {
         var go = new GameObject();
-        var image = go.AddComponent<DomPrimitive>();
-        return image;
+        return go.AddComponent<DomPrimitive>();
     }
 };
 }

@@ -107,8 +107,7 @@ public class DomText : DomNode {
             word.outlinePosition = (Word.OutlinePosition)outline_vector;
             
             StyleValue outline_size = GetStyle("character-outline-size");
-            float ss = outline_size.Get(word.height, zoom);
-            word.outlineWidth = ss;
+            word.outlineWidth = outline_size.Get(word.height, zoom);
 
             StyleValueColor col = (StyleValueColor)GetStyle("character-outline-color");
             if(col) word.outlineColor = (WebColor)col;
@@ -158,8 +157,7 @@ public class DomText : DomNode {
     public new static DomText Create()
     {
         var go = new GameObject();
-        var text = go.AddComponent<DomText>();
-        return text;
+        return go.AddComponent<DomText>();
     }
 
     public static bool IsEmpty(string buf)
