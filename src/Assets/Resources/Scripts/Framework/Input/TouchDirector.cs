@@ -25,22 +25,18 @@ public class TouchDirector : MonoBehaviour
 		
 		public Ray ray{
 			get{
-				Ray ray = cmr.ScreenPointToRay(ScreenPosition);
-				return ray;
+				return cmr.ScreenPointToRay(ScreenPosition);
 			}
 		}
 
 		public Ray rayOld{
 			get{
-				Ray ray = cmr.ScreenPointToRay(ScreenPosition - ScreenVector);
-				return ray;
+				return cmr.ScreenPointToRay(ScreenPosition - ScreenVector);
 			}
 		}
 
 		public bool Hit(Collider collider){
-			bool ret = collider.Raycast(ray, out hit, float.MaxValue);
-
-			return ret;
+			return collider.Raycast(ray, out hit, float.MaxValue);
 		}
 
 		public Vector3 DiffWorldVector(Collider target){
@@ -49,9 +45,7 @@ public class TouchDirector : MonoBehaviour
 			ret &= target.Raycast(rayOld, out oldhit, float.MaxValue);
 			
 			if( ret ){
-				Vector3 diffVec = hit.point - oldhit.point;
-
-				return diffVec;
+				return hit.point - oldhit.point;
 			}
 			
 			return Vector3.zero;
@@ -74,9 +68,7 @@ public class TouchDirector : MonoBehaviour
 				foreach( Collider t in targets ){
 					ret = t.Raycast(r, out oldhit, float.MaxValue);
 					if( ret ){
-						Vector3 diffVec = hit.point - oldhit.point;
-
-						return diffVec;
+						return hit.point - oldhit.point;
 					}
 				}
 			}

@@ -32,9 +32,7 @@ public class TouchSide : MonoBehaviour
 
 				if( ret && retold )
 				{
-					Vector3 diffVec = hit.point - hitOld.point;
-
-					return diffVec;
+					return hit.point - hitOld.point;
 				}
 
 				if( ret )
