@@ -125,8 +125,7 @@ public class ResourceHash : Dictionary<string,string>
 
 	public string[] Array(string key)
 	{
-		string[] ss = this[key].Split(',');
-		return ss;
+		return this[key].Split(',');
 	}
 
 	public ResourceHash Hash(string key)

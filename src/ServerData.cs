@@ -725,8 +725,7 @@ public class ServerData {
 
 	#region Flag
 	public static object LoadFlag(string filename) {
-		var obj = SavePath.DeSerialize(filename, "serverflags");
-		return obj;
+		return SavePath.DeSerialize(filename, "serverflags");
 	}
 	public static bool SaveFlag(string filename, object obj) {
 		return SavePath.Serialize(filename, obj, "serverflags");
@@ -872,16 +871,13 @@ public class ServerData {
 		// 保存ディレクトリから受け取る
 		public static object Get(string file) {
 			file = Uri.EscapeDataString(file);
-			var obj = SavePath.DeSerialize(file, SERVER_IMG_PATH);
-			return obj;
+			return SavePath.DeSerialize(file, SERVER_IMG_PATH);
 		}
 		public static object GetMonsterIcon(int no) {
-			var obj = Get("mis/"+no + ".png");
-			return obj;
+			return Get("mis/"+no + ".png");
 		}
 		public static object GetMonsterDetail(int no) {
-			var obj = Get("mds/" + no + ".png");
-			return obj;
+			return Get("mds/" + no + ".png");
 		}
 		public delegate void LoadedFunc(bool success);
 		public GLog.Values Load(LoadedFunc func) {
