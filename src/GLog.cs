@@ -51,8 +51,7 @@ public class GLog : MonoBehaviour
 		public static DateTime	utc2local(string utc_str)
 		{
 			var	utc_date = DateTime.Parse(utc_str);
-			var	ret = utc_date + (DateTime.Now - DateTime.UtcNow);
-			return ret;
+			return utc_date + (DateTime.Now - DateTime.UtcNow);
 		}
 		public object	this[object key] {
 			get {

@@ -351,8 +351,7 @@ public class WebColor
         color.r *= bias;
         color.g *= bias;
         color.b *= bias;
-        var nc = new WebColor(color);
-        return nc;
+        return new WebColor(color);
     }
 
     public static WebColor operator +(WebColor wc, float bias)
@@ -361,7 +360,6 @@ public class WebColor
         color.r += bias;
         color.g += bias;
         color.b += bias;
-        var nc = new WebColor(color);
-        return nc;
+        return new WebColor(color);
     }
 }

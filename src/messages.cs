@@ -88,14 +88,12 @@ public class Messages : List<Messages.Message>
 						//	等級 通常
 						var	adventure_group = new AdventureGroup(group_no);
 						var	adventure_category = new AdventureCategory(adventure_group, category_no);
-						var adventure = new Adventure(adventure_category, adventure_no);
-						return adventure;
+						return new Adventure(adventure_category, adventure_no);
 					} else {
 						//	等級 サーバー
 						var	adventure_group = new ServerAdventureGroup(group_no);
 						var	adventure_category = new ServerAdventureCategory(adventure_group, category_no);
-						var adventure = new ServerAdventure(adventure_category, adventure_no);
-						return adventure;
+						return new ServerAdventure(adventure_category, adventure_no);
 					}
 				}
 				return null;

@@ -190,9 +190,7 @@ public class ScrollText : MonoBehaviour {
 		cbounds.x /= transform.lossyScale.x;
 		cbounds.y /= transform.lossyScale.y;
 		cbounds.z /= transform.lossyScale.z;
-		Vector3 mcv = inverse * cbounds;
-		
-		return mcv;
+		return inverse * cbounds;
 		
 	}
 	
