@@ -159,7 +159,7 @@ public class Data {
 			item.shown = true;
 		}
 		var party = new Party();
-		for(int i = 0;i < 5;i++){
+		for(int i = 0;i < Party.CHARACTER_NUM;i++){
 			party.Add(statuses[i]);
 		}
 		party_idx = 0;
