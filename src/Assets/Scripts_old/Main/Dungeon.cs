@@ -154,7 +154,7 @@ public class Dungeon {
 			int[] its = hash.IntArray("items");
 			for (int i = 0; i < its.Length; i++) {
 				while (ItemResult.Hash((Item.ItemType)its[i], 0, 0).Hash("vals").Count == 0) {
-					its[i] = UnityEngine.Random.Range(0, 21);
+					its[i] = UnityEngine.Random.Range(0, (int)Item.ItemType.End);
 				}
 			}
 			return its;
