@@ -24,36 +24,34 @@ public class TouchSide : MonoBehaviour
 			{
 				Collider c = FirstHit.collider;
 				Ray ray = cmr.ScreenPointToRay(ScreenPosition);
-				RaycastHit hitOld;
-				bool ret = c.Raycast(ray, out hitOld, cmr.farClipPlane);
-				ray = cmr.ScreenPointToRay(ScreenPosition - ScreenVector);
 				RaycastHit hit;
-				bool retold = c.Raycast(ray, out hit, cmr.farClipPlane);
+				bool ret = c.Raycast(ray, out hit, cmr.farClipPlane);
+				ray = cmr.ScreenPointToRay(ScreenPosition - ScreenVector);
+				RaycastHit hitOld;
+				bool retold = c.Raycast(ray, out hitOld, cmr.farClipPlane);
 
 				if( ret && retold )
 				{
-					Vector3 diffVec = hitOld.point - hit.point;
-
-					return diffVec;
+					return hit.point - hitOld.point;
 				}
 
 				if( ret )
 				{
 					Vector3 v = cmr.ScreenToWorldPoint(ScreenPosition + Vector3.forward * cmr.farClipPlane - ScreenVector);
-					float oldLength = (hitOld.point - cmr.transform.position).magnitude;
+					float oldLength = (hit.point - cmr.transform.position).magnitude;
 					Vector3 p = (v - cmr.transform.position) * (oldLength / (v - cmr.transform.position).magnitude) + cmr.transform.position;
 
-					return hitOld.point - p;
+					return hit.point - p;
 				}
 
 				if( retold )
 				{
 					Vector3 start = cmr.transform.position;
 					Vector3 a = cmr.ScreenToWorldPoint(ScreenPosition + Vector3.forward * cmr.farClipPlane);
-					float length = (hit.point - start).magnitude;
+					float length = (hitOld.point - start).magnitude;
 					Vector3 p = (a - start) * (length / (a - start).magnitude) + start;
 
-					return p - hit.point;
+					return p - hitOld.point;
 				}
 
 				float z = this.FirstHit.transform.position.z - cmr.transform.position.z;
@@ -227,27 +225,27 @@ public class TouchSide : MonoBehaviour
 			}
 			
 			Vector3 start = pointer_bufs[s];
-			Vector3 max = Vector3.zero;
+			Vector3 velocity = Vector3.zero;
 			Vector3 last = start;
 			for( int i=1; i<e; i++ ){
 				int n = (s+i)%BUF_NUM;
 				Vector3 v = pointer_bufs[n];
-				max += v-last;
+				velocity += v-last;
 				last = v;
 			}
-			max /= e;
+			velocity /= e;
 			
 			Event evt = CreateEvent(cmr);
 			
-			if( max != Vector3.zero ){
+			if( velocity != Vector3.zero ){
 				//フリック後に移動アニメを行う.
 				if( flickFunc != null ){
-					evt.ScreenVelocity = max;
+					evt.ScreenVelocity = velocity;
 					
 					end = flickFunc(evt);
 					flick_velocity = Vector3.zero;
 				}else{
-					flick_velocity = max;
+					flick_velocity = velocity;
 					flick_cmr = cmr;
 				}
 			}else if( moveFunc != null ){
