@@ -9,7 +9,7 @@ public class LayoutAdventureList : LayoutPanel
 	public override bool back_reload{ get{ return false; } }
 	
 	// animation type
-	public override int animate_type{ get{ return 0; } }
+	public override int animate_type{ get{ return AnimateType.None; } }
 
 	// Callback when loading is finished
 	protected override void OnReady()

@@ -201,7 +201,7 @@ public class LayoutCharacter : LayoutMenu
 		// icon
 		XmlLayout.DomNode detail_icon = node.GetElementById("detail-icon");
 		if(detail_icon){
-			detail_icon.attributes["src"] = "propicon:"+(int)(byte)status.prop;
+			detail_icon.attributes["src"] = "propicon:"+(int)status.prop;
 			XmlLayout.DomText prop_text = (XmlLayout.DomText)node.GetElementById("prop-text");
 			prop_text.text = Status.PropertyName(status.prop)+"属性";
 			XmlLayout.DomText kind_text = (XmlLayout.DomText)node.GetElementById("kind-text");
